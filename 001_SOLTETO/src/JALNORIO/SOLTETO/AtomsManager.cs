@@ -20,6 +20,8 @@ namespace JALNORIO.SOLTETO
 
 
         public ChemicalElementsDataSO _chemicalElementsData;
+        /// <summary>Holds the molecules' SOLTETOInteractables as descendants, in molecule order.</summary>
+        public GameObject parent;
 
         // ==================== Inspector （API）====================
 

@@ -123,7 +123,8 @@ namespace JALNORIO.SOLTETO
 
                 var md = moleculeLoadContext.moleculeData[moleculeLoadContext.moleculeIndex];
 
-                // Reset everything
+                // Reset everything (ResetData also drops the previous file's chiral centres)
+                TimeBasedXYZParser.Instance.ResetData();
                 md.atomPositionsByKeysFrame ??= new Dictionary<float, List<Vector3>>();
                 md.atomPositionsByKeysFrame.Clear();
 

@@ -16,7 +16,7 @@ namespace JALNORIO.SOLTETO
         /// 11 × 12 / 2 = 66 pairs. Any other pair needs TryGetValue, since the indexer throws on a
         /// missing key.
         /// </summary>
-        public Dictionary<(int atom_a, int atom_b), (float single_bond_len, float double_bond_len, float triple_bond_len, float anime_single_double_bond_len)> bondLengths;
+        public Dictionary<(int atom_a, int atom_b), (float single_bond_len, float aromatic_bond_len, float double_bond_len, float triple_bond_len)> bondLengths;
 
         /// <summary>
         /// Unity does not serialize Dictionary fields, so this table lives only in code. The
@@ -25,7 +25,7 @@ namespace JALNORIO.SOLTETO
         public BondLengthDataSO()
         {
             /* Periodic Table Bond Length Initialization */
-            bondLengths = new Dictionary<(int atom_a, int atom_b), (float single_bond_len, float double_bond_len, float triple_bond_len, float anime_single_double_bond_len)>();
+            bondLengths = new Dictionary<(int atom_a, int atom_b), (float single_bond_len, float aromatic_bond_len, float double_bond_len, float triple_bond_len)>();
 
             // region-H
             bondLengths.Add((1, 1), (0.74f, 0.00f, 0.00f, 0.00f));   // H–H

@@ -438,9 +438,9 @@ namespace JALNORIO.SOLTETO
                     List<GameObject> visualsToReturn = bondTransDict
                         .Where(kvp =>
                         {
-                            // kvp.Value.atom1Trans 與 atom2Trans 的名稱: e.g. "Fe26", "Cl16"
-                            var t1 = kvp.Value.atom1Trans; // 得到以下這兩行才會用到的是 Transform，我們再透過他的 gameObject 取得 GameObject
-                            var t2 = kvp.Value.atom2Trans;
+                            // kvp.Value.Item1 與 Item2（兩端原子的 Transform）的名稱: e.g. "Fe26", "Cl16"
+                            var t1 = kvp.Value.Item1; // 得到以下這兩行才會用到的是 Transform，我們再透過他的 gameObject 取得 GameObject
+                            var t2 = kvp.Value.Item2;
 
                             // Name-based parse; visual atom names are expected to end in the atom
                             // index like "Fe26".
@@ -483,8 +483,8 @@ namespace JALNORIO.SOLTETO
                     bondDistanceList,
                     scale
                 );
-                // writeFile false updates the in-memory data only.
-                data.SetBondType((atomKey.Item1, atomKey.Item2), dist.bondType, writeFile: false);
+                // SetBondType updates the in-memory data only.
+                data.SetBondType((atomKey.Item1, atomKey.Item2), dist.bondType);
                 // 4) 把 dirty flag 設為 false（避免下一次重複執行相同動作）
                 dist.isBondTypeDirty = false;
             }

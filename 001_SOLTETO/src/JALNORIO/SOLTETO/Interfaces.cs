@@ -7,16 +7,6 @@ namespace JALNORIO.SOLTETO
 		int GetAtomCount();
 	}
 
-	public interface IMeasurementTool
-	{
-		void OnAtomPicked(GameObject picked);
-		void CancelPendingSelection();
-		void ClearPendingList();
-		bool IsAtomPending(GameObject go);
-		bool IsAtomMeasured(GameObject go);
-		void ClearAll();
-	}
-
 	public interface IMoleculeParser
 	{
 		/// <summary>

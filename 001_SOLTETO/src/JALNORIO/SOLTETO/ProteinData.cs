@@ -64,7 +64,7 @@ namespace JALNORIO.SOLTETO
 		public SSType secondaryStructure = SSType.Coil;
 
 		/// <summary>
-		/// Values are not contiguous: 11 and 13 to 15 are unused, so casting a raw number can give
+		/// Values are not contiguous: 11, 14 and 15 are unused, so casting a raw number can give
 		/// a value with no named member.
 		/// </summary>
 		public enum SSType
@@ -93,6 +93,8 @@ namespace JALNORIO.SOLTETO
 			PolyProline = 10,
 			/// <summary>Strand; (beta sheet)</summary>
 			Strand = 12,
+			/// <summary>Residue of a sheet range read from the file (PdbParser); drawn as a strand</summary>
+			SheetStart = 13,
 			/// <summary>Turn [HBPLUS]</summary>
 			Turn = 16,
 			/// <summary>Extended Strand in Parallel [HBPLUS]</summary>

@@ -143,9 +143,9 @@ namespace JALNORIO.SOLTETO
             if (RaycastDetector.Instance == null) return;
 
             if (isOn)
-                RaycastDetector.Instance.SetMeasureMode(RaycastDetector.MeasureMode.Distance, clearScene: true);
+                RaycastDetector.Instance.SetMeasureMode(RaycastDetector.MeasureMode.Distance, cancelCurrentSelection: true);
             else
-                RaycastDetector.Instance.ClearPendingSelectionOnly(clearScene: true);
+                RaycastDetector.Instance.ClearPendingSelectionOnly(alsoDisableOutlines: true);
         }
 
         private void HandleCoordinateChangeToggle(bool isOn)
@@ -840,7 +840,7 @@ namespace JALNORIO.SOLTETO
             pg.Setup(md);
             // The threshold of 0.05 is the tolerance given to the point-group search. The order
             // found here only appears in the log message.
-            PointGroup.Symbol detectedSymbol = pg.IdentifyPointGroupSymbol(threshold: 0.05);
+            PointGroup.Symbol detectedSymbol = pg.IdentifyPointGroupSymbol(tolerance: 0.05);
             int rotationOrder = GetRotationOrderFromPointGroup(detectedSymbol);
 
             rotationManager.FastRotation();
@@ -1003,8 +1003,8 @@ namespace JALNORIO.SOLTETO
             }
 
             FileIOReader.Instance.RecordAndApplyMovedLocalPositions();
-            FileIOWriter.Instance.SaveToFile(moleculeIndex: 0, customFilename: isFilename);
-            FileIOWriter.Instance.SaveToFileWithMark(moleculeIndex: 0, customFilename: isFilename);
+            FileIOWriter.Instance.SaveToFile(moleculeIndex: 0, fileName: isFilename);
+            FileIOWriter.Instance.SaveToFileWithMark(moleculeIndex: 0, fileName: isFilename);
 
             UIActionHandler.Instance.inputfieldFilename.text = string.Empty;
             UIActionHandler.Instance.saveFilesUI.SetActive(false);

@@ -1,0 +1,144 @@
+// The user's hands: each typed line becomes the input the engine would deliver.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+
+namespace Host
+{
+    public class Actions
+    {
+        private readonly TextWriter _out;
+        public Actions(TextWriter output) { _out = output; }
+
+        public const string Help = "click NAME | toggle NAME on|off | slide NAME VALUE | select NAME INDEX | type NAME TEXT | submit NAME TEXT | " +
+            "pick ATOMID | key KEY | xr BUTTON | keyboard TEXT | choose PATH... | call NAME METHOD [ARGS...] | wait SECONDS | show [NAME] | quit";
+
+        /// <summary>Runs one typed action; false when the user quits.</summary>
+        public bool Execute(string line)
+        {
+            line = (line ?? "").Trim();
+            if (line.Length == 0 || line.StartsWith("#")) return true;
+            int sp = line.IndexOf(' ');
+            string verb = (sp < 0 ? line : line.Substring(0, sp)).ToLowerInvariant();
+            string rest = sp < 0 ? "" : line.Substring(sp + 1).Trim();
+            string[] words = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            try
+            {
+                switch (verb)
+                {
+                    case "quit": case "exit": return false;
+                    case "wait": FrameRunner.RunSeconds(ParseFloat(words[0])); return true;
+                    case "show": _out.Write(ScreenPrinter.Show(words.Length > 0 ? rest : null)); return true;
+                    case "help": _out.WriteLine(Help); return true;
+                    case "click": Report(HostPointer.Click(Need(rest)), $"clicked {rest}"); break;
+                    case "toggle": DoToggle(words); break;
+                    case "slide": Control<Slider>(words[0]).value = ParseFloat(words[1]); _out.WriteLine($"slid {words[0]} to {words[1]}"); break;
+                    case "select": Control<Dropdown>(words[0]).value = int.Parse(words[1], CultureInfo.InvariantCulture); _out.WriteLine($"selected {words[0]} #{words[1]}"); break;
+                    case "type": Field(words[0]).HostType(After(rest, 1)); _out.WriteLine($"typed into {words[0]}"); break;
+                    case "submit": Field(words[0]).HostSubmit(After(rest, 1)); _out.WriteLine($"submitted {words[0]}"); break;
+                    case "pick": _out.WriteLine(Pointer.Pick(int.Parse(words[0], CultureInfo.InvariantCulture))); break;
+                    case "key": Input.HostKey(Enum.Parse<KeyCode>(words[0], true)); _out.WriteLine($"key {words[0]}"); break;
+                    case "xr": _out.WriteLine(Pointer.XrButton(words[0])); break;
+                    case "keyboard": _out.WriteLine(Pointer.Keyboard(rest)); break;
+                    case "choose": Pointer.Choose(words); _out.WriteLine(words.Length > 0 ? "chose " + rest : "cancelled the file dialog"); break;
+                    case "call": _out.WriteLine(Call(words)); break;
+                    default: _out.WriteLine($"unknown action '{verb}'. {Help}"); return true;
+                }
+                FrameRunner.RunSeconds(0.5f);
+            }
+            catch (Exception e) when (e is IndexOutOfRangeException || e is FormatException || e is ArgumentException || e is InvalidOperationException)
+            {
+                _out.WriteLine($"cannot do '{line}': {e.Message}");
+            }
+            return true;
+        }
+
+        private void Report(bool ok, string what) => _out.WriteLine(ok ? what : what.Replace("clicked", "could not click") + " (inactive or not interactable)");
+
+        private void DoToggle(string[] w)
+        {
+            var t = Control<Toggle>(w[0]);
+            bool on = w[1].Equals("on", StringComparison.OrdinalIgnoreCase) || w[1] == "1" || w[1].Equals("true", StringComparison.OrdinalIgnoreCase);
+            if (!Reachable(t)) { _out.WriteLine($"could not toggle {w[0]} (inactive or not interactable)"); return; }
+            t.isOn = on;
+            _out.WriteLine($"{w[0]} is {(t.isOn ? "on" : "off")}");
+        }
+
+        /// <summary>A control is reachable when active, interactable, and no enclosing CanvasGroup blocks it.</summary>
+        private static bool Reachable(Selectable s)
+        {
+            if (!s.gameObject.activeInHierarchy || !s.interactable) return false;
+            for (var t = s.transform; t != null; t = t.parent)
+            {
+                var g = t.GetComponent<CanvasGroup>();
+                if (g != null && !g.interactable) return false;
+            }
+            return true;
+        }
+
+        private static string After(string s, int words)
+        {
+            for (int i = 0; i < words; i++)
+            {
+                int sp = s.IndexOf(' ');
+                if (sp < 0) return "";
+                s = s.Substring(sp + 1).TrimStart();
+            }
+            return s;
+        }
+
+        private static float ParseFloat(string s) => float.Parse(s, CultureInfo.InvariantCulture);
+
+        public static GameObject Find(string name)
+        {
+            GameObject inactive = null;
+            foreach (var root in FrameRunner.SceneRoots())
+            {
+                foreach (var t in root.GetComponentsInChildren<Transform>(true))
+                {
+                    if (t.name != name) continue;
+                    if (t.gameObject.activeInHierarchy) return t.gameObject;
+                    if (inactive == null) inactive = t.gameObject;
+                }
+            }
+            return inactive;
+        }
+
+        private static GameObject Need(string name) => Find(name) ?? throw new ArgumentException($"no object named '{name}'");
+
+        private static T Control<T>(string name) where T : Component =>
+            Need(name).GetComponent<T>() ?? throw new ArgumentException($"'{name}' has no {typeof(T).Name}");
+
+        private static TMP_InputField Field(string name) => Control<TMP_InputField>(name);
+
+        /// <summary>call NAME METHOD [ARGS]: an Inspector/ContextMenu entry of any component on NAME.</summary>
+        private static string Call(string[] w)
+        {
+            var go = Need(w[0]);
+            foreach (var c in go.GetComponents<Component>())
+            {
+                var m = c.GetType().GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
+                    .FirstOrDefault(x => x.Name == w[1] && x.GetParameters().Length == w.Length - 2);
+                if (m == null) continue;
+                var ps = m.GetParameters();
+                var args = new object[ps.Length];
+                for (int i = 0; i < ps.Length; i++)
+                    args[i] = Convert.ChangeType(w[i + 2], ps[i].ParameterType, CultureInfo.InvariantCulture);
+                object r;
+                try { r = m.Invoke(c, args); }
+                catch (TargetInvocationException e) { return $"{c.GetType().Name}.{w[1]} failed: {e.InnerException?.Message}"; }
+                if (r is System.Collections.IEnumerator routine && c is MonoBehaviour mb) mb.StartCoroutine(routine);
+                return $"called {c.GetType().Name}.{w[1]}" + (r != null && !(r is System.Collections.IEnumerator) ? $" -> {r}" : "");
+            }
+            throw new ArgumentException($"'{w[0]}' has no method {w[1]} taking {w.Length - 2} argument(s)");
+        }
+    }
+}

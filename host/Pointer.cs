@@ -1,0 +1,58 @@
+// The controllers, the XR keyboard and the file dialog: actions that need aiming or an answer.
+using System.Collections.Generic;
+using System.IO;
+using JALNORIO.SOLTETO;
+using SimpleFileBrowser;
+using UnityEngine;
+using UnityEngine.XR.Interaction.Toolkit;
+using UnityEngine.XR.Interaction.Toolkit.Samples.SpatialKeyboard;
+
+namespace Host
+{
+    public static class Pointer
+    {
+        /// <summary>Aims the right controller's ray at an atom of the active molecule and pulls the trigger.</summary>
+        public static string Pick(int atomId)
+        {
+            var reader = FileIOReader.Instance;
+            var data = reader.MoleculeDatas[reader.ActiveMoleculeIndex];
+            if (data.atomIndexToObject == null || !data.atomIndexToObject.TryGetValue(atomId, out var atom) || atom == null)
+                return $"molecule {reader.ActiveMoleculeIndex + 1} has no atom {atomId}";
+            var ray = Object.FindObjectOfType<XRRayInteractor>();
+            var controller = Object.FindObjectOfType<ActionBasedController>();
+            ray.rayOriginTransform.LookAt(atom.transform.position);
+            FrameRunner.Step();
+            var trigger = controller.activateAction.action;
+            trigger.HostPress(1f);
+            FrameRunner.Step();
+            trigger.HostRelease();
+            FrameRunner.Step();
+            return $"picked {atom.name}";
+        }
+
+        public static string XrButton(string usage)
+        {
+            UnityEngine.XR.InputDevices.HostSetButton(UnityEngine.XR.InputDeviceCharacteristics.Right, usage, true);
+            FrameRunner.Step();
+            UnityEngine.XR.InputDevices.HostSetButton(UnityEngine.XR.InputDeviceCharacteristics.Right, usage, false);
+            return $"pressed {usage}";
+        }
+
+        public static string Keyboard(string text)
+        {
+            var kb = Object.FindObjectOfType<XRKeyboard>();
+            if (kb == null) return "no XR keyboard is open";
+            kb.HostSubmit(text);
+            return "typed on the XR keyboard";
+        }
+
+        /// <summary>The file dialog's answer: no path cancels it.</summary>
+        public static void Choose(string[] paths)
+        {
+            if (paths.Length == 0) { FileBrowser.HostCancel(); return; }
+            var full = new List<string>();
+            foreach (var p in paths) full.Add(Path.GetFullPath(p));
+            FileBrowser.HostAnswer(full.ToArray());
+        }
+    }
+}

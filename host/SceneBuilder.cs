@@ -1,0 +1,456 @@
+// The scene Unity would load, built in code: project settings, placeholder prefabs, the two
+// molecule roots, the managers, the XR rig and the UI, wired as the Inspector would wire them.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using JALNORIO.SOLTETO;
+using PolyAndCode.UI;
+using SmartHydrogenRendering;
+using TMPro;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.UI;
+using UnityEngine.XR.Interaction.Toolkit;
+using UnityEngine.XR.Interaction.Toolkit.Transformers;
+using Object = UnityEngine.Object;
+
+namespace Host
+{
+    public static class SceneBuilder
+    {
+        private static string _root;
+
+        /// <summary>The repository folder (the one holding 001_SOLTETO).</summary>
+        public static string RepoRoot => _root ??= FindRoot();
+
+        /// <summary>Builds a fresh scene: every earlier object is destroyed first.</summary>
+        public static void Build()
+        {
+            FrameRunner.ResetWorld();
+            ApplySettings();
+            new Scene().Create();
+        }
+
+        private static string FindRoot()
+        {
+            for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
+                if (Directory.Exists(Path.Combine(d.FullName, "001_SOLTETO"))) return d.FullName;
+            for (var d = new DirectoryInfo(Directory.GetCurrentDirectory()); d != null; d = d.Parent)
+                if (Directory.Exists(Path.Combine(d.FullName, "001_SOLTETO"))) return d.FullName;
+            throw new DirectoryNotFoundException("001_SOLTETO not found above " + AppContext.BaseDirectory);
+        }
+
+        /// <summary>What Unity's project settings hold: layers, paths, Resources entries.</summary>
+        private static void ApplySettings()
+        {
+            string[] layers = { "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI" };
+            for (int i = 0; i < layers.Length; i++) if (layers[i] != null) LayerMask.SetLayerName(i, layers[i]);
+            LayerMask.SetLayerName(8, "AtomSelectable");
+            LayerMask.SetLayerName(9, "GrabbableObjects");
+            LayerMask.SetLayerName(12, "MeasureLabel");
+
+            Application.dataPath = Path.Combine(RepoRoot, "001_SOLTETO");
+            Application.streamingAssetsPath = Path.Combine(Application.dataPath, "StreamingAssets");
+            Application.temporaryCachePath = Path.Combine(Path.GetTempPath(), "soltetohost");
+            Application.persistentDataPath = Application.temporaryCachePath;
+            Directory.CreateDirectory(Application.temporaryCachePath);
+
+            var actions = ScriptableObject.CreateInstance<InputActionAsset>();
+            actions.AddAction("Custom XR Input", "ButtonGrab");
+            Resources.Register("XRI Default Input Actions", actions);
+        }
+    }
+
+    /// <summary>One build of the scene; fields are the objects later steps wire together.</summary>
+    internal class Scene
+    {
+        private const BindingFlags Fields = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+
+        private readonly HashSet<string> _usedNames = new HashSet<string>();
+        private readonly List<GameObject> _roots = new List<GameObject>();
+        private readonly Dictionary<string, GameObject> _atomPrefabs = new Dictionary<string, GameObject>();
+
+        /// <summary>The list cell each recyclable list shows, by "Component.field".</summary>
+        private static readonly Dictionary<string, Type> CellOf = new Dictionary<string, Type>
+        {
+            ["GeometryMeasurementPanelManager._distanceRecyclableScrollRect"] = typeof(DistanceItemCell),
+            ["GeometryMeasurementPanelManager._angleRecyclableScrollRect"] = typeof(AngleItemCell),
+            ["GeometryMeasurementPanelManager._dihedralRecyclableScrollRect"] = typeof(DihedralItemCell),
+            ["BondTypePanelManager._bondRecyclableScrollRect"] = typeof(BondTypeItemCell),
+            ["AutoAnglePanelManager._autoAngleRecyclableScrollRect"] = typeof(AutoAngleItemCell),
+            ["AutoDihedralPanelManager._autoDihedralRecyclableScrollRect"] = typeof(AutoDihedralItemCell),
+            ["OperationListDataSource.scrollRect"] = typeof(OperationCell),
+            ["PointGroupListDataSource.scrollRect"] = typeof(PointGroupCell),
+            ["ChatMessageDataSource.scrollRect"] = typeof(ChatMessageCell),
+            ["MoleculeFileListManager.recyclableScrollRect"] = typeof(MoleculeFileCell),
+            ["VibrationListDataSource.scrollRect"] = typeof(VibrationCell),
+        };
+
+        /// <summary>Cells whose code looks up a child button by this name.</summary>
+        private static readonly HashSet<Type> CellsWithSetButton = new HashSet<Type>
+        { typeof(DistanceItemCell), typeof(AutoAngleItemCell), typeof(BondTypeItemCell) };
+
+        private ChemicalElementsDataSO _elements;
+        private Camera _camera;
+        private ActionBasedController _left, _right;
+        private XRRayInteractor _ray;
+        private Transform _canvas;
+
+        public void Create()
+        {
+            _elements = ScriptableObject.CreateInstance<ChemicalElementsDataSO>();
+            var bondLengths = ScriptableObject.CreateInstance<BondLengthDataSO>();
+            var mat = new Material(Shader.Find("Standard"));
+
+            // Camera and XR rig.
+            var cam = Root("Main Camera");
+            cam.tag = "MainCamera";
+            cam.transform.position = new Vector3(0f, 1.4f, -1.2f);
+            _camera = cam.AddComponent<Camera>();
+            var rig = Root("XR Origin");
+            _left = Controller(rig.transform, "Left Controller", new Vector3(-0.25f, 1.2f, -0.8f));
+            _right = Controller(rig.transform, "Right Controller", new Vector3(0.25f, 1.2f, -0.8f));
+            _ray = _right.gameObject.AddComponent<XRRayInteractor>();
+            var rayOrigin = Child(_right.transform, "Ray Origin");
+            _ray.rayOriginTransform = rayOrigin.transform;
+            var rayLine = _right.gameObject.AddComponent<LineRenderer>();
+
+            // Grab handles: AtomsManager.parent holds one SOLTETOInteractable per molecule.
+            var handles = Root("Molecule Grab Handles");
+            var configs = new MoleculeConfig[2];
+            var datas = new MoleculeData[2];
+            var textParents = new Transform[2];
+            var dashedRoots = new Transform[2];
+            for (int i = 0; i < 2; i++)
+            {
+                var mol = Root("Molecule_" + (i + 1));
+                mol.transform.position = new Vector3(i == 0 ? 0f : 0.6f, 1.3f, 0f);
+                var handle = Child(handles.transform, "Molecule_" + (i + 1) + " Grab");
+                var axis = Child(mol.transform, "Axis");
+                var atoms = Child(axis.transform, "Atoms");
+                var bonds = Child(axis.transform, "Bonds");
+                textParents[i] = Child(mol.transform, "Texts").transform;
+                dashedRoots[i] = Child(mol.transform, "Dashed Lines").transform;
+                var drag = mol.AddComponent<MoleculeMouseController>();
+                Set(drag, "displayCameras", new[] { _camera });
+                drag.enabled = false;
+                configs[i] = new MoleculeConfig
+                {
+                    grabInteractables = handle.AddComponent<SOLTETOInteractable>(),
+                    grabTransformer = handle.AddComponent<XRBaseGrabTransformer>(),
+                    mouseDragRotate = drag,
+                    molecules = mol,
+                    moleculesAxis = axis,
+                    atomsParentRoots = atoms,
+                    bondsParentRoots = bonds,
+                    moleculesColliders = mol.AddComponent<BoxCollider>(),
+                };
+                datas[i] = new MoleculeData { scale = 0.1f };
+            }
+
+            // Placeholder prefabs.
+            var prefabs = new List<AtomsManager.AtomPrefab>();
+            foreach (var el in new[] { "H", "He", "Li", "B", "C", "N", "O", "F", "Na", "Mg", "Al", "Si", "P", "S", "Cl", "K", "Ca", "Fe", "Cu", "Zn", "Br", "I" })
+                prefabs.Add(new AtomsManager.AtomPrefab { name = el, prefab = AtomPrefab(el) });
+            var bondPrefab = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
+            bondPrefab.name = "Bond";
+            PrefabStore.Add(bondPrefab);
+            var textPrefab = PrefabStore.Add(LabelObject("DistanceText"));
+            var bondTextPrefab = PrefabStore.Add(LabelObject("BondText"));
+
+            // Managers (woken before the reader, which looks some of them up in Awake).
+            var managers = Root("Managers");
+            var loadCoordinator = Manager<MoleculeLoadCoordinator>(managers);
+            Manager<TimeBasedXYZParser>(managers);
+            var atomsManager = Manager<AtomsManager>(managers);
+            atomsManager._chemicalElementsData = _elements;
+            atomsManager.parent = handles;
+            Set(atomsManager, "atomPrefabsList", prefabs);
+            Set(Manager<AtomPoolManager>(managers), "initialPoolSize", 4);
+            var bondPool = Manager<BondPoolManager>(managers);
+            Set(bondPool, "bondPrefab", bondPrefab);
+            Set(bondPool, "initialPoolSize", 40);
+            Manager<BondGroupPoolManager>(managers);
+            Set(Manager<BondTextPoolManager>(managers), "bondTextPrefab", bondTextPrefab);
+            var distanceTexts = Manager<DistanceTextPoolManager>(managers);
+            Set(distanceTexts, "distanceTextPrefab", textPrefab);
+            Set(distanceTexts, "textParent_1", textParents[0]);
+            Set(distanceTexts, "textParent_2", textParents[1]);
+            Manager<BondManager>(managers).bondConfigs = new[] { new BondConfig(), new BondConfig() };
+            Manager<OutlineManager>(managers);
+            Manager<FileIOWriter>(managers);
+            Manager<InteractableStateManager>(managers);
+            Manager<VibrationPlayer>(managers);
+            var haptics = Manager<VRControllerHaptic>(managers);
+            Set(haptics, "leftController", _left);
+            Set(haptics, "rightController", _right);
+            var arrow = Child(managers.transform, "Rotation Arrow");
+            Set(Manager<RotationManager>(managers), "arrowTransform", arrow.transform);
+            var mirrorNormal = Child(managers.transform, "Mirror Normal");
+            var mirror = Manager<MirrorManager>(managers);
+            Set(mirror, "PlaneMat", mat);
+            Set(mirror, "normalDirection", mirrorNormal.transform);
+            Manager<SymmetryGhostPlayer>(managers);
+
+            // The reader, with its bond coordinator on the same object.
+            var readerGo = Root("FileIOReader");
+            readerGo.AddComponent<BondResolutionCoordinator>();
+            var reader = readerGo.AddComponent<FileIOReader>();
+            reader.MoleculeConfigs = configs;
+            reader.MoleculeDatas = datas;
+            reader.BondsLengthDataSO = bondLengths;
+            reader.ChemicalElementsData = _elements;
+
+            // Components whose Awake needs FileIOReader.Instance.
+            var tools = Root("Scene Tools");
+            var lines = Manager<DottedLinePoolManager>(tools);
+            Set(lines, "dashedLineRoot", dashedRoots);
+            Set(lines, "dottedLineMaterial", mat);
+
+            var detector = Manager<RaycastDetector>(tools);
+            Set(detector, "rayInteractor", _ray);
+            Set(detector, "rayLineRenderer", rayLine);
+            Set(detector, "controller", _right);
+            Set(detector, "menuAction", new InputActionProperty(new InputAction("Menu")));
+            Set(detector, "dottedLineMaterial", mat);
+            Set(detector, "angleLineMaterial", mat);
+            Set(detector, "dihedralPlaneMaterial", mat);
+
+            // The UI.
+            var canvasGo = Root("Canvas", typeof(RectTransform));
+            canvasGo.AddComponent<Canvas>();
+            var canvasGroup = canvasGo.AddComponent<CanvasGroup>();
+            _canvas = canvasGo.transform;
+            var ui = Ui<UIActionHandler>();
+            Set(ui, "_uiCanvasGroup", canvasGroup);
+            ui.atomsGroup = new[] { configs[0].atomsParentRoots.transform, configs[1].atomsParentRoots.transform };
+            var graph = Ui<DistanceGraph2D>();
+            Set(graph, "labelPrefab", PrefabStore.Add(LabelObject("GraphLabel")).GetComponentInChildren<TextMeshProUGUI>());
+            Set(reader, "distanceGraph", graph);
+            var viewer = Ui<ChiralCenterViewer>();
+            Set(viewer, "targetCamera", _camera);
+            Set(viewer, "centerGlowMaterial", mat);
+            var updater = Ui<UIUpdater>();
+            Set(updater, "_uiActionSubject", ui);
+            Set(updater, "_xyzReaderSubject", reader);
+            Set(updater, "_chiralCenterViewer", viewer);
+            Ui<LoadingUI>();
+            Ui<UIWarningManager>();
+            Ui<GeometryMeasurementPanelManager>();
+            Ui<BondTypePanelManager>();
+            Ui<AutoAnglePanelManager>();
+            Ui<AutoDihedralPanelManager>();
+            var operations = Ui<OperationListDataSource>();
+            Set(Ui<AutoPointGroupIdentifier>(), "operationListDataSource", operations);
+            var catalog = Ui<PointGroupListDataSource>();
+            Set(catalog, "catalog", ScriptableObject.CreateInstance<PointGroupCatalogSO>());
+            Set(catalog, "operationListDataSource", operations);
+            Ui<VibrationListDataSource>();
+            var chat = Ui<ChatMessageDataSource>();
+            Set(Ui<CommandBlock>(), "messageDataSource", chat);
+            Ui<FileBrowserManager>();
+            Ui<MoleculeFileListManager>();
+            var spawner = Ui<ChiralButtonSpawner>();
+            Set(spawner, "_viewer", viewer);
+            Set(spawner, "_rowPrefab", PrefabStore.Add(Cell(typeof(ChiralCarbonRow), "Chiral Row")).GetComponent<ChiralCarbonRow>());
+
+            // Awake order: managers and molecules first, then the reader, then the UI.
+            foreach (var root in _roots) if (root != readerGo && root != canvasGo && root != tools) root.SetActive(true);
+            readerGo.SetActive(true);
+            tools.SetActive(true);
+            canvasGo.SetActive(true);
+        }
+
+        // ---------- building blocks ----------
+
+        /// <summary>A scene root, built inactive so that Awake waits for its wiring.</summary>
+        private GameObject Root(string name, params Type[] components)
+        {
+            var go = new GameObject(name, components);
+            go.SetActive(false);
+            _roots.Add(go);
+            _usedNames.Add(name);
+            return go;
+        }
+
+        private static GameObject Child(Transform parent, string name, params Type[] components)
+        {
+            var go = new GameObject(name, components);
+            go.transform.SetParent(parent, false);
+            return go;
+        }
+
+        private T Manager<T>(GameObject managers) where T : Component
+        {
+            _usedNames.Add(typeof(T).Name);
+            return Child(managers.transform, typeof(T).Name).AddComponent<T>();
+        }
+
+        /// <summary>A UI component on its own panel under the canvas, its empty UI fields filled.</summary>
+        private T Ui<T>() where T : Component
+        {
+            var go = Child(_canvas, UniqueName(typeof(T).Name), typeof(RectTransform));
+            var c = go.AddComponent<T>();
+            AutoFill(c, go.transform, true);
+            return c;
+        }
+
+        private ActionBasedController Controller(Transform rig, string name, Vector3 pos)
+        {
+            var go = Child(rig, name);
+            go.transform.position = pos;
+            _usedNames.Add(name);
+            var c = go.AddComponent<ActionBasedController>();
+            c.activateAction = new InputActionProperty(new InputAction(name + " Activate"));
+            c.selectAction = new InputActionProperty(new InputAction(name + " Select"));
+            return c;
+        }
+
+        private GameObject AtomPrefab(string element)
+        {
+            var go = GameObject.CreatePrimitive(PrimitiveType.Sphere);
+            go.name = element;
+            go.transform.localScale = Vector3.one * (element == "H" ? 0.3f : 0.5f);
+            go.GetComponent<Renderer>().material.color = ElementColor(element);
+            var label = Child(go.transform, "Label", typeof(RectTransform));
+            Child(label.transform, "Text", typeof(RectTransform)).AddComponent<TextMeshProUGUI>();
+            label.SetActive(false);
+            _atomPrefabs[element] = go;
+            return PrefabStore.Add(go);
+        }
+
+        private static Color ElementColor(string el) => el switch
+        {
+            "H" => Color.white,
+            "C" => new Color(0.3f, 0.3f, 0.3f),
+            "N" => Color.blue,
+            "O" => Color.red,
+            "S" => Color.yellow,
+            "Cl" => Color.green,
+            "Na" => new Color(0.67f, 0.36f, 0.95f),
+            _ => new Color(1f, 0.5f, 0.8f),
+        };
+
+        private static GameObject LabelObject(string name)
+        {
+            var go = new GameObject(name, typeof(RectTransform));
+            Child(go.transform, "Text", typeof(RectTransform)).AddComponent<TextMeshProUGUI>();
+            return go;
+        }
+
+        /// <summary>A list cell or row: the component, and a blank child for each UI field.</summary>
+        private GameObject Cell(Type cellType, string name)
+        {
+            var go = new GameObject(name, typeof(RectTransform));
+            go.AddComponent<Image>();
+            var c = go.AddComponent(cellType);
+            if (CellsWithSetButton.Contains(cellType)) MakeUi(typeof(Button), "_buttonSetBondType", go.transform);
+            AutoFill(c, go.transform, false);
+            return go;
+        }
+
+        private string UniqueName(string name, string owner = null)
+        {
+            string n = name;
+            if (_usedNames.Contains(n) && owner != null) n = owner + "." + name;
+            for (int i = 2; _usedNames.Contains(n); i++) n = name + "_" + i;
+            _usedNames.Add(n);
+            return n;
+        }
+
+        private static IEnumerable<FieldInfo> SerializedFields(Type t)
+        {
+            for (; t != null && t != typeof(MonoBehaviour) && t != typeof(object); t = t.BaseType)
+                foreach (var f in t.GetFields(Fields))
+                    if (!f.IsStatic && !f.IsInitOnly && !f.IsLiteral && (f.IsPublic || f.IsDefined(typeof(SerializeField)))
+                        && !f.IsDefined(typeof(NonSerializedAttribute)))
+                        yield return f;
+        }
+
+        /// <summary>
+        /// Fills each still-empty serialized UI field (button, toggle, slider, text, panel …) with a
+        /// blank UI object named after the field, as ENGINE.md allows.
+        /// </summary>
+        private void AutoFill(Component c, Transform under, bool unique)
+        {
+            foreach (var f in SerializedFields(c.GetType()))
+            {
+                if (!typeof(Object).IsAssignableFrom(f.FieldType)) continue;
+                if (f.GetValue(c) is Object existing && existing != null) continue;
+                string name = unique ? UniqueName(f.Name, c.GetType().Name) : f.Name;
+                object made;
+                if (f.FieldType == typeof(RecyclableScrollRect))
+                {
+                    string key = c.GetType().Name + "." + f.Name.TrimEnd('_', '1', '2');
+                    made = RecyclableList(name, under, CellOf.TryGetValue(key, out var cell) ? cell : null);
+                }
+                else made = MakeUi(f.FieldType, name, under);
+                if (made != null) f.SetValue(c, made);
+            }
+        }
+
+        private RecyclableScrollRect RecyclableList(string name, Transform parent, Type cellType)
+        {
+            var go = Child(parent, name, typeof(RectTransform));
+            var list = go.AddComponent<RecyclableScrollRect>();
+            var content = Child(go.transform, "Content", typeof(RectTransform));
+            list.content = content.GetComponent<RectTransform>();
+            if (cellType != null)
+            {
+                var proto = Cell(cellType, "Cell");
+                proto.transform.SetParent(content.transform, false);
+                proto.SetActive(false);
+            }
+            return list;
+        }
+
+        /// <summary>A blank UI object of the field's type, or null when the type is not a UI part.</summary>
+        private static object MakeUi(Type t, string name, Transform parent)
+        {
+            if (t == typeof(GameObject)) return Child(parent, name, typeof(RectTransform));
+            if (t == typeof(RectTransform)) return Child(parent, name, typeof(RectTransform)).GetComponent<RectTransform>();
+            if (t == typeof(Transform)) return Child(parent, name, typeof(RectTransform)).transform;
+            if (t == typeof(Button))
+            {
+                var go = Child(parent, name, typeof(RectTransform));
+                go.AddComponent<Image>();
+                Child(go.transform, "Text", typeof(RectTransform)).AddComponent<TextMeshProUGUI>();
+                return go.AddComponent<Button>();
+            }
+            if (t == typeof(Toggle))
+            {
+                var go = Child(parent, name, typeof(RectTransform));
+                var image = Child(go.transform, "Image", typeof(RectTransform));
+                Child(image.transform, "Off Background", typeof(RectTransform)).AddComponent<Image>();
+                Child(image.transform, "On Background", typeof(RectTransform)).AddComponent<Image>();
+                Child(go.transform, "Label", typeof(RectTransform)).AddComponent<TextMeshProUGUI>();
+                return go.AddComponent<Toggle>();
+            }
+            if (t == typeof(TMP_InputField))
+            {
+                var go = Child(parent, name, typeof(RectTransform));
+                var field = go.AddComponent<TMP_InputField>();
+                field.textComponent = Child(go.transform, "Text", typeof(RectTransform)).AddComponent<TextMeshProUGUI>();
+                return field;
+            }
+            if (t == typeof(TMP_Text) || t == typeof(TextMeshProUGUI)) return Child(parent, name, typeof(RectTransform)).AddComponent<TextMeshProUGUI>();
+            if (t == typeof(Slider) || t == typeof(Dropdown) || t == typeof(Image) || t == typeof(RawImage)
+                || t == typeof(Scrollbar) || t == typeof(CanvasGroup) || t == typeof(ScrollRect) || t == typeof(LineRenderer))
+                return Child(parent, name, typeof(RectTransform)).AddComponent(t);
+            return null;
+        }
+
+        /// <summary>Sets a field by name, as the serializer does (private [SerializeField] included).</summary>
+        public static void Set(object target, string field, object value)
+        {
+            for (var t = target.GetType(); t != null; t = t.BaseType)
+            {
+                var f = t.GetField(field, Fields);
+                if (f != null) { f.SetValue(target, value); return; }
+            }
+            throw new MissingFieldException(target.GetType().Name, field);
+        }
+    }
+}
