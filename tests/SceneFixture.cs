@@ -40,7 +40,11 @@ namespace Tests
             FileIOReader.Instance.MoleculeConfigs[slot].atomsParentRoots.transform.Cast<Transform>()
                 .Where(t => t.gameObject.activeSelf).ToList();
 
-        /// <summary>Bond orders drawn, keyed "a-b" with 1-based atom IDs, smaller first.</summary>
-        public static Dictionary<(int, int), float> Bonds(int slot = 0) => new Dictionary<(int, int), float>(Data(slot).bondTypes);
+        /// <summary>The bonds drawn: cylinders per atom pair (1-based IDs, smaller first).</summary>
+        public static Dictionary<(int, int), int> Drawn(int slot = 0) =>
+            Data(slot).bondObjects.Where(kv => kv.Value.Any(b => b != null && b.activeInHierarchy))
+                .ToDictionary(kv => kv.Key, kv => kv.Value.Count(b => b != null && b.activeInHierarchy));
+
+        public static Vector3 Local(string atom, int slot = 0) => Atoms(slot).First(t => t.name == atom).localPosition;
     }
 }
