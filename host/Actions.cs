@@ -40,8 +40,12 @@ namespace Host
                     case "help": _out.WriteLine(Help); return true;
                     case "click": Report(HostPointer.Click(Need(rest)), $"clicked {rest}"); break;
                     case "toggle": DoToggle(words); break;
-                    case "slide": Control<Slider>(words[0]).value = ParseFloat(words[1]); _out.WriteLine($"slid {words[0]} to {words[1]}"); break;
-                    case "select": Control<Dropdown>(words[0]).value = int.Parse(words[1], CultureInfo.InvariantCulture); _out.WriteLine($"selected {words[0]} #{words[1]}"); break;
+                    case "slide":
+                        if (Usable(Control<Slider>(words[0]), "slide")) { Control<Slider>(words[0]).value = ParseFloat(words[1]); _out.WriteLine($"slid {words[0]} to {words[1]}"); }
+                        break;
+                    case "select":
+                        if (Usable(Control<Dropdown>(words[0]), "select")) { Control<Dropdown>(words[0]).value = int.Parse(words[1], CultureInfo.InvariantCulture); _out.WriteLine($"selected {words[0]} #{words[1]}"); }
+                        break;
                     case "type": Field(words[0]).HostType(After(rest, 1)); _out.WriteLine($"typed into {words[0]}"); break;
                     case "submit": Field(words[0]).HostSubmit(After(rest, 1)); _out.WriteLine($"submitted {words[0]}"); break;
                     case "pick": _out.WriteLine(Pointer.Pick(int.Parse(words[0], CultureInfo.InvariantCulture))); break;
@@ -67,21 +71,17 @@ namespace Host
         {
             var t = Control<Toggle>(w[0]);
             bool on = w[1].Equals("on", StringComparison.OrdinalIgnoreCase) || w[1] == "1" || w[1].Equals("true", StringComparison.OrdinalIgnoreCase);
-            if (!Reachable(t)) { _out.WriteLine($"could not toggle {w[0]} (inactive or not interactable)"); return; }
+            if (!Usable(t, "toggle")) return;
             t.isOn = on;
             _out.WriteLine($"{w[0]} is {(t.isOn ? "on" : "off")}");
         }
 
-        /// <summary>A control is reachable when active, interactable, and no enclosing CanvasGroup blocks it.</summary>
-        private static bool Reachable(Selectable s)
+        /// <summary>A control answers when it is active and interactable (its CanvasGroups included).</summary>
+        private bool Usable(Selectable s, string verb)
         {
-            if (!s.gameObject.activeInHierarchy || !s.interactable) return false;
-            for (var t = s.transform; t != null; t = t.parent)
-            {
-                var g = t.GetComponent<CanvasGroup>();
-                if (g != null && !g.interactable) return false;
-            }
-            return true;
+            if (s.gameObject.activeInHierarchy && s.IsInteractable()) return true;
+            _out.WriteLine($"could not {verb} {s.name} (inactive or not interactable)");
+            return false;
         }
 
         private static string After(string s, int words)

@@ -35,7 +35,16 @@ namespace Host
             if (p != Vector3.zero) sb.Append(" @(").Append(F(p.x)).Append(", ").Append(F(p.y)).Append(", ").Append(F(p.z)).Append(')');
             if (t.localScale != Vector3.one) sb.Append(" scale ").Append(F(t.localScale.x));
             sb.Append(Describe(go)).Append('\n');
-            for (int i = 0; i < t.childCount; i++) Print(t.GetChild(i), depth + 1, sb);
+            for (int i = 0; i < t.childCount; i++)
+            {
+                var c = t.GetChild(i);
+                int same = 1;
+                // Hidden pooled objects of one name are shown as one line with a count.
+                while (!c.gameObject.activeSelf && i + same < t.childCount && !t.GetChild(i + same).gameObject.activeSelf
+                       && t.GetChild(i + same).name == c.name) same++;
+                if (same > 1) { sb.Append(' ', depth * 2 + 2).Append(c.name).Append(" (hidden) x").Append(same).Append('\n'); i += same - 1; }
+                else Print(c, depth + 1, sb);
+            }
         }
 
         private static string Describe(GameObject go)

@@ -386,9 +386,10 @@ namespace JALNORIO.SOLTETO
 
             foreach (string sitesym in siteSyms)
             {
-                // Rows left untouched by an operation keep their identity entries, and row 3 stays
+                // Rows 0-2 start from zero so each operation fills only its own entries; row 3 stays
                 // (0,0,0,1), so the matrix remains affine.
                 Matrix4x4 siteSymMatrix = Matrix4x4.identity; // Identity matrix to prevent non-square matrices
+                for (int r = 0; r < 3; r++) siteSymMatrix[r, r] = 0f;
 
                 string[] operations = sitesym.Split(sep); // Split up by commas (or separator char)
 
@@ -419,9 +420,6 @@ namespace JALNORIO.SOLTETO
                             // letter in one part overwrites the earlier entry instead of adding to
                             // it.
                             int coord = element[0] - 'x';
-                            // Because the matrix starts as identity, an operation such as "y,x,z"
-                            // leaves the diagonal 1 in row 0 next to the new entry, so row 0
-                            // becomes (1,1,0).
                             siteSymMatrix[idx, coord] = sign; // Insert sign value
                             element = element.Substring(1); // It gets removed
                         }

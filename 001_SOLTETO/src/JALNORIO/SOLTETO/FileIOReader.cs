@@ -442,7 +442,7 @@ namespace JALNORIO.SOLTETO
 
                 int atomCount = 1;
 
-                foreach (Transform child in MoleculeConfigs[0].atomsParentRoots.transform)
+                foreach (Transform child in MoleculeConfigs[ActiveMoleculeIndex].atomsParentRoots.transform)
                 {
                     if (child.gameObject.activeInHierarchy)
                     {
@@ -451,10 +451,10 @@ namespace JALNORIO.SOLTETO
                         Match match = _elementRegex.Match(atomName);
                         string atomElement = match.Success ? match.Value : atomName;
 
-                        Vector3 atomPos = child.position;
-                        // Y and Z are swapped on write to move from the scene's Y-up axes into the
-                        // file's axis order; the Gaussian temp file below uses the same swap so
-                        // both round-trip through the tag loader.
+                        Vector3 atomPos = child.localPosition;
+                        // Y and Z are swapped on write to move from the scene's Y-up local axes
+                        // into the file's chemical axis order, so the file round-trips through the
+                        // tag loader.
                         string line = $"{atomCount}\t{atomElement}\t{atomPos.x:F5}\t{atomPos.z:F5}\t{atomPos.y:F5}";
                         sw.WriteLine(line);
                         atomCount++;
@@ -1062,9 +1062,9 @@ namespace JALNORIO.SOLTETO
                     for (int i = 0; i < gaussian.atoms.Count; i++)
                     {
                         var a = gaussian.atoms[i];
-                        // Same Y/Z swap as ExportXYZ, so the tag-based loader reads Gaussian atoms
-                        // in the axis order it expects; IDs start at 1.
-                        writer.WriteLine($"{i + 1}\t{a.element}\t{a.position.x:F5}\t{a.position.z:F5}\t{a.position.y:F5}");
+                        // Gaussian positions are already chemical x y z, the tag loader's order;
+                        // IDs start at 1.
+                        writer.WriteLine(FormattableString.Invariant($"{i + 1}\t{a.element}\t{a.position.x:F5}\t{a.position.y:F5}\t{a.position.z:F5}"));
                     }
                 }
                 yield return null;

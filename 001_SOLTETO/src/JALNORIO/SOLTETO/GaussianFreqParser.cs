@@ -251,7 +251,8 @@ namespace JALNORIO.SOLTETO
                                 float dx = ParseFloatSafe(tokens[2 + c * 3]);
                                 float dy = ParseFloatSafe(tokens[3 + c * 3]);
                                 float dz = ParseFloatSafe(tokens[4 + c * 3]);
-                                chunk[c].displacements.Add(new Vector3(dx, dy, dz));
+                                // File axes to Unity axes (y and z swapped, as ChemicalToUnity).
+                                chunk[c].displacements.Add(new Vector3(dx, dz, dy));
                             }
                             atomsRead++;
                         }
