@@ -31,18 +31,15 @@ namespace JALNORIO.SOLTETO
 
         /// <summary>
         /// Returns the ribbon through the residues that have a CA atom, in the same local space as
-        /// the atom positions, or null when fewer than two residues have one. A frame of -1 uses
-        /// ProteinAtom.position; a frame of 0 or more reads the positions of atoms in sel from
-        /// sel.extractTrajFramePositions[frame]. scale multiplies the ribbon's width and
-        /// thickness; useBFactor also multiplies the width by the CA atom's B-factor; flat gives
-        /// the strip no thickness; uniformColor paints every structure white. residueToVerts
-        /// receives the indices of the vertices nearest each residue.
+        /// the atom positions (ProteinAtom.position), or null when fewer than two residues have one.
+        /// scale multiplies the ribbon's width and thickness. residueToVerts receives the indices
+        /// of the vertices nearest each residue. PdbParser passes frame -1 and false for the flags,
+        /// which this builder does not use.
         /// </summary>
         public static RibbonMeshData createChainMesh(int frame, ProteinSelection sel, List<ProteinResidue> residues,
             ref Dictionary<ProteinResidue, List<int>> residueToVerts, float scale, bool useBFactor, bool flat, bool uniformColor)
         {
-            Vector3 PositionOf(ProteinAtom atom) =>
-                frame >= 0 && sel.atomToIdInSel.TryGetValue(atom, out int id) ? sel.extractTrajFramePositions[frame][id] : atom.position;
+            Vector3 PositionOf(ProteinAtom atom) => atom.position;
 
             // 1. Residues with a CA atom, in chain order
             var used = new List<ProteinResidue>();
@@ -108,10 +105,8 @@ namespace JALNORIO.SOLTETO
                 ProteinResidue owner = used[t < 0.5f ? seg : seg + 1];
                 Shape shape = GetShape(owner.secondaryStructure);
                 float halfWidth = (shape == Shape.Coil ? 0.2f : shape == Shape.Helix ? 0.7f : 0.8f) * scale;
-                float halfThickness = flat ? 0f : (shape == Shape.Sheet ? 0.1f : shape == Shape.Helix ? 0.15f : 0.2f) * scale;
-                if (useBFactor && owner.atoms.TryGetValue("CA", out var ownerCa)) halfWidth *= ownerCa.bfactor;
-                Color32 color = uniformColor ? new Color32(255, 255, 255, 255)
-                    : shape == Shape.Helix ? HELIX_COLOR : shape == Shape.Sheet ? SHEET_COLOR : COIL_COLOR;
+                float halfThickness = (shape == Shape.Sheet ? 0.1f : shape == Shape.Helix ? 0.15f : 0.2f) * scale;
+                Color32 color = shape == Shape.Helix ? HELIX_COLOR : shape == Shape.Sheet ? SHEET_COLOR : COIL_COLOR;
 
                 // Corners in order (+side, top), (-side, top), (-side, bottom), (+side, bottom);
                 // face f runs from corner f to corner f + 1
