@@ -18,8 +18,9 @@ namespace Host
             var data = reader.MoleculeDatas[reader.ActiveMoleculeIndex];
             if (data.atomIndexToObject == null || !data.atomIndexToObject.TryGetValue(atomId, out var atom) || atom == null)
                 return $"molecule {reader.ActiveMoleculeIndex + 1} has no atom {atomId}";
-            var ray = Object.FindObjectOfType<XRRayInteractor>();
-            var controller = Object.FindObjectOfType<ActionBasedController>();
+            var hand = Actions.Find("Right Controller");
+            var ray = hand.GetComponent<XRRayInteractor>();
+            var controller = hand.GetComponent<ActionBasedController>();
             ray.rayOriginTransform.LookAt(atom.transform.position);
             FrameRunner.Step();
             var trigger = controller.activateAction.action;

@@ -128,9 +128,9 @@ namespace Host
                 var mol = Root("Molecule_" + (i + 1));
                 mol.transform.position = new Vector3(i == 0 ? 0f : 0.6f, 1.3f, 0f);
                 var handle = Child(handles.transform, "Molecule_" + (i + 1) + " Grab");
+                var atoms = Child(mol.transform, "Atoms");
+                var bonds = Child(mol.transform, "Bonds");
                 var axis = Child(mol.transform, "Axis");
-                var atoms = Child(axis.transform, "Atoms");
-                var bonds = Child(axis.transform, "Bonds");
                 textParents[i] = Child(mol.transform, "Texts").transform;
                 dashedRoots[i] = Child(mol.transform, "Dashed Lines").transform;
                 var drag = mol.AddComponent<MoleculeMouseController>();
