@@ -52,7 +52,7 @@ namespace Host
                     case "key": Input.HostKey(Enum.Parse<KeyCode>(words[0], true)); _out.WriteLine($"key {words[0]}"); break;
                     case "xr": _out.WriteLine(Pointer.XrButton(words[0])); break;
                     case "keyboard": _out.WriteLine(Pointer.Keyboard(rest)); break;
-                    case "choose": Pointer.Choose(words); _out.WriteLine(words.Length > 0 ? "chose " + rest : "cancelled the file dialog"); break;
+                    case "choose": _out.WriteLine(Pointer.Choose(words)); break;
                     case "call": _out.WriteLine(Call(words)); break;
                     default: _out.WriteLine($"unknown action '{verb}'. {Help}"); return true;
                 }

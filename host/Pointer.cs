@@ -48,12 +48,14 @@ namespace Host
         }
 
         /// <summary>The file dialog's answer: no path cancels it.</summary>
-        public static void Choose(string[] paths)
+        public static string Choose(string[] paths)
         {
-            if (paths.Length == 0) { FileBrowser.HostCancel(); return; }
+            if (!FileBrowser.IsOpen) return "no file dialog is open";
+            if (paths.Length == 0) { FileBrowser.HostCancel(); return "cancelled the file dialog"; }
             var full = new List<string>();
             foreach (var p in paths) full.Add(Path.GetFullPath(p));
             FileBrowser.HostAnswer(full.ToArray());
+            return "chose " + string.Join(" ", paths);
         }
     }
 }

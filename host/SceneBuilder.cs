@@ -60,6 +60,8 @@ namespace Host
             var actions = ScriptableObject.CreateInstance<InputActionAsset>();
             actions.AddAction("Custom XR Input", "ButtonGrab");
             Resources.Register("XRI Default Input Actions", actions);
+            var ribbon = new Material(Shader.Find("Particles/Standard Unlit")) { name = "RibbonMaterial" };
+            Resources.Register("Ribbon/RibbonMaterial", ribbon);
         }
     }
 
