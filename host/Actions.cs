@@ -97,7 +97,28 @@ namespace Host
 
         private static float ParseFloat(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
+        /// <summary>
+        /// An object by name, preferring an active one; "A/B#2/C" walks down from A to its second
+        /// child named B, then to that one's child C (list cells repeat their names).
+        /// </summary>
         public static GameObject Find(string name)
+        {
+            string[] parts = name.Split('/');
+            var go = FindAnywhere(parts[0]);
+            for (int i = 1; i < parts.Length && go != null; i++)
+            {
+                string part = parts[i];
+                int nth = 1, hash = part.LastIndexOf('#');
+                if (hash > 0 && int.TryParse(part.Substring(hash + 1), out nth)) part = part.Substring(0, hash);
+                GameObject found = null;
+                foreach (Transform c in go.transform)
+                    if (c.name == part && --nth == 0) { found = c.gameObject; break; }
+                go = found;
+            }
+            return go;
+        }
+
+        private static GameObject FindAnywhere(string name)
         {
             GameObject inactive = null;
             foreach (var root in FrameRunner.SceneRoots())
