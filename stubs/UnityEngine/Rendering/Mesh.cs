@@ -36,7 +36,6 @@ namespace UnityEngine
         public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
         public Bounds bounds { get; set; }
         public int vertexCount => m_vertices.Length;
-        public int subMeshCount => m_subMeshes.Count;
 
         // Like Unity, getters and setters copy the arrays.
         public Vector3[] vertices { get => (Vector3[])m_vertices.Clone(); set => m_vertices = Copy(value); }
@@ -66,8 +65,6 @@ namespace UnityEngine
                 RecalculateBounds();
             }
         }
-
-        public int[] GetTriangles(int submesh) => (int[])m_subMeshes[submesh].Clone();
 
         static T[] Copy<T>(T[] a) => a == null ? new T[0] : (T[])a.Clone();
 

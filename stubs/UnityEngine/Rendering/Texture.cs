@@ -32,10 +32,6 @@ namespace UnityEngine
             return copy;
         }
 
-        // Rows run from the bottom (y = 0) up, as in Unity.
-        public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) m_pixels[y * width + x] = color; }
-        public Color GetPixel(int x, int y) => m_pixels[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)];
-
         public void SetPixels(Color[] colors)
         {
             if (colors == null || colors.Length != m_pixels.Length)
@@ -43,7 +39,6 @@ namespace UnityEngine
             Array.Copy(colors, m_pixels, colors.Length);
         }
 
-        public Color[] GetPixels() => (Color[])m_pixels.Clone();
         public void Apply() { }
     }
 }
