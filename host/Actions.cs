@@ -62,6 +62,11 @@ namespace Host
             {
                 _out.WriteLine($"cannot do '{line}': {e.Message}");
             }
+            catch (Exception e)
+            {
+                // As in Unity, an exception in an event handler is logged and the program goes on.
+                Debug.LogException(e);
+            }
             return true;
         }
 

@@ -111,6 +111,12 @@ namespace Host
             cam.tag = "MainCamera";
             cam.transform.position = new Vector3(0f, 1.4f, -1.2f);
             _camera = cam.AddComponent<Camera>();
+            var second = Root("Display 2 Camera");
+            var secondCamera = second.AddComponent<Camera>();
+            secondCamera.targetDisplay = 1;
+            var swapper = second.AddComponent<DisplaySwapper>();
+            Set(swapper, "_cameraA", _camera);
+            Set(swapper, "_cameraB", secondCamera);
             var rig = Root("XR Origin");
             _left = Controller(rig.transform, "Left Controller", new Vector3(-0.25f, 1.2f, -0.8f));
             _right = Controller(rig.transform, "Right Controller", new Vector3(0.25f, 1.2f, -0.8f));
