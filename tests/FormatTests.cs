@@ -1,3 +1,6 @@
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
 using System.Linq;
 using Host;
 using UnityEngine;
@@ -34,10 +37,28 @@ namespace Tests
             Assert.True(ribbon.activeInHierarchy);
             var mesh = ribbon.GetComponent<MeshFilter>().sharedMesh;
             Assert.True(mesh.vertexCount > 0);
-            var cas = Run.Atoms().Where(a => a.name.StartsWith("C")).Select(a => a.localPosition).ToList();
-            // Every ribbon vertex lies within a ribbon's half-width of the CA trace's atoms.
-            Assert.All(mesh.vertices, v => Assert.True(cas.Min(p => Vector3.Distance(p, v)) < 2f));
+            // The CA trace from the file (chemical x y z is Unity-local x z y).
+            var cas = File.ReadLines(Run.Sample("helix_AGAGAG.pdb"))
+                .Where(l => l.StartsWith("ATOM") && l.Substring(12, 4) == " CA ")
+                .Select(l => new Vector3(F(l, 30), F(l, 46), F(l, 38))).ToList();
+            Assert.Equal(6, cas.Count);
+            // Every ribbon vertex lies within about a ribbon's half-width of the trace.
+            Assert.All(mesh.vertices, v => Assert.True(DistanceToTrace(cas, v) < 1.5f));
             Assert.False(Run.Atoms()[0].GetComponent<Renderer>().enabled);
+        }
+
+        private static float F(string line, int col) => float.Parse(line.Substring(col, 8), CultureInfo.InvariantCulture);
+
+        private static float DistanceToTrace(List<Vector3> trace, Vector3 p)
+        {
+            float best = float.MaxValue;
+            for (int i = 0; i + 1 < trace.Count; i++)
+            {
+                Vector3 a = trace[i], ab = trace[i + 1] - a;
+                float t = Mathf.Clamp01(Vector3.Dot(p - a, ab) / ab.sqrMagnitude);
+                best = Mathf.Min(best, Vector3.Distance(p, a + ab * t));
+            }
+            return best;
         }
 
         [Fact]
