@@ -246,8 +246,8 @@ namespace Host
             Set(updater, "_chiralCenterViewer", viewer);
             Ui<LoadingUI>();
             Ui<UIWarningManager>();
-            Ui<GeometryMeasurementPanelManager>();
-            Ui<BondTypePanelManager>();
+            var geometry = Ui<GeometryMeasurementPanelManager>();
+            var bondPanel = Ui<BondTypePanelManager>();
             Ui<AutoAnglePanelManager>();
             Ui<AutoDihedralPanelManager>();
             var operations = Ui<OperationListDataSource>();
@@ -264,11 +264,39 @@ namespace Host
             Set(spawner, "_viewer", viewer);
             Set(spawner, "_rowPrefab", PrefabStore.Add(Cell(typeof(ChiralCarbonRow), "Chiral Row")).GetComponent<ChiralCarbonRow>());
 
+            var toggler = Ui<UIToggleManager>();
+            toggler.mainInteractionUI = ui.gameObject;
+            toggler.dataAndMeasurementUI = geometry.gameObject;
+            toggler.bondAngleUI = bondPanel.gameObject;
+            Ui<MoleculeScaleController>();
+            var keyboardGo = Child(_canvas, "XR Keyboard", typeof(RectTransform));
+            var keyboard = keyboardGo.AddComponent<UnityEngine.XR.Interaction.Toolkit.Samples.SpatialKeyboard.XRKeyboard>();
+            var display = keyboardGo.AddComponent<UnityEngine.XR.Interaction.Toolkit.Samples.SpatialKeyboard.XRKeyboardDisplay>();
+            var bridge = Ui<XRKeyboardBridge>();
+            Set(bridge, "xrKeyboard", keyboard);
+            Set(bridge, "xrKeyboardDisplay", display);
+
+            // The reaction path whose dot follows the trajectory slider.
+            var path = Root("Reaction Path");
+            path.transform.position = new Vector3(-0.6f, 1.6f, 0f);
+            var points = new Transform[3];
+            for (int i = 0; i < 3; i++)
+            {
+                points[i] = Child(path.transform, "Point " + i).transform;
+                points[i].localPosition = new Vector3(0.2f * i, i == 1 ? 0.1f : 0f, 0f);
+            }
+            var follower = path.AddComponent<DotFollowPath>();
+            Set(follower, "_uiActionSubject", ui);
+            Set(follower, "lineRenderer", path.AddComponent<LineRenderer>());
+            Set(follower, "dotSpriteRenderer", Child(path.transform, "Dot").AddComponent<SpriteRenderer>());
+            Set(follower, "_controlPointsList", points);
+
             // Awake order: managers and molecules first, then the reader, then the UI.
-            foreach (var root in _roots) if (root != readerGo && root != canvasGo && root != tools) root.SetActive(true);
+            foreach (var root in _roots) if (root != readerGo && root != canvasGo && root != tools && root != path) root.SetActive(true);
             readerGo.SetActive(true);
             tools.SetActive(true);
             canvasGo.SetActive(true);
+            path.SetActive(true);
         }
 
         // ---------- building blocks ----------

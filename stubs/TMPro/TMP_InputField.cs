@@ -6,7 +6,7 @@ using UnityEngine.UI;
 
 namespace TMPro
 {
-    public class TMP_InputField : Selectable
+    public class TMP_InputField : Selectable, IPointerClickHandler
     {
         [SerializeField] private string m_Text = "";
         [SerializeField] private TMP_Text m_TextComponent;
@@ -61,6 +61,14 @@ namespace TMPro
         {
             m_Focused = false;
             onDeselect.Invoke(m_Text);
+        }
+
+        /// <summary>A click on the field selects it and gives it focus, as the event system does.</summary>
+        public void OnPointerClick(PointerEventData eventData)
+        {
+            if (!isActiveAndEnabled || !IsInteractable()) return;
+            Select();
+            ActivateInputField();
         }
 
         /// <summary>Host: the user selects the field, types text (onValueChanged), leaves it (onEndEdit) and it is deselected.</summary>
