@@ -49,7 +49,6 @@ namespace TMPro
         public bool isFocused => m_Focused;
 
         public void ActivateInputField() => m_Focused = true;
-        public void DeactivateInputField() => m_Focused = false;
 
         public override void OnSelect(BaseEventData eventData)
         {

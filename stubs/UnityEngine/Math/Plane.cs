@@ -16,7 +16,6 @@ namespace UnityEngine
         public float distance { get => _distance; set => _distance = value; }
 
         public float GetDistanceToPoint(Vector3 point) => Vector3.Dot(_normal, point) + _distance;
-        public Vector3 ClosestPointOnPlane(Vector3 point) => point - _normal * GetDistanceToPoint(point);
 
         // enter = distance along the ray; true only when the plane lies ahead of the origin.
         public bool Raycast(Ray ray, out float enter)

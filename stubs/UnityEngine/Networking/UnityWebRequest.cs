@@ -56,7 +56,6 @@ namespace UnityEngine.Networking
 
         internal UnityWebRequestAsyncOperation(Task task) { _task = task; }
 
-        public bool isDone => _task.IsCompleted;
         public override bool keepWaiting => !_task.IsCompleted;
     }
 }

@@ -80,10 +80,8 @@ namespace UnityEngine
         public void SetFloat(string name, float value) => m_floats[name] = value;
         public float GetFloat(string name) => m_floats.TryGetValue(name, out var f) ? f : 0f;
         public void SetInt(string name, int value) => m_floats[name] = value;
-        public int GetInt(string name) => (int)GetFloat(name);
 
         public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
         public void DisableKeyword(string keyword) => m_keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
     }
 }
