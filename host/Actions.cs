@@ -19,7 +19,7 @@ namespace Host
         public Actions(TextWriter output) { _out = output; }
 
         public const string Help = "click NAME | toggle NAME on|off | slide NAME VALUE | select NAME INDEX | type NAME TEXT | submit NAME TEXT | " +
-            "pick ATOMID | key KEY | xr BUTTON | keyboard TEXT | choose PATH... | call NAME METHOD [ARGS...] | wait SECONDS | show [NAME] | quit";
+            "pick ATOMID | key KEY | mouse X Y | mouse down|up [BUTTON] | xr BUTTON | keyboard TEXT | choose PATH... | call NAME METHOD [ARGS...] | wait SECONDS | show [NAME] | quit";
 
         /// <summary>Runs one typed action; false when the user quits.</summary>
         public bool Execute(string line)
@@ -50,6 +50,7 @@ namespace Host
                     case "submit": Field(words[0]).HostSubmit(After(rest, 1)); _out.WriteLine($"submitted {words[0]}"); break;
                     case "pick": _out.WriteLine(Pointer.Pick(int.Parse(words[0], CultureInfo.InvariantCulture))); break;
                     case "key": Input.HostKey(Enum.Parse<KeyCode>(words[0], true)); _out.WriteLine($"key {words[0]}"); break;
+                    case "mouse": _out.WriteLine(Mouse(words)); break;
                     case "xr": _out.WriteLine(Pointer.XrButton(words[0])); break;
                     case "keyboard": _out.WriteLine(Pointer.Keyboard(rest)); break;
                     case "choose": _out.WriteLine(Pointer.Choose(words)); break;
@@ -144,6 +145,19 @@ namespace Host
             Need(name).GetComponent<T>() ?? throw new ArgumentException($"'{name}' has no {typeof(T).Name}");
 
         private static TMP_InputField Field(string name) => Control<TMP_InputField>(name);
+
+        /// <summary>mouse X Y moves the pointer (pixels); mouse down|up [BUTTON] presses or releases a button.</summary>
+        private static string Mouse(string[] w)
+        {
+            if (w[0] == "down" || w[0] == "up")
+            {
+                int button = w.Length > 1 ? int.Parse(w[1], CultureInfo.InvariantCulture) : 0;
+                Input.HostMouse(button, w[0] == "down");
+                return $"mouse button {button} {w[0]}";
+            }
+            Input.HostMousePosition(new Vector3(ParseFloat(w[0]), ParseFloat(w[1]), 0f));
+            return $"mouse at {w[0]}, {w[1]}";
+        }
 
         /// <summary>call NAME METHOD [ARGS]: an Inspector/ContextMenu entry of any component on NAME.</summary>
         private static string Call(string[] w)

@@ -143,7 +143,6 @@ namespace Host
                 dashedRoots[i] = Child(mol.transform, "Dashed Lines").transform;
                 var drag = mol.AddComponent<MoleculeMouseController>();
                 Set(drag, "displayCameras", new[] { _camera });
-                drag.enabled = false;
                 configs[i] = new MoleculeConfig
                 {
                     grabInteractables = handle.AddComponent<SOLTETOInteractable>(),

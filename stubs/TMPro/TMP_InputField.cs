@@ -45,7 +45,7 @@ namespace TMPro
             if (m_TextComponent != null) m_TextComponent.text = m_Text;
         }
 
-        /// <summary>True after Select/ActivateInputField until deactivated or deselected.</summary>
+        /// <summary>True after Select/ActivateInputField until deselected.</summary>
         public bool isFocused => m_Focused;
 
         public void ActivateInputField() => m_Focused = true;
