@@ -37,6 +37,18 @@ namespace Tests
             Assert.Equal(4, drawn.Count);
         }
 
+        [Fact]
+        public void RingBondsBetweenSingleAndDoubleLengthAreAromatic()
+        {
+            Run.Start();
+            FileIOReaderLoad(Path.Combine(SceneBuilder.RepoRoot, "tests", "data", "benzene.xyz"));
+            var types = Run.Data().bondTypes;
+            // Six ring C-C at 1.39 Å get 1.5 (two cylinders, one dashed); six C-H get 1.
+            Assert.Equal(12, Run.Drawn().Count);
+            Assert.All(Enumerable.Range(1, 6), i => Assert.Equal(1.5f, types[(System.Math.Min(i, i % 6 + 1), System.Math.Max(i, i % 6 + 1))]));
+            Assert.All(Enumerable.Range(1, 6), i => Assert.Equal(1f, types[(i, i + 6)]));
+        }
+
         private static void FileIOReaderLoad(string path)
         {
             JALNORIO.SOLTETO.FileIOReader.Instance.LoadFileFromPath(path);
