@@ -160,64 +160,36 @@ namespace SmartHydrogenRendering
         {
             var data = FileIOReader.Instance.MoleculeDatas[slot];
             var atoms = CollectAtoms(slot);
-            var locked = _explicitLockedPairsBySlot[slot];
-            var decided = new Dictionary<(int, int), float>();
-
-            foreach (var pair in locked)
-                decided[pair] = data.TryGetBondType(pair, out float stated) ? stated : 1f;
-
-            if (useTimelines)
-            {
-                if (data.specialBondTimelines != null)
-                {
-                    foreach (var entry in data.specialBondTimelines)
-                    {
-                        var pair = Normalize(entry.atomA, entry.atomB);
-                        if (!decided.ContainsKey(pair) && TryGetSegmentType(entry, t, out float order))
-                            decided[pair] = order;
-                    }
-                }
-
-                var timed = GetBondsByTimeAt(data, t);
-                if (timed != null)
-                {
-                    foreach (var (a, b, order) in timed)
-                    {
-                        var pair = Normalize(a, b);
-                        if (!decided.ContainsKey(pair))
-                            decided[pair] = order;
-                    }
-                }
-
-                foreach (var rule in persistentBondRules)
-                {
-                    var pair = Normalize(rule.atomA, rule.atomB);
-                    if (!decided.ContainsKey(pair) && IsRuleActiveAt(rule, data, t))
-                        decided[pair] = rule.bondType;
-                }
-            }
-
+            var decided = DecidePairs(slot, data, t, useTimelines, true, null);
             AddDistanceBonds(atoms, decided);
-            ApplyBondSet(slot, data, atoms, decided, locked);
+            ApplyBondSet(slot, data, atoms, decided, _explicitLockedPairsBySlot[slot]);
         }
 
-        private float ResolvePairAt(int slot, MoleculeData data, (int, int) pair, float t, bool useSpecial, out string source)
+        /// <summary>
+        /// The pairs that the explicit set and, with useTimelines, the special timelines (when
+        /// useSpecial), bondsByTime and persistent rules decide at time t, each by the first source
+        /// in that order that names it. sources, when given, receives each pair's source.
+        /// </summary>
+        private Dictionary<(int, int), float> DecidePairs(int slot, MoleculeData data, float t, bool useTimelines, bool useSpecial, Dictionary<(int, int), string> sources)
         {
-            if (_explicitLockedPairsBySlot[slot].Contains(pair))
+            var decided = new Dictionary<(int, int), float>();
+            void Decide((int, int) pair, float order, string source)
             {
-                source = "explicit";
-                return data.TryGetBondType(pair, out float stated) ? stated : 1f;
+                if (decided.ContainsKey(pair)) return;
+                decided[pair] = order;
+                if (sources != null) sources[pair] = source;
             }
+
+            foreach (var pair in _explicitLockedPairsBySlot[slot])
+                Decide(pair, data.TryGetBondType(pair, out float stated) ? stated : 1f, "explicit");
+            if (!useTimelines) return decided;
 
             if (useSpecial && data.specialBondTimelines != null)
             {
                 foreach (var entry in data.specialBondTimelines)
                 {
-                    if (Normalize(entry.atomA, entry.atomB) == pair && TryGetSegmentType(entry, t, out float special))
-                    {
-                        source = "special timeline";
-                        return special;
-                    }
+                    if (TryGetSegmentType(entry, t, out float order))
+                        Decide(Normalize(entry.atomA, entry.atomB), order, "special timeline");
                 }
             }
 
@@ -225,22 +197,24 @@ namespace SmartHydrogenRendering
             if (timed != null)
             {
                 foreach (var (a, b, order) in timed)
-                {
-                    if (Normalize(a, b) == pair)
-                    {
-                        source = "bondsByTime";
-                        return order;
-                    }
-                }
+                    Decide(Normalize(a, b), order, "bondsByTime");
             }
 
             foreach (var rule in persistentBondRules)
             {
-                if (Normalize(rule.atomA, rule.atomB) == pair && IsRuleActiveAt(rule, data, t))
-                {
-                    source = "persistent rule";
-                    return rule.bondType;
-                }
+                if (IsRuleActiveAt(rule, data, t))
+                    Decide(Normalize(rule.atomA, rule.atomB), rule.bondType, "persistent rule");
+            }
+            return decided;
+        }
+
+        private float ResolvePairAt(int slot, MoleculeData data, (int, int) pair, float t, bool useSpecial, out string source)
+        {
+            var sources = new Dictionary<(int, int), string>();
+            if (DecidePairs(slot, data, t, true, useSpecial, sources).TryGetValue(pair, out float decidedOrder))
+            {
+                source = sources[pair];
+                return decidedOrder;
             }
 
             source = "distance";

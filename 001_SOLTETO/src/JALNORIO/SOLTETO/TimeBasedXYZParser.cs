@@ -198,12 +198,8 @@ namespace JALNORIO.SOLTETO
                 return;
             }
 
-            if (!_framesByTime.TryGetValue(timeTag, out var frame))
-            {
-                frame = new Dictionary<int, Vector3>();
-                _framesByTime[timeTag] = frame;
-            }
-            frame[id] = new Vector3(x, y, z);
+            HandleAtomHeader(timeTag, data);
+            _framesByTime[timeTag][id] = new Vector3(x, y, z);
 
             if (!_elementsById.ContainsKey(id))
                 _elementsById[id] = tok[1];
