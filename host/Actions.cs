@@ -38,13 +38,15 @@ namespace Host
                     case "wait": FrameRunner.RunSeconds(ParseFloat(words[0])); return true;
                     case "show": _out.Write(ScreenPrinter.Show(words.Length > 0 ? rest : null)); return true;
                     case "help": _out.WriteLine(Help); return true;
-                    case "click": Report(HostPointer.Click(Need(rest)), $"clicked {rest}"); break;
+                    case "click": _out.WriteLine(HostPointer.Click(Need(rest)) ? $"clicked {rest}" : $"could not click {rest} (inactive or not interactable)"); break;
                     case "toggle": DoToggle(words); break;
                     case "slide":
-                        if (Usable(Control<Slider>(words[0]), "slide")) { Control<Slider>(words[0]).value = ParseFloat(words[1]); _out.WriteLine($"slid {words[0]} to {words[1]}"); }
+                        var slider = Control<Slider>(words[0]);
+                        if (Usable(slider, "slide")) { slider.value = ParseFloat(words[1]); _out.WriteLine($"slid {words[0]} to {words[1]}"); }
                         break;
                     case "select":
-                        if (Usable(Control<Dropdown>(words[0]), "select")) { Control<Dropdown>(words[0]).value = int.Parse(words[1], CultureInfo.InvariantCulture); _out.WriteLine($"selected {words[0]} #{words[1]}"); }
+                        var dropdown = Control<Dropdown>(words[0]);
+                        if (Usable(dropdown, "select")) { dropdown.value = int.Parse(words[1], CultureInfo.InvariantCulture); _out.WriteLine($"selected {words[0]} #{words[1]}"); }
                         break;
                     case "type": Field(words[0]).HostType(After(rest, 1)); _out.WriteLine($"typed into {words[0]}"); break;
                     case "submit": Field(words[0]).HostSubmit(After(rest, 1)); _out.WriteLine($"submitted {words[0]}"); break;
@@ -70,8 +72,6 @@ namespace Host
             }
             return true;
         }
-
-        private void Report(bool ok, string what) => _out.WriteLine(ok ? what : what.Replace("clicked", "could not click") + " (inactive or not interactable)");
 
         private void DoToggle(string[] w)
         {

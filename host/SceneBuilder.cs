@@ -35,10 +35,9 @@ namespace Host
 
         private static string FindRoot()
         {
-            for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
-                if (Directory.Exists(Path.Combine(d.FullName, "001_SOLTETO"))) return d.FullName;
-            for (var d = new DirectoryInfo(Directory.GetCurrentDirectory()); d != null; d = d.Parent)
-                if (Directory.Exists(Path.Combine(d.FullName, "001_SOLTETO"))) return d.FullName;
+            foreach (string start in new[] { AppContext.BaseDirectory, Directory.GetCurrentDirectory() })
+                for (var d = new DirectoryInfo(start); d != null; d = d.Parent)
+                    if (Directory.Exists(Path.Combine(d.FullName, "001_SOLTETO"))) return d.FullName;
             throw new DirectoryNotFoundException("001_SOLTETO not found above " + AppContext.BaseDirectory);
         }
 
@@ -72,7 +71,6 @@ namespace Host
 
         private readonly HashSet<string> _usedNames = new HashSet<string>();
         private readonly List<GameObject> _roots = new List<GameObject>();
-        private readonly Dictionary<string, GameObject> _atomPrefabs = new Dictionary<string, GameObject>();
 
         /// <summary>The list cell each recyclable list shows, by "Component.field".</summary>
         private static readonly Dictionary<string, Type> CellOf = new Dictionary<string, Type>
@@ -94,15 +92,11 @@ namespace Host
         private static readonly HashSet<Type> CellsWithSetButton = new HashSet<Type>
         { typeof(DistanceItemCell), typeof(AutoAngleItemCell), typeof(BondTypeItemCell) };
 
-        private ChemicalElementsDataSO _elements;
-        private Camera _camera;
-        private ActionBasedController _left, _right;
-        private XRRayInteractor _ray;
         private Transform _canvas;
 
         public void Create()
         {
-            _elements = ScriptableObject.CreateInstance<ChemicalElementsDataSO>();
+            var elements = ScriptableObject.CreateInstance<ChemicalElementsDataSO>();
             var bondLengths = ScriptableObject.CreateInstance<BondLengthDataSO>();
             var mat = new Material(Shader.Find("Standard"));
 
@@ -110,20 +104,20 @@ namespace Host
             var cam = Root("Main Camera");
             cam.tag = "MainCamera";
             cam.transform.position = new Vector3(0f, 1.4f, -1.2f);
-            _camera = cam.AddComponent<Camera>();
+            var camera = cam.AddComponent<Camera>();
             var second = Root("Display 2 Camera");
             var secondCamera = second.AddComponent<Camera>();
             secondCamera.targetDisplay = 1;
             var swapper = second.AddComponent<DisplaySwapper>();
-            Set(swapper, "_cameraA", _camera);
+            Set(swapper, "_cameraA", camera);
             Set(swapper, "_cameraB", secondCamera);
             var rig = Root("XR Origin");
-            _left = Controller(rig.transform, "Left Controller", new Vector3(-0.25f, 1.2f, -0.8f));
-            _right = Controller(rig.transform, "Right Controller", new Vector3(0.25f, 1.2f, -0.8f));
-            _ray = _right.gameObject.AddComponent<XRRayInteractor>();
-            var rayOrigin = Child(_right.transform, "Ray Origin");
-            _ray.rayOriginTransform = rayOrigin.transform;
-            var rayLine = _right.gameObject.AddComponent<LineRenderer>();
+            var left = Controller(rig.transform, "Left Controller", new Vector3(-0.25f, 1.2f, -0.8f));
+            var right = Controller(rig.transform, "Right Controller", new Vector3(0.25f, 1.2f, -0.8f));
+            var ray = right.gameObject.AddComponent<XRRayInteractor>();
+            var rayOrigin = Child(right.transform, "Ray Origin");
+            ray.rayOriginTransform = rayOrigin.transform;
+            var rayLine = right.gameObject.AddComponent<LineRenderer>();
 
             // Grab handles: AtomsManager.parent holds one SOLTETOInteractable per molecule.
             var handles = Root("Molecule Grab Handles");
@@ -142,7 +136,7 @@ namespace Host
                 textParents[i] = Child(mol.transform, "Texts").transform;
                 dashedRoots[i] = Child(mol.transform, "Dashed Lines").transform;
                 var drag = mol.AddComponent<MoleculeMouseController>();
-                Set(drag, "displayCameras", new[] { _camera });
+                Set(drag, "displayCameras", new[] { camera });
                 configs[i] = new MoleculeConfig
                 {
                     grabInteractables = handle.AddComponent<SOLTETOInteractable>(),
@@ -172,7 +166,7 @@ namespace Host
             var loadCoordinator = Manager<MoleculeLoadCoordinator>(managers);
             Manager<TimeBasedXYZParser>(managers);
             var atomsManager = Manager<AtomsManager>(managers);
-            atomsManager._chemicalElementsData = _elements;
+            atomsManager._chemicalElementsData = elements;
             atomsManager.parent = handles;
             Set(atomsManager, "atomPrefabsList", prefabs);
             Set(Manager<AtomPoolManager>(managers), "initialPoolSize", 4);
@@ -191,8 +185,8 @@ namespace Host
             Manager<InteractableStateManager>(managers);
             Manager<VibrationPlayer>(managers);
             var haptics = Manager<VRControllerHaptic>(managers);
-            Set(haptics, "leftController", _left);
-            Set(haptics, "rightController", _right);
+            Set(haptics, "leftController", left);
+            Set(haptics, "rightController", right);
             var arrow = Child(managers.transform, "Rotation Arrow");
             Set(Manager<RotationManager>(managers), "arrowTransform", arrow.transform);
             var mirrorNormal = Child(managers.transform, "Mirror Normal");
@@ -208,7 +202,7 @@ namespace Host
             reader.MoleculeConfigs = configs;
             reader.MoleculeDatas = datas;
             reader.BondsLengthDataSO = bondLengths;
-            reader.ChemicalElementsData = _elements;
+            reader.ChemicalElementsData = elements;
 
             // Components whose Awake needs FileIOReader.Instance.
             var tools = Root("Scene Tools");
@@ -217,9 +211,9 @@ namespace Host
             Set(lines, "dottedLineMaterial", mat);
 
             var detector = Manager<RaycastDetector>(tools);
-            Set(detector, "rayInteractor", _ray);
+            Set(detector, "rayInteractor", ray);
             Set(detector, "rayLineRenderer", rayLine);
-            Set(detector, "controller", _right);
+            Set(detector, "controller", right);
             Set(detector, "menuAction", new InputActionProperty(new InputAction("Menu")));
             Set(detector, "dottedLineMaterial", mat);
             Set(detector, "angleLineMaterial", mat);
@@ -237,7 +231,7 @@ namespace Host
             Set(graph, "labelPrefab", PrefabStore.Add(LabelObject("GraphLabel")).GetComponentInChildren<TextMeshProUGUI>());
             Set(reader, "distanceGraph", graph);
             var viewer = Ui<ChiralCenterViewer>();
-            Set(viewer, "targetCamera", _camera);
+            Set(viewer, "targetCamera", camera);
             Set(viewer, "centerGlowMaterial", mat);
             var updater = Ui<UIUpdater>();
             Set(updater, "_uiActionSubject", ui);
@@ -352,7 +346,6 @@ namespace Host
             var label = Child(go.transform, "Label", typeof(RectTransform));
             Child(label.transform, "Text", typeof(RectTransform)).AddComponent<TextMeshProUGUI>();
             label.SetActive(false);
-            _atomPrefabs[element] = go;
             return PrefabStore.Add(go);
         }
 
