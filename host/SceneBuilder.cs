@@ -52,7 +52,8 @@ namespace Host
 
             Application.dataPath = Path.Combine(RepoRoot, "001_SOLTETO");
             Application.streamingAssetsPath = Path.Combine(Application.dataPath, "StreamingAssets");
-            Application.temporaryCachePath = Path.Combine(Path.GetTempPath(), "soltetohost");
+            // One cache folder per checkout, so that two checkouts running at once keep their temp files apart.
+            Application.temporaryCachePath = Path.Combine(Path.GetTempPath(), "soltetohost", Path.GetFileName(RepoRoot));
             Application.persistentDataPath = Application.temporaryCachePath;
             Directory.CreateDirectory(Application.temporaryCachePath);
 
