@@ -84,6 +84,9 @@ namespace JALNORIO.SOLTETO
                             // If it's not a comment line, add it to the list
                             if (!operation.StartsWith("#"))
                             {
+                                // A leading id column (_space_group_symop_id, e.g. 1 'x, y, z') is
+                                // not part of the operation.
+                                operation = Regex.Replace(operation, @"^\d+\s+", "");
                                 // Remove leading and trailing quotes
                                 if (operation.Length >= 2 && ((operation[0] == '\'' && operation[^1] == '\'') ||
                                                               (operation[0] == '"' && operation[^1] == '"')))
@@ -501,8 +504,8 @@ namespace JALNORIO.SOLTETO
         private static float ParseCifValue(string line)
         {
             // The count of 9 keeps later fields together. Only the second whitespace-separated
-            // field is used, and tab-separated values are not split.
-            var parts = line.Split(new[] { ' ' }, 9, StringSplitOptions.RemoveEmptyEntries);
+            // field (after a space or a tab) is used.
+            var parts = line.Split(new[] { ' ', '\t' }, 9, StringSplitOptions.RemoveEmptyEntries);
             // A missing or unparseable value gives 1, the same as the default cell length. For
             // angles, this produces 1° instead of 90°.
             if (parts.Length < 2) return 1f;

@@ -172,14 +172,11 @@ namespace JALNORIO.SOLTETO
                 }
 
                 // 對應: assert (line.size() >= 6);
+                // A line shorter than the record-name field (a bare "END", as most files end) is
+                // padded so that it is read as its record.
                 if(line.Length < 6)
                 {
-                    // Any non-empty line shorter than 6 characters aborts the whole read,
-                    // discarding the atoms already parsed.
-                    string msg = "ERROR: not a valid PDB file";
-                    Debug.LogError("ReadMolecule: " + msg);
-                    mol.EndModify();
-                    return false;
+                    line = line.PadRight(6);
                 }
 
                 // 這裡的想法是先讀前 6 欄作為 record name
@@ -763,9 +760,9 @@ namespace JALNORIO.SOLTETO
                     Bond existing =
                         mol.Bonds[found];
 
-                    // If both ends list the bond, the orders add up. For example, a single bond
-                    // listed from each atom ends with order 2.
-                    existing.Order += order;
+                    // Both ends list each bond, so a second listing keeps the higher order
+                    // instead of adding up (a single bond listed from each atom stays order 1).
+                    existing.Order = Math.Max(existing.Order, order);
                     mol.Bonds[found] =
                         existing;
                 }

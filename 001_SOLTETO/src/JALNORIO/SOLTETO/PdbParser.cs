@@ -260,26 +260,31 @@ namespace JALNORIO.SOLTETO
 
         private void GenerateRibbon(GameObject parentNode, PdbFormatUnity.Molecule mol)
         {
-            List<ProteinResidue> chainResidues = new List<ProteinResidue>();
-            Dictionary<int, ProteinResidue> residueMap = new Dictionary<int, ProteinResidue>();
+            // Residues are keyed by chain and number, and each chain is its own ribbon, so chains
+            // whose residue numbers overlap stay apart.
+            Dictionary<char, List<ProteinResidue>> chains = new Dictionary<char, List<ProteinResidue>>();
+            Dictionary<(char, int), ProteinResidue> residueMap = new Dictionary<(char, int), ProteinResidue>();
 
             // 1. 轉換資料結構
             foreach (var atom in mol.Atoms)
             {
                 // Atoms whose residue number isn't an integer are left out of the ribbon,
                 // including inserted residues with a letter code.
-                if (int.TryParse(atom.ResNumString.Trim(), out int resId))
+                if (int.TryParse(atom.ResNumString.Trim(), out int resNum))
                 {
+                    var resId = (atom.ChainId, resNum);
                     if (!residueMap.ContainsKey(resId))
                     {
                         var res = new ProteinResidue
                         {
-                            id = resId,
+                            id = resNum,
                             name = atom.ResName,
                             atoms = new Dictionary<string, ProteinAtom>(),
                             secondaryStructure = ProteinResidue.SSType.Coil
                         };
                         residueMap[resId] = res;
+                        if (!chains.TryGetValue(atom.ChainId, out var chainResidues))
+                            chains[atom.ChainId] = chainResidues = new List<ProteinResidue>();
                         chainResidues.Add(res);
                     }
 
@@ -306,7 +311,7 @@ namespace JALNORIO.SOLTETO
                 // skipped.
                 for (int i = ss.StartResidue; i <= ss.EndResidue; i++)
                 {
-                    if (residueMap.TryGetValue(i, out var res))
+                    if (residueMap.TryGetValue((ss.ChainId, i), out var res))
                     {
                         // Any non-helix range becomes SheetStart for every residue in it, not just
                         // the first.
@@ -318,6 +323,7 @@ namespace JALNORIO.SOLTETO
             }
 
             // 3. 呼叫建構器生成網格
+            foreach (var chainResidues in chains.Values)
             if (chainResidues.Count >= 3)
             {
                 var intAtomMap = new Dictionary<ProteinResidue, List<int>>();
