@@ -398,6 +398,8 @@ namespace JALNORIO.SOLTETO
 
             fio.ApplyBondPriorityAtTime(time);
             fio.RequestBondUpdate();
+            // As after a load: new cylinders go into their BGroup_a-b, emptied groups back to the pool.
+            BondGrouper.GroupBondsByPair(fio.ActiveMoleculeIndex);
         }
     }
 }
