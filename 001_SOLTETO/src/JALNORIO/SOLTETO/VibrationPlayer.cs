@@ -71,6 +71,9 @@ namespace JALNORIO.SOLTETO
                 return;
             }
 
+            // A mode still playing is stopped first, so the rest pose below is not a displaced one.
+            if (IsPlaying) Stop();
+
             _moleculeIndex = moleculeIndex;
             _mode          = md.vibrationModes[modeIndex];
             _atomsRoot     = fio.MoleculeConfigs[moleculeIndex].atomsParentRoots.transform;
