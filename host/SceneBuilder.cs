@@ -284,6 +284,10 @@ namespace Host
             Set(follower, "lineRenderer", path.AddComponent<LineRenderer>());
             Set(follower, "dotSpriteRenderer", Child(path.transform, "Dot").AddComponent<SpriteRenderer>());
             Set(follower, "_controlPointsList", points);
+            // LineConnect redraws the curve through the same control points every frame, on its
+            // own LineRenderer ("PathLine", the line VRDragMoveOnLinePath looks up).
+            var pathLine = Child(path.transform, "PathLine", typeof(LineRenderer));
+            Set(pathLine.AddComponent<LineConnect>(), "_controlPointsList", points);
 
             // Awake order: managers and molecules first, then the reader, then the UI.
             foreach (var root in _roots) if (root != readerGo && root != canvasGo && root != tools && root != path) root.SetActive(true);
