@@ -34,6 +34,9 @@ namespace Host
             var p = t.localPosition;
             if (p != Vector3.zero) sb.Append(" @(").Append(F(p.x)).Append(", ").Append(F(p.y)).Append(", ").Append(F(p.z)).Append(')');
             if (t.localScale != Vector3.one) sb.Append(" scale ").Append(F(t.localScale.x));
+            // The turn from identity, 0..180 degrees about an axis (a full turn shows none).
+            var q = t.localRotation.w < 0f ? new Quaternion(-t.localRotation.x, -t.localRotation.y, -t.localRotation.z, -t.localRotation.w) : t.localRotation;
+            if (q != Quaternion.identity) { q.ToAngleAxis(out float a, out Vector3 ax); sb.Append(" rot ").Append(F(a)).Append(" about (").Append(F(ax.x)).Append(", ").Append(F(ax.y)).Append(", ").Append(F(ax.z)).Append(')'); }
             sb.Append(Describe(go)).Append('\n');
             for (int i = 0; i < t.childCount; i++)
             {
