@@ -64,7 +64,7 @@ public class RotationManager : MonoBehaviour
     private Transform _poseTarget;
     private Vector3 _posePosition;
     private Quaternion _poseRotation;
-    // ── Properties（由 GhostVisualizer 單向驅動）──
+    // ── Properties（由 UIUpdater.SymmetryRotation 單向驅動）──
     public GameObject sourceMolecule
     {
         get { return _sourceMolecule; }
@@ -317,7 +317,7 @@ public class RotationManager : MonoBehaviour
     {
         FileIOReader prefabs = FileIOReader.Instance;
         MoleculeConfig currConfig = prefabs.MoleculeConfigs[prefabs.ActiveMoleculeIndex];
-        currConfig.ghostRotation.SetActive(false);
+        if (currConfig.ghostRotation != null) currConfig.ghostRotation.SetActive(false);
         UIActionHandler.Instance._buttonSymmetryRotationCancel.gameObject.SetActive(false);
     }
 
@@ -358,11 +358,10 @@ public class RotationManager : MonoBehaviour
         Vector3 sum = Vector3.zero;
         int count = 0;
 
-        // Includes all descendants, not only direct children, so nested objects under an atom also
-        // count toward the average.
+        // Active atoms only: an atom's shown label sits in the atom's own frame and is no atom.
         foreach (Transform child in atomsGroupRoot.GetComponentsInChildren<Transform>())
         {
-            if (child == atomsGroupRoot) continue; // 排除 root 自己
+            if (child == atomsGroupRoot || child.parent != atomsGroupRoot) continue; // 排除 root 自己
             sum += child.localPosition;
             count++;
         }
@@ -415,6 +414,7 @@ public class RotationManager : MonoBehaviour
         {
             ghostInstance = config.ghostRotation.transform.GetChild(0).gameObject;
             arrow = config.ghostRotation.transform.GetChild(1).gameObject;
+            ghostAtomsGroup = ghostInstance.transform.GetChild(0);
             ShowGhost();
         }
     }
@@ -625,8 +625,8 @@ public class RotationManager : MonoBehaviour
     // 取得分子世界空間質心
     private Vector3 ComputeWorldCentroid(Transform atomsGroup)
     {
-        // Only direct children count here, unlike ComputeCentroid; an empty group falls back to
-        // its own position.
+        // Direct children count here, hidden ones too, unlike ComputeCentroid; an empty group falls
+        // back to its own position.
         if (atomsGroup == null || atomsGroup.childCount == 0)
             return atomsGroup != null ? atomsGroup.position : Vector3.zero;
 
