@@ -829,7 +829,7 @@ namespace JALNORIO.SOLTETO
 
         }
 
-        private void SymmetryRotation()
+        private void SymmetryRotation(bool slow = false)
         {
         
             var fileIOReader = FileIOReader.Instance;
@@ -839,23 +839,18 @@ namespace JALNORIO.SOLTETO
             var pg = new PointGroup();
             pg.Setup(md);
             // The threshold of 0.05 is the tolerance given to the point-group search. The order
-            // found here only appears in the log message.
+            // found sets the ghost preview's angle, 360 / order.
             PointGroup.Symbol detectedSymbol = pg.IdentifyPointGroupSymbol(tolerance: 0.05);
             int rotationOrder = GetRotationOrderFromPointGroup(detectedSymbol);
+            rotationManager.rotationAngle = 360f / rotationOrder;
+            rotationManager.sourceMolecule = moleculeConfig.molecules;
+            UIActionHandler.Instance._buttonSymmetryRotationCancel.gameObject.SetActive(true);
 
-            rotationManager.FastRotation();
+            if (slow) rotationManager.SlowRotation(); else rotationManager.FastRotation();
             Debug.Log($"<color=cyan>自動偵測到點群 {detectedSymbol}，主軸為 C{rotationOrder}，設定旋轉角度為 {rotationManager.rotationAngle} 度</color>");
         }
 
-        private void SlowSymmetryRotation()
-        {
-        
-            var fileIOReader = FileIOReader.Instance;
-            var moleculeConfig = fileIOReader.MoleculeConfigs[fileIOReader.ActiveMoleculeIndex];
-            var rotationManager = RotationManager.Instance;
-
-            rotationManager.SlowRotation();
-        }
+        private void SlowSymmetryRotation() => SymmetryRotation(slow: true);
 
         private void SymmetryPairDebuggerRevert()
         {
