@@ -227,6 +227,9 @@ namespace Host
             _canvas = canvasGo.transform;
             var ui = Ui<UIActionHandler>();
             Set(ui, "_uiCanvasGroup", canvasGroup);
+            // Symmetry rotation: the order dropdown's entries (index 0 = order 1), on order 2 as _dropdownSymmetryOrder starts.
+            ui._dropDownUISymmetryOrder.AddOptions(new List<string> { "1", "2", "3", "4", "5", "6" });
+            ui._dropDownUISymmetryOrder.SetValueWithoutNotify(1);
             ui.atomsGroup = new[] { configs[0].atomsParentRoots.transform, configs[1].atomsParentRoots.transform };
             var graph = Ui<DistanceGraph2D>();
             Set(graph, "labelPrefab", PrefabStore.Add(LabelObject("GraphLabel")).GetComponentInChildren<TextMeshProUGUI>());
