@@ -201,9 +201,6 @@ namespace JALNORIO.SOLTETO
                 // 檢查不當旋轉軸 (Improper Axis)
                 for (int j = 8; j >= 3; j--)
                 {
-                    // S5 and S7 axes are never searched. Any Cnh with odd n therefore reaches the
-                    // Cnh branch only through its mirror plane or inversion.
-                    if (j == 5 || j == 7) continue; // 不檢查 S5, S7
                     if (CheckImproperAxis(candidateAxis, 360f / j, tol))
                     {
                         AddUniqueToList(listOfImproperAxes[j], candidateAxis.normalized);
@@ -222,9 +219,6 @@ namespace JALNORIO.SOLTETO
             // ==========================================
             // 決策樹 (返回標準 Schoenflies Symbol)
             // ==========================================
-
-            // 無任何對稱 -> C1
-            if (_planesCount + _inversionCentersCount + SumArray(_normalAxesCounts) + SumArray(_improperAxesCounts) == 0) return Symbol.C1;
 
             // 決定 nMax
             int nMax = 0;
@@ -310,9 +304,10 @@ namespace JALNORIO.SOLTETO
                             }
                         }
                     }
-                    // The principal axis is the first axis found of the highest order. Because of
-                    // the highest-order-first scan, listOfRotationAxes[nMax] is non-empty here.
-                    Dictionary<string, List<SymmetryElement>> dncv = BuildSymmetryClasses(sym, nMax, listOfRotationAxes[nMax][0].normalized, listOfMirrorAxes, listOfRotationAxes, tol);
+                    // The principal axis is the first axis found of the highest order; D2d's
+                    // three C2 axes are not equal, its principal one is the S4 axis.
+                    Vector3 principalAxis = sym == Symbol.D2d ? listOfImproperAxes[4][0] : listOfRotationAxes[nMax][0];
+                    Dictionary<string, List<SymmetryElement>> dncv = BuildSymmetryClasses(sym, nMax, principalAxis.normalized, listOfMirrorAxes, listOfRotationAxes, tol);
                     SymmetryClassTable[sym] = dncv;
                     return sym;
                 }
