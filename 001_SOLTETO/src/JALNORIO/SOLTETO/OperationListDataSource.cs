@@ -324,6 +324,7 @@ namespace JALNORIO.SOLTETO
                             {
                                 Name = $"σv {angle:F0}°",
                                 Type = "Mirror",
+                                Order = 1,
                                 Axis = axis,
                                 Matrix = PointGroup.BuildMirrorMatrix(axis)
                             };

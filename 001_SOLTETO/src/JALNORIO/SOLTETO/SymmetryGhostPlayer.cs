@@ -1068,6 +1068,7 @@ namespace JALNORIO.SOLTETO
             // a new PlayOperation is accepted only after cleanup.
             ClearHighlights();
             DestroyGhostNow();
+            DestroyPlayVisuals();
             IsPlaying = false;
         }
 
