@@ -247,8 +247,19 @@ namespace Host
             var operations = Ui<OperationListDataSource>();
             Set(Ui<AutoPointGroupIdentifier>(), "operationListDataSource", operations);
             var catalog = Ui<PointGroupListDataSource>();
-            Set(catalog, "catalog", ScriptableObject.CreateInstance<PointGroupCatalogSO>());
             Set(catalog, "operationListDataSource", operations);
+            // Point groups: the catalog asset's data (Data/PointGroupCatalog.json), the two lists
+            // inside the panels the examples button shows, cells nested in their header/item
+            // panels as the prefabs are, the batch classifier aimed at the example folder.
+            string catalogAsset = Path.Combine(Application.dataPath, "Data", "PointGroupCatalog.json");
+            Set(catalog, "catalog", JsonUtility.FromJson<PointGroupCatalogSO>(File.ReadAllText(catalogAsset)));
+            catalog.transform.SetParent(ui._pointGroupContainer.transform, false);
+            operations.transform.SetParent(ui._operationPanel.transform, false);
+            Nest(operations.scrollRect, "headerPanel", "headerButton", "headerLabel", "headerToggle", "arrow");
+            Nest(operations.scrollRect, "itemPanel", "itemLabel", "playButton", "axisButton", "slowPlayButton", "axisIndicator");
+            Nest(catalog.scrollRect, "headerView", "headerLabel", "arrow");
+            Nest(catalog.scrollRect, "itemView", "itemLabel");
+            Set(Manager<PointGroupBatchClassifier>(managers), "folderPath", Path.Combine(Application.streamingAssetsPath, "PointGroup"));
             Ui<VibrationListDataSource>();
             var chat = Ui<ChatMessageDataSource>();
             Set(Ui<CommandBlock>(), "messageDataSource", chat);
@@ -378,6 +389,13 @@ namespace Host
             if (CellsWithSetButton.Contains(cellType)) MakeUi(typeof(Button), "_buttonSetBondType", go.transform);
             AutoFill(c, go.transform, false);
             return go;
+        }
+
+        /// <summary>Moves children of a list's prototype cell under one of its panels.</summary>
+        private static void Nest(RecyclableScrollRect list, string panel, params string[] children)
+        {
+            var cell = list.content.GetChild(0);
+            foreach (var c in children) cell.Find(c).SetParent(cell.Find(panel), false);
         }
 
         private string UniqueName(string name, string owner = null)
