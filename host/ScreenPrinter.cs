@@ -34,6 +34,12 @@ namespace Host
             var p = t.localPosition;
             if (p != Vector3.zero) sb.Append(" @(").Append(F(p.x)).Append(", ").Append(F(p.y)).Append(", ").Append(F(p.z)).Append(')');
             if (t.localScale != Vector3.one) sb.Append(" scale ").Append(F(t.localScale.x));
+            if (t.localRotation != Quaternion.identity)
+            {
+                // A turned object (a playing ghost, a bond, an arrow): angle and axis.
+                t.localRotation.ToAngleAxis(out float angle, out Vector3 axis);
+                sb.Append(" turned ").Append(F(angle)).Append("° about (").Append(F(axis.x)).Append(", ").Append(F(axis.y)).Append(", ").Append(F(axis.z)).Append(')');
+            }
             sb.Append(Describe(go)).Append('\n');
             for (int i = 0; i < t.childCount; i++)
             {
