@@ -120,12 +120,15 @@ namespace Tests
 
         // ---------- the identification rules, on hand-made coordinates (scene axes, y up) ----------
 
-        static (Symbol, string) Identify(IEnumerable<(string, Vector3)> atoms)
+        /// <summary>The group, and its classes as the list's headers read ("1E 2C3 …").</summary>
+        static (Symbol, string) Identify(IEnumerable<(string, Vector3)> atoms) => Identify(atoms, out _);
+
+        static (Symbol, string) Identify(IEnumerable<(string, Vector3)> atoms, out PointGroup pg)
         {
             var data = new MoleculeData();
             int i = 0;
             foreach (var (el, p) in atoms) data.AddOrUpdateAtom(new Atom(i++, el, p));
-            var pg = new PointGroup();
+            pg = new PointGroup();
             pg.Setup(data);
             var s = pg.IdentifyPointGroupSymbol(0.05);
             return (s, string.Join(" ", pg.SymmetryClassTable[s].Select(kv => kv.Value.Count + kv.Key)));
@@ -179,14 +182,10 @@ namespace Tests
             Assert.Equal(Symbol.D3h, Sym(carbons, Ring("H", 3, 1.02f, 1.16f), Ring("H", 3, 1.02f, -1.16f)));
 
             // Allene along y with its C2' axes on x and z: the S4 elements lie on the C=C=C axis.
-            var allene = new PointGroup();
-            var data = new MoleculeData();
-            var atoms = A("C", 0, 0, 0).Concat(A("C", 0, 1.31f, 0)).Concat(A("C", 0, -1.31f, 0)).Concat(A("H", 0.66f, 1.87f, 0.66f))
-                .Concat(A("H", -0.66f, 1.87f, -0.66f)).Concat(A("H", 0.66f, -1.87f, -0.66f)).Concat(A("H", -0.66f, -1.87f, 0.66f)).ToList();
-            for (int i = 0; i < atoms.Count; i++) data.AddOrUpdateAtom(new Atom(i, atoms[i].Item1, atoms[i].Item2));
-            allene.Setup(data);
-            Assert.Equal(Symbol.D2d, allene.IdentifyPointGroupSymbol(0.05));
-            Assert.All(allene.SymmetryClassTable[Symbol.D2d]["S<sub>4</sub>"], e => Assert.True(Mathf.Abs(e.Axis.y) > 0.99f));
+            var allene = A("C", 0, 0, 0).Concat(A("C", 0, 1.31f, 0)).Concat(A("C", 0, -1.31f, 0)).Concat(A("H", 0.66f, 1.87f, 0.66f))
+                .Concat(A("H", -0.66f, 1.87f, -0.66f)).Concat(A("H", 0.66f, -1.87f, -0.66f)).Concat(A("H", -0.66f, -1.87f, 0.66f));
+            Assert.Equal(Symbol.D2d, Identify(allene, out var pg).Item1);
+            Assert.All(pg.SymmetryClassTable[Symbol.D2d]["S<sub>4</sub>"], e => Assert.True(Mathf.Abs(e.Axis.y) > 0.99f));
         }
 
         [Fact]
