@@ -585,6 +585,11 @@ namespace JALNORIO.SOLTETO
                     // Runs after the sibling swap, so GetChild(i) and GetChild(bestMatchIndex)
                     // already return the atoms in their new slots.
                     UpdateAtomIndex(activeIndex, i, bestMatchIndex);
+
+                    // The swapped-away atom now waits at bestMatchIndex, so its element's record
+                    // follows it there.
+                    var open = referenceElementIndexMap[targetList[bestMatchIndex].element];
+                    open[open.IndexOf(i)] = bestMatchIndex;
                 }
 
                 // Remove the matched element from the record to prevent re-matching
@@ -618,7 +623,7 @@ namespace JALNORIO.SOLTETO
         private void LableBondsByAtoms(int before, int after)
         {
             // 確保BondRadiusManager註冊表單有正確資訊
-            for (int i = 1; i <= FileIOReader.Instance.MoleculeDatas[0].bondTypes.Count; i++)
+            for (int i = 1; i <= FileIOReader.Instance.MoleculeDatas[0].MoleculeParsedAtomList.Count; i++)
             {
                 // All keys were negated beforehand, so a bond of the old atom appears with
                 // -before, and its partner i is either still negative or already renamed to
@@ -650,11 +655,11 @@ namespace JALNORIO.SOLTETO
         private void AllKeyNagitive()
         {
             // Every bond key is negated before renumbering so that new positive indices cannot
-            // collide with old ones still waiting to be renamed. Only keys whose indices both fall
-            // in 0..Count are visited.
-            for (int i = 0; i < FileIOReader.Instance.MoleculeDatas[0].bondTypes.Count; i++)
+            // collide with old ones still waiting to be renamed. Every pair of atom IDs is visited.
+            int atomCount = FileIOReader.Instance.MoleculeDatas[0].MoleculeParsedAtomList.Count;
+            for (int i = 0; i < atomCount; i++)
             {
-                for (int j = i + 1; j <= FileIOReader.Instance.MoleculeDatas[0].bondTypes.Count; j++)
+                for (int j = i + 1; j <= atomCount; j++)
                 {
                     if (FileIOReader.Instance.MoleculeDatas[0].bondTypes.ContainsKey((i, j)))
                     {

@@ -820,12 +820,12 @@ namespace JALNORIO.SOLTETO
         //  位置修改函式
         public void RecordAndApplyMovedLocalPositions()
         {
-            var data = MoleculeDatas[ActiveMoleculeIndex];
             var config = MoleculeConfigs[ActiveMoleculeIndex];
 
             List<Vector3> _originalMovedLocalPositions = new List<Vector3>(config.atomsParentRoots.transform.childCount);
 
-            data.moleculeParsedBondList.Clear();
+            // Molecule 1 is relabelled and saved, so its override list is the one rebuilt below.
+            MoleculeDatas[0].moleculeParsedBondList.Clear();
 
             foreach (Transform child in config.atomsParentRoots.transform)
             {
@@ -845,7 +845,8 @@ namespace JALNORIO.SOLTETO
 
         private void ListBondOrderByAtomNum(IReadOnlyDictionary<(int, int), float> bonds, IReadOnlyList<Atom> atoms)
         {
-            var data = MoleculeDatas[ActiveMoleculeIndex];
+            // The lists passed in are molecule 1's, so its data is the one written.
+            var data = MoleculeDatas[0];
             var _bondsByAtomNumbDict = new Dictionary<(int, int), float>();
             // 搜尋鍵結和原子編號
             for (int atom1 = 1; atom1 <= atoms.Count; atom1++)
@@ -873,10 +874,10 @@ namespace JALNORIO.SOLTETO
         public int BondOrderCheckByDistance(int a1, int a2)
         {
             // 取得兩個原子的元素符號
-            Atom atomMath1 = MoleculeDatas[ActiveMoleculeIndex].MoleculeParsedAtomList[a1 - 1];
-            Transform atomTrans1 = MoleculeConfigs[ActiveMoleculeIndex].atomsParentRoots.transform.GetChild(a1 - 1);
-            Atom atomMath2 = MoleculeDatas[ActiveMoleculeIndex].MoleculeParsedAtomList[a2 - 1];
-            Transform atomTrans2 = MoleculeConfigs[ActiveMoleculeIndex].atomsParentRoots.transform.GetChild(a2 - 1);
+            Atom atomMath1 = MoleculeDatas[0].MoleculeParsedAtomList[a1 - 1];
+            Transform atomTrans1 = MoleculeConfigs[0].atomsParentRoots.transform.GetChild(a1 - 1);
+            Atom atomMath2 = MoleculeDatas[0].MoleculeParsedAtomList[a2 - 1];
+            Transform atomTrans2 = MoleculeConfigs[0].atomsParentRoots.transform.GetChild(a2 - 1);
 
             int atomicNum1 = -1, atomicNum2 = -1;
             var symbol1 = atomMath1.element;
