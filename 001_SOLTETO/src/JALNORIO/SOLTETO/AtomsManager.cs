@@ -258,6 +258,10 @@ namespace JALNORIO.SOLTETO
             bool removed = md.RemoveAtom(atomIndex);
 
             md.atomIndexToObject?.Remove(atomIndex);
+            // The atom's bonds go with it: their cylinders back to the pool, their types out of
+            // the data.
+            foreach (var pair in md.bondObjects.Keys.Concat(md.BondTypesView.Keys).Where(k => k.Item1 == atomIndex || k.Item2 == atomIndex).ToList())
+                BondManager.Instance.RemoveVisualAndDictIfExists(mol, pair, null);
             if (target != null && md.atomToBondParent != null)
             {
                 if (md.atomToBondParent.ContainsKey(target))

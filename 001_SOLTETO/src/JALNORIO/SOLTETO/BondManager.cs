@@ -366,7 +366,7 @@ namespace JALNORIO.SOLTETO
                 : $"{a}-{b}";
         }
 
-        private bool RemoveVisualAndDictIfExists(int moleculeIndex, (int, int) keyPair, string displayKey)
+        public bool RemoveVisualAndDictIfExists(int moleculeIndex, (int, int) keyPair, string displayKey)
         {
             bool changed = false;
 
