@@ -931,6 +931,10 @@ namespace JALNORIO.SOLTETO
             // SetAtomInfo changes AtomInfo only when the pooled object already carries one.
             SetAtomInfo(atomGO, symbol, indexToUse - 1);
 
+            // Pickable and bondable by ID, as the loaders leave their atoms.
+            atomGO.layer = LayerMask.NameToLayer("AtomSelectable");
+            md.atomIndexToObject[indexToUse] = atomGO;
+
             return atomGO;
         }
 
