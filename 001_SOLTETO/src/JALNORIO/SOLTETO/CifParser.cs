@@ -53,6 +53,12 @@ namespace JALNORIO.SOLTETO
 
             // Parse those symmetry translation from text, like 'x,-y,z', into Matrix.
             List<Matrix4x4> symmetryOperations = AtomParser.ParseSiteSym(SpaceGroupOps, fractionalToCartesianMatrix, ',');
+            // Kept for the console's "<i> (x,y,z)" command, which applies one operation again.
+            FileIOReader.Instance.UnitVectors = fractionalToCartesianMatrix;
+            FileIOReader.Instance.AtomsData.Clear();
+            FileIOReader.Instance.AtomsData.AddRange(rawAtomsData);
+            FileIOReader.Instance.SymOpMatrixs.Clear();
+            FileIOReader.Instance.SymOpMatrixs.AddRange(symmetryOperations);
             FileIOReader.Instance.CalculateBondsSpatialPartitioning();
             // Do normal symmetry process.
             foreach (Matrix4x4 symOp in symmetryOperations)
