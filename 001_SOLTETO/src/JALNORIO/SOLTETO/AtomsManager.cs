@@ -1262,9 +1262,10 @@ namespace JALNORIO.SOLTETO
                 float t = Mathf.Clamp01(elapsed / seconds);
                 targetTransform.localPosition = Vector3.LerpUnclamped(startLocalPos, endLocalPos, t);
 
+                // The setter moves the transform too, so it is given the Unity local position.
                 if (info != null)
                 {
-                    info.RuntimePosition = Instance.UnityToChemical(targetTransform.localPosition);
+                    info.RuntimePosition = targetTransform.localPosition;
                 }
                 FileIOReader.Instance.RequestBondUpdate();
                 yield return null;
@@ -1275,7 +1276,7 @@ namespace JALNORIO.SOLTETO
             targetTransform.localPosition = endLocalPos;
             if (info != null)
             {
-                info.RuntimePosition = Instance.UnityToChemical(endLocalPos);
+                info.RuntimePosition = endLocalPos;
             }
             FileIOReader.Instance.RequestBondUpdate();
         }
