@@ -647,7 +647,8 @@ namespace JALNORIO.SOLTETO
                 }
                 else if (FileIOReader.Instance.MoleculeDatas[0].bondTypes.ContainsKey(oldTupleNagitive))
                 {
-                    var newTuple = after < i ? (after, -i) : (-i, after);
+                    // A tie (after == i) takes the order the partner's later lookup (i, -before) uses.
+                    var newTuple = after <= i ? (after, -i) : (-i, after);
                     FileIOReader.Instance.MoleculeDatas[0].bondTypes.Add(newTuple, FileIOReader.Instance.MoleculeDatas[0].bondTypes[oldTupleNagitive]);
                     FileIOReader.Instance.MoleculeDatas[0].bondTypes.Remove(oldTupleNagitive);
                 }
