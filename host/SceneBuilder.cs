@@ -253,7 +253,19 @@ namespace Host
             var chat = Ui<ChatMessageDataSource>();
             Set(Ui<CommandBlock>(), "messageDataSource", chat);
             Ui<FileBrowserManager>();
-            Ui<MoleculeFileListManager>();
+            // Save and console (issue 19): each window holds its controls, and each symmetry
+            // example tab holds its file list over StreamingAssets/Symmetry/<folder>.
+            foreach (var (control, window) in new (Component, GameObject)[] {
+                (ui.inputfieldFilename, ui.saveFilesUI), (ui._buttonConfirmXYZFile, ui.saveFilesUI), (ui._buttonCancelSaveXYZFile, ui.saveFilesUI),
+                (ui.inputfieldCommandBlock, ui.commandBlockUI), (ui._buttonSendCommandMessage, ui.commandBlockUI),
+                (ui._buttonCloseCommandBlockWindow, ui.commandBlockUI), (chat, ui.commandBlockUI) })
+                control.transform.SetParent(window.transform, false);
+            foreach (var (tab, folder) in new[] { (ui._achiralContentPanel, "Achiral"), (ui._chiralContentPanel, "Chiral") })
+            {
+                var files = Child(tab.transform, folder + "FileList", typeof(RectTransform)).AddComponent<MoleculeFileListManager>();
+                files.folderName = folder;
+                AutoFill(files, files.transform, false);
+            }
             var spawner = Ui<ChiralButtonSpawner>();
             Set(spawner, "_viewer", viewer);
             Set(spawner, "_rowPrefab", PrefabStore.Add(Cell(typeof(ChiralCarbonRow), "Chiral Row")).GetComponent<ChiralCarbonRow>());
