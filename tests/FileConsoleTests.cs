@@ -40,6 +40,10 @@ namespace Tests
             Assert.True(Run.Local("H3").x > Run.Local("H4").x);
             Assert.Equal(new[] { (1, 2), (1, 3), (1, 4) }, Run.Data().BondTypesView.Keys.OrderBy(k => k).ToArray());
             Assert.Equal(2, Run.Drawn()[(1, 2)]);
+
+            Run.Do("click _buttonSaveAsXYZFile", "type inputfieldFilename fc_never", "click _buttonCancelSaveXYZFile");
+            Assert.Equal("", UIActionHandler.Instance.inputfieldFilename.text);
+            Assert.False(UIActionHandler.Instance.saveFilesUI.activeSelf);
         }
 
         [Fact]
