@@ -258,6 +258,10 @@ namespace JALNORIO.SOLTETO
             bool removed = md.RemoveAtom(atomIndex);
 
             md.atomIndexToObject?.Remove(atomIndex);
+            // The atom's bonds go with it: their cylinders back to the pool, their types out of
+            // the data.
+            foreach (var pair in md.bondObjects.Keys.Concat(md.BondTypesView.Keys).Where(k => k.Item1 == atomIndex || k.Item2 == atomIndex).ToList())
+                BondManager.Instance.RemoveVisualAndDictIfExists(mol, pair, null);
             if (target != null && md.atomToBondParent != null)
             {
                 if (md.atomToBondParent.ContainsKey(target))
@@ -585,6 +589,11 @@ namespace JALNORIO.SOLTETO
                     // Runs after the sibling swap, so GetChild(i) and GetChild(bestMatchIndex)
                     // already return the atoms in their new slots.
                     UpdateAtomIndex(activeIndex, i, bestMatchIndex);
+
+                    // The swapped-away atom now waits at bestMatchIndex, so its element's record
+                    // follows it there.
+                    var open = referenceElementIndexMap[targetList[bestMatchIndex].element];
+                    open[open.IndexOf(i)] = bestMatchIndex;
                 }
 
                 // Remove the matched element from the record to prevent re-matching
@@ -618,7 +627,7 @@ namespace JALNORIO.SOLTETO
         private void LableBondsByAtoms(int before, int after)
         {
             // 確保BondRadiusManager註冊表單有正確資訊
-            for (int i = 1; i <= FileIOReader.Instance.MoleculeDatas[0].bondTypes.Count; i++)
+            for (int i = 1; i <= FileIOReader.Instance.MoleculeDatas[0].MoleculeParsedAtomList.Count; i++)
             {
                 // All keys were negated beforehand, so a bond of the old atom appears with
                 // -before, and its partner i is either still negative or already renamed to
@@ -638,7 +647,8 @@ namespace JALNORIO.SOLTETO
                 }
                 else if (FileIOReader.Instance.MoleculeDatas[0].bondTypes.ContainsKey(oldTupleNagitive))
                 {
-                    var newTuple = after < i ? (after, -i) : (-i, after);
+                    // A tie (after == i) takes the order the partner's later lookup (i, -before) uses.
+                    var newTuple = after <= i ? (after, -i) : (-i, after);
                     FileIOReader.Instance.MoleculeDatas[0].bondTypes.Add(newTuple, FileIOReader.Instance.MoleculeDatas[0].bondTypes[oldTupleNagitive]);
                     FileIOReader.Instance.MoleculeDatas[0].bondTypes.Remove(oldTupleNagitive);
                 }
@@ -650,11 +660,11 @@ namespace JALNORIO.SOLTETO
         private void AllKeyNagitive()
         {
             // Every bond key is negated before renumbering so that new positive indices cannot
-            // collide with old ones still waiting to be renamed. Only keys whose indices both fall
-            // in 0..Count are visited.
-            for (int i = 0; i < FileIOReader.Instance.MoleculeDatas[0].bondTypes.Count; i++)
+            // collide with old ones still waiting to be renamed. Every pair of atom IDs is visited.
+            int atomCount = FileIOReader.Instance.MoleculeDatas[0].MoleculeParsedAtomList.Count;
+            for (int i = 0; i < atomCount; i++)
             {
-                for (int j = i + 1; j <= FileIOReader.Instance.MoleculeDatas[0].bondTypes.Count; j++)
+                for (int j = i + 1; j <= atomCount; j++)
                 {
                     if (FileIOReader.Instance.MoleculeDatas[0].bondTypes.ContainsKey((i, j)))
                     {
@@ -921,6 +931,10 @@ namespace JALNORIO.SOLTETO
             SetAtomNameAndLabel(atomGO, symbol, indexToUse - 1);      // 讓 UI 上的順序對齊
             // SetAtomInfo changes AtomInfo only when the pooled object already carries one.
             SetAtomInfo(atomGO, symbol, indexToUse - 1);
+
+            // Pickable and bondable by ID, as the loaders leave their atoms.
+            atomGO.layer = LayerMask.NameToLayer("AtomSelectable");
+            md.atomIndexToObject[indexToUse] = atomGO;
 
             return atomGO;
         }
@@ -1249,9 +1263,10 @@ namespace JALNORIO.SOLTETO
                 float t = Mathf.Clamp01(elapsed / seconds);
                 targetTransform.localPosition = Vector3.LerpUnclamped(startLocalPos, endLocalPos, t);
 
+                // The setter moves the transform too, so it is given the Unity local position.
                 if (info != null)
                 {
-                    info.RuntimePosition = Instance.UnityToChemical(targetTransform.localPosition);
+                    info.RuntimePosition = targetTransform.localPosition;
                 }
                 FileIOReader.Instance.RequestBondUpdate();
                 yield return null;
@@ -1262,7 +1277,7 @@ namespace JALNORIO.SOLTETO
             targetTransform.localPosition = endLocalPos;
             if (info != null)
             {
-                info.RuntimePosition = Instance.UnityToChemical(endLocalPos);
+                info.RuntimePosition = endLocalPos;
             }
             FileIOReader.Instance.RequestBondUpdate();
         }
