@@ -321,6 +321,10 @@ public class MirrorManager : MonoBehaviour
             {
                 StopCoroutine(_alignCoroutine);
                 _alignCoroutine = null;
+                // The stopped step would have unlocked these at its end.
+                UIActionHandler.Instance.SetUIInteractable(true);
+                config.mouseDragRotate.enabled = true;
+                config.grabTransformer.enabled = true;
             }
         }
 
@@ -1923,11 +1927,11 @@ public class MirrorManager : MonoBehaviour
                     }
                 }
 
-                JacobiSVD(H, out Matrix4x4 U, out Matrix4x4 _, out Matrix4x4 V);
+                JacobiSVD(H, out Matrix4x4 U, out Matrix4x4 S, out Matrix4x4 V);
                 Matrix4x4 m4 = V * U.transpose;
                 // This is the same reflection guard as in KabschRotation, so the rotation never
                 // becomes a mirror flip.
-                if (m4.determinant < 0f) { V.SetColumn(2, -V.GetColumn(2)); m4 = V * U.transpose; }
+                if (m4.determinant < 0f) { int k = SmallestSingular(S); V.SetColumn(k, -V.GetColumn(k)); m4 = V * U.transpose; }
                 // Columns 2 and 1 of the rotation matrix are the rotated forward and up axes,
                 // which LookRotation needs to rebuild the quaternion.
                 q = Quaternion.LookRotation(m4.GetColumn(2), m4.GetColumn(1));
@@ -2511,12 +2515,13 @@ public class MirrorManager : MonoBehaviour
         JacobiSVD(H, out var U, out var S, out var V);
 
         // R = V·Uᵀ maps ghost-centred vectors onto source-centred vectors. A negative determinant
-        // would be a reflection, so V's third column is flipped to force a proper rotation. That
-        // matters here because the ghost really is a mirror image.
+        // would be a reflection, so V's column of the smallest singular value is flipped to force
+        // the best proper rotation. That matters here because the ghost really is a mirror image.
         Matrix4x4 m = V * U.transpose;
         if (m.determinant < 0f)
         {
-            V.SetColumn(2, -V.GetColumn(2));
+            int k = SmallestSingular(S);
+            V.SetColumn(k, -V.GetColumn(k));
             m = V * U.transpose;
         }
 
@@ -2567,6 +2572,14 @@ public class MirrorManager : MonoBehaviour
         }
 
         return q;
+    }
+
+    /// <summary>The column of the smallest singular value; JacobiSVD leaves them unsorted.</summary>
+    private static int SmallestSingular(Matrix4x4 S)
+    {
+        int k = 0;
+        for (int p = 1; p < 3; p++) if (S[p, p] < S[k, k]) k = p;
+        return k;
     }
 
     /// <summary>
