@@ -34,6 +34,8 @@ namespace Host
             var p = t.localPosition;
             if (p != Vector3.zero) sb.Append(" @(").Append(F(p.x)).Append(", ").Append(F(p.y)).Append(", ").Append(F(p.z)).Append(')');
             if (t.localScale != Vector3.one) sb.Append(" scale ").Append(F(t.localScale.x));
+            var e = t.localRotation.eulerAngles;
+            if (Quaternion.Angle(t.localRotation, Quaternion.identity) > 0.01f) sb.Append(" rot (").Append(F(e.x)).Append(", ").Append(F(e.y)).Append(", ").Append(F(e.z)).Append(')');
             sb.Append(Describe(go)).Append('\n');
             for (int i = 0; i < t.childCount; i++)
             {
