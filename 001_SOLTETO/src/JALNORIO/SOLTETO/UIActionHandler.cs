@@ -217,7 +217,7 @@ namespace JALNORIO.SOLTETO
 
         public static UIActionHandler Instance { get; private set; }
 
-        private int _lastValidDropdownIndex;
+        private readonly int[] _lastValidDropdownIndex = new int[2];
 
         // 開關整個 UI 是否可互動
         public void SetUIInteractable(bool isInteractable)
@@ -467,8 +467,8 @@ namespace JALNORIO.SOLTETO
             }
 
             // Remembered so a later pick of a header or missing-file row can snap the dropdown
-            // back to this entry.
-            _lastValidDropdownIndex = initialUIIndex;
+            // back to this entry; each molecule keeps its own.
+            _lastValidDropdownIndex[0] = _lastValidDropdownIndex[1] = initialUIIndex;
             _dropDownUIFilesMenu.value = initialUIIndex;
             _dropDownUIFilesMenu.RefreshShownValue();
 
@@ -1130,6 +1130,8 @@ namespace JALNORIO.SOLTETO
                 subTab =
                     (_bondOrderPanel != null && _bondOrderPanel.activeSelf)
                         ? UiButtonAction.ToggleBondOrderTab
+                        : (_allDihedralDataPanel != null && _allDihedralDataPanel.activeSelf)
+                        ? UiButtonAction.ToggleAllDihedralTab
                         : UiButtonAction.ToggleAllAngleTab,
                 commandText =
                     inputfieldCommandBlock != null ? inputfieldCommandBlock.text : "",
@@ -1137,8 +1139,7 @@ namespace JALNORIO.SOLTETO
         }
 
         /// <summary>
-        /// Checked in a fixed order; Ribbon is never recorded, so a molecule saved in Ribbon mode
-        /// is restored as Ball-and-Stick, which is also the result when no style toggle is on.
+        /// Checked in a fixed order; Ball-and-Stick is also the result when no style toggle is on.
         /// </summary>
         private MoleculeUIState.MoleculeRenderStyle GetCurrentRenderStyleSnapshot()
         {
@@ -1148,6 +1149,8 @@ namespace JALNORIO.SOLTETO
                 return MoleculeUIState.MoleculeRenderStyle.SpaceFill;
             if (_toggleWireFillMode != null && _toggleWireFillMode.isOn)
                 return MoleculeUIState.MoleculeRenderStyle.WireFrame;
+            if (_toggleRibbonMode != null && _toggleRibbonMode.isOn)
+                return MoleculeUIState.MoleculeRenderStyle.Ribbon;
             return MoleculeUIState.MoleculeRenderStyle.BallStick;
         }
 
@@ -1220,7 +1223,6 @@ namespace JALNORIO.SOLTETO
             if (_toggleHideHydrogenMode != null)
                 _toggleHideHydrogenMode.isOn = state.hideHydrogen;
 
-            // Ribbon is not written here, so a Ribbon toggle left on stays on after the restore.
             if (_toggleBallStickMode != null)
                 _toggleBallStickMode.isOn =
                     state.baseRenderStyle == MoleculeUIState.MoleculeRenderStyle.BallStick;
@@ -1230,6 +1232,12 @@ namespace JALNORIO.SOLTETO
             if (_toggleWireFillMode != null)
                 _toggleWireFillMode.isOn =
                     state.baseRenderStyle == MoleculeUIState.MoleculeRenderStyle.WireFrame;
+            if (_toggleRibbonMode != null)
+            {
+                _toggleRibbonMode.isOn =
+                    state.baseRenderStyle == MoleculeUIState.MoleculeRenderStyle.Ribbon;
+                _toggleRibbonMode.interactable = FileIOReader.Instance.HasRibbonModel();
+            }
 
             if (inputfieldCommandBlock != null)
                 inputfieldCommandBlock.text = state.commandText;
@@ -1244,9 +1252,10 @@ namespace JALNORIO.SOLTETO
             // while the per-toggle ones were suppressed.
             _isRestoringUIState = false;
 
-            // The axis and measurement-tab notices are sent once here, since the suppressed toggle
-            // handlers did not send them for the restored molecule.
+            // The axis, measuring and measurement-tab notices are sent once here, since the
+            // suppressed toggle handlers did not send them for the restored molecule.
             NotifyObservers(UiToggleAction.HandleSwitchAxisToggle, state.axis1);
+            NotifyObservers(UiToggleAction.ToggleBondDistances, state.atomsDistance);
 
             if (RaycastDetector.Instance != null)
             {
@@ -1306,6 +1315,8 @@ namespace JALNORIO.SOLTETO
             UpdateToggleVisuals(_toggleBallStickMode);
             UpdateToggleVisuals(_toggleSpaceFillMode);
             UpdateToggleVisuals(_toggleWireFillMode);
+            if (_toggleRibbonMode != null)
+                UpdateToggleVisuals(_toggleRibbonMode);
             if (_mirrorToggleWireFillMode != null)
                 UpdateToggleVisuals(_mirrorToggleWireFillMode);
         }
@@ -1324,15 +1335,15 @@ namespace JALNORIO.SOLTETO
             {
                 // Resetting the value runs this handler again with the last valid row, which then
                 // passes the check and reloads that file.
-                _dropDownUIFilesMenu.value = _lastValidDropdownIndex;
+                _dropDownUIFilesMenu.value = _lastValidDropdownIndex[FileIOReader.Instance.ActiveMoleculeIndex];
                 _dropDownUIFilesMenu.RefreshShownValue();
                 return;
             }
 
-            _lastValidDropdownIndex = uiIndex;
             // The chosen row is stored in the active molecule's snapshot at once, so switching
             // away and back shows the same file.
             int molIdx = FileIOReader.Instance.ActiveMoleculeIndex;
+            _lastValidDropdownIndex[molIdx] = uiIndex;
             if (_moleculeUIStates.TryGetValue(molIdx, out var molState) && molState != null)
                 molState.fileDropdownUIIndex = uiIndex;
 
