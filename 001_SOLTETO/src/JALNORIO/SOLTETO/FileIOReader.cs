@@ -300,7 +300,7 @@ namespace JALNORIO.SOLTETO
             yield return null;
 
             bool isCifLoad = Path.GetExtension(fullPath).ToLower() == ".cif";
-            NotifyObservers(UIDefinition.UiButtonAction.OpenCommandBlockWindowInteractables, isCifLoad);
+            NotifyObservers(UIDefinition.UiToggleAction.ToggleReactionInteractables, isCifLoad);
 
             var molecule = MoleculeConfigs[ActiveMoleculeIndex].molecules;
             var atomParent = MoleculeRoots[ActiveMoleculeIndex];

@@ -108,6 +108,8 @@ namespace JALNORIO.SOLTETO
                 [UIDefinition.UiToggleAction.ToggleAtomLabels] = (value) => HandleAtomsNameToggle((bool)value),
                 [UIDefinition.UiToggleAction.ToggleBondDistances] = (value) => HandleAtomsMeasureActiveToolsToggle((bool)value),
                 [UIDefinition.UiToggleAction.ToggleCoordinateChange] = (value) => HandleCoordinateChangeToggle((bool)value),
+                [UIDefinition.UiToggleAction.ToggleViewMode] = (value) => GameManager.Instance.SetStateOfTheGameMode((bool)value ? GameManager.CurrentStateOfTheGame.ViewMode : GameManager.CurrentStateOfTheGame.ReactionMode),
+                [UIDefinition.UiToggleAction.ToggleReactionMode] = (value) => GameManager.Instance.SetStateOfTheGameMode((bool)value ? GameManager.CurrentStateOfTheGame.ReactionMode : GameManager.CurrentStateOfTheGame.ViewMode),
                 [UIDefinition.UiToggleAction.HandleSwitchAxisToggle] = (value) => HandleSwitchAxisToggle((bool)value),
                 [UIDefinition.UiToggleAction.ToggleReactionInteractables] = (value) => HandleReactionModeInteractable((bool)value),
                 [UIDefinition.UiToggleAction.ToggleHideHydrogenMode] = (value) => HandleHideHydrogenToggle((bool)value),
