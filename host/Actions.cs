@@ -38,7 +38,7 @@ namespace Host
                     case "wait": FrameRunner.RunSeconds(ParseFloat(words[0])); return true;
                     case "show": _out.Write(ScreenPrinter.Show(words.Length > 0 ? rest : null)); return true;
                     case "help": _out.WriteLine(Help); return true;
-                    case "click": _out.WriteLine(HostPointer.Click(Need(rest)) ? $"clicked {rest}" : $"could not click {rest} (inactive or not interactable)"); break;
+                    case "click": _out.WriteLine(HostPointer.Click(Need(rest), Pointer.RayClick()) ? $"clicked {rest}" : $"could not click {rest} (inactive or not interactable)"); break;
                     case "toggle": DoToggle(words); break;
                     case "slide":
                         var slider = Control<Slider>(words[0]);

@@ -31,8 +31,22 @@ namespace Host
             return $"picked {atom.name}";
         }
 
+        /// <summary>The controller's menu button (RaycastDetector.menuAction), pressed by `xr menu`.</summary>
+        public static UnityEngine.InputSystem.InputAction MenuAction;
+
+        /// <summary>A UI click as the right controller's ray delivers it: the interactor comes with it.</summary>
+        public static UnityEngine.EventSystems.PointerEventData RayClick() =>
+            new UnityEngine.XR.Interaction.Toolkit.UI.TrackedDeviceEventData(null) { interactor = Actions.Find("Right Controller").GetComponent<XRRayInteractor>() };
+
         public static string XrButton(string usage)
         {
+            if (usage == "menu" && MenuAction != null)
+            {
+                MenuAction.HostPress(1f);
+                FrameRunner.Step();
+                MenuAction.HostRelease();
+                return "pressed menu";
+            }
             UnityEngine.XR.InputDevices.HostSetButton(UnityEngine.XR.InputDeviceCharacteristics.Right, usage, true);
             FrameRunner.Step();
             UnityEngine.XR.InputDevices.HostSetButton(UnityEngine.XR.InputDeviceCharacteristics.Right, usage, false);

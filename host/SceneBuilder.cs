@@ -215,7 +215,7 @@ namespace Host
             Set(detector, "rayInteractor", ray);
             Set(detector, "rayLineRenderer", rayLine);
             Set(detector, "controller", right);
-            Set(detector, "menuAction", new InputActionProperty(new InputAction("Menu")));
+            Set(detector, "menuAction", new InputActionProperty(Pointer.MenuAction = new InputAction("Menu")));
             Set(detector, "dottedLineMaterial", mat);
             Set(detector, "angleLineMaterial", mat);
             Set(detector, "dihedralPlaneMaterial", mat);
@@ -238,8 +238,8 @@ namespace Host
             Set(updater, "_uiActionSubject", ui);
             Set(updater, "_xyzReaderSubject", reader);
             Set(updater, "_chiralCenterViewer", viewer);
-            Ui<LoadingUI>();
-            Ui<UIWarningManager>();
+            var loading = Ui<LoadingUI>();
+            var warnings = Ui<UIWarningManager>();
             var geometry = Ui<GeometryMeasurementPanelManager>();
             var bondPanel = Ui<BondTypePanelManager>();
             Ui<AutoAnglePanelManager>();
@@ -269,6 +269,25 @@ namespace Host
             var bridge = Ui<XRKeyboardBridge>();
             Set(bridge, "xrKeyboard", keyboard);
             Set(bridge, "xrKeyboardDisplay", display);
+
+            // View jobs: the mode holder, the ray's controller (haptics), the overlay's and the
+            // warning's texts inside their panels, and the collapsible panels.
+            Manager<GameManager>(managers);
+            ray.xrController = right;
+            loading.spinner.SetParent(loading.root.transform, false);
+            loading.progressText.transform.SetParent(loading.root.transform, false);
+            warnings.transform.Find("warningText").SetParent(warnings.transform.Find("warningPanel"), false);
+            Ui<PanelToggle>();
+            var group = Ui<PanelToggleGroup>();
+            var entries = new PanelToggleGroup.PanelEntry[2];
+            for (int i = 0; i < 2; i++)
+                entries[i] = new PanelToggleGroup.PanelEntry
+                {
+                    toggleButton = (Button)MakeUi(typeof(Button), "groupHeader_" + (i + 1), group.transform),
+                    panelContent = Child(group.transform, "groupPanel_" + (i + 1), typeof(RectTransform)),
+                    startOpen = i == 0,
+                };
+            Set(group, "panels", entries);
 
             // The reaction path whose dot follows the trajectory slider.
             var path = Root("Reaction Path");

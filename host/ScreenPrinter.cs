@@ -71,6 +71,12 @@ namespace Host
             if (r != null && !r.enabled) sb.Append(" [not drawn]");
             var lr = go.GetComponent<LineRenderer>();
             if (lr != null) sb.Append(" [line ").Append(lr.positionCount).Append(" points]");
+            var graphic = go.GetComponent<Graphic>();
+            if (graphic != null && graphic.color != Color.white)
+                sb.Append(" [colour ").Append(F(graphic.color.r)).Append(' ').Append(F(graphic.color.g)).Append(' ').Append(F(graphic.color.b)).Append(']');
+            var hand = go.GetComponent<UnityEngine.XR.Interaction.Toolkit.XRBaseController>();
+            if (hand != null && hand.LastHapticImpulse.HasValue)
+                sb.Append(" [haptic ").Append(F(hand.LastHapticImpulse.Value.amplitude)).Append(" for ").Append(F(hand.LastHapticImpulse.Value.duration)).Append(" s]");
             var mf = go.GetComponent<MeshFilter>();
             if (mf != null && mf.sharedMesh != null && mf.sharedMesh.vertexCount > 0 && go.GetComponent<Collider>() == null)
                 sb.Append(" [mesh ").Append(mf.sharedMesh.vertexCount).Append(" vertices]");

@@ -1,17 +1,16 @@
 // Stand-in for XR Interaction Toolkit controllers and interactors (XRBaseController, ActionBasedController, XRBaseInteractor, XRBaseControllerInteractor, XRRayInteractor).
-using System.Collections.Generic;
 using UnityEngine.InputSystem;
 
 namespace UnityEngine.XR.Interaction.Toolkit
 {
     public class XRBaseController : MonoBehaviour
     {
-        /// <summary>Every impulse sent, in order (for the host and tests).</summary>
-        [System.NonSerialized] public readonly List<(float amplitude, float duration)> HapticImpulses = new List<(float, float)>();
+        /// <summary>The last impulse sent (for the host's `show` and tests); null before the first.</summary>
+        [System.NonSerialized] public (float amplitude, float duration)? LastHapticImpulse;
 
         public virtual bool SendHapticImpulse(float amplitude, float duration)
         {
-            HapticImpulses.Add((amplitude, duration));
+            LastHapticImpulse = (amplitude, duration);
             return true;
         }
     }
