@@ -49,20 +49,23 @@ namespace Tests
         }
 
         [Fact]
-        public void EachSlotKeepsItsFileStylesTabAndMeasuring()
+        public void EachSlotKeepsItsFileStylesTabSliderAndMeasuring()
         {
             Run.Start();
-            Run.Do("select _dropDownUIFilesMenu 1", "wait 1", "toggle _toggleSpaceFillMode on", "toggle _toggleMeasureAction on",
+            Run.Do("select _dropDownUIFilesMenu 3", "wait 1", "slide _sliderAtomsAnimation 0.5", "toggle _toggleSpaceFillMode on", "toggle _toggleMeasureAction on",
                 "click _toggleBondOrderAndAngleData", "click _allDihedralToggleTab");
 
             Run.Do("toggle _toggleSwitchMolecule_2 on", "wait 1");
             Assert.Equal(4, Run.Atoms(1).Count); // the empty slot loaded the file its dropdown row shows
             Assert.True(Toggle("_toggleBallStickMode").isOn);
             Assert.False(FileIOReader.Instance.RaycastDetectorDistance);
+            Assert.False(Shown("_sliderAtomsAnimation"));
             Assert.Equal(0, Go("_dropDownUIFilesMenu").GetComponent<Dropdown>().value);
 
             Run.Do("toggle _toggleSwitchMolecule_1 on");
-            Assert.Equal(1, Go("_dropDownUIFilesMenu").GetComponent<Dropdown>().value);
+            Assert.Equal(3, Go("_dropDownUIFilesMenu").GetComponent<Dropdown>().value);
+            Assert.True(Shown("_sliderAtomsAnimation"));
+            Assert.Equal(0.5f, Go("_sliderAtomsAnimation").GetComponent<Slider>().value);
             Assert.True(Toggle("_toggleSpaceFillMode").isOn);
             Assert.True(FileIOReader.Instance.RaycastDetectorDistance);
             Assert.True(Shown("_allDihedralDataPanel"));

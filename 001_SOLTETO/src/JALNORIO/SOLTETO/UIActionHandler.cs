@@ -1208,7 +1208,12 @@ namespace JALNORIO.SOLTETO
                 _dropDownUIFilesMenu.RefreshShownValue();
             }
             if (_sliderAtomsAnimation != null)
+            {
                 _sliderAtomsAnimation.value = state.reactionSliderValue;
+                // Shown only for a molecule with a trajectory, as after its load.
+                var frames = FileIOReader.Instance.MoleculeDatas[moleculeIndex].atomPositionsByKeysFrame;
+                _sliderAtomsAnimation.gameObject.SetActive(frames != null && frames.Count > 1);
+            }
             if (_toggleAtomsNames != null)
                 _toggleAtomsNames.isOn = state.atomsNames;
             if (_toggleMeasureAction != null)
