@@ -208,6 +208,10 @@ namespace Tests
             Assert.False(Toggle("_toggleReactionMode").interactable); // only a CIF load enables reaction mode
             Run.Do("select _dropDownUIFilesMenu 4", "wait 1", "toggle _toggleReactionMode on");
             Assert.Equal(GameManager.CurrentStateOfTheGame.ReactionMode, GameManager.Instance.GetCurrentState());
+            Run.Do("toggle _toggleViewMode off", "toggle _toggleViewMode on");
+            Assert.Equal(GameManager.CurrentStateOfTheGame.ViewMode, GameManager.Instance.GetCurrentState());
+            Run.Do("toggle _toggleReactionMode off", "toggle _toggleReactionMode on");
+            Assert.Equal(GameManager.CurrentStateOfTheGame.ReactionMode, GameManager.Instance.GetCurrentState());
             Run.Do("select _dropDownUIFilesMenu 0", "wait 1");
             Assert.Equal(GameManager.CurrentStateOfTheGame.ViewMode, GameManager.Instance.GetCurrentState());
             Assert.False(Toggle("_toggleReactionMode").interactable);

@@ -108,7 +108,7 @@ namespace JALNORIO.SOLTETO
                 [UIDefinition.UiToggleAction.ToggleAtomLabels] = (value) => HandleAtomsNameToggle((bool)value),
                 [UIDefinition.UiToggleAction.ToggleBondDistances] = (value) => HandleAtomsMeasureActiveToolsToggle((bool)value),
                 [UIDefinition.UiToggleAction.ToggleCoordinateChange] = (value) => HandleCoordinateChangeToggle((bool)value),
-                [UIDefinition.UiToggleAction.ToggleViewMode] = (value) => GameManager.Instance.SetStateOfTheGameMode((bool)value ? GameManager.CurrentStateOfTheGame.ViewMode : GameManager.CurrentStateOfTheGame.ReactionMode),
+                [UIDefinition.UiToggleAction.ToggleViewMode] = (value) => { if ((bool)value) GameManager.Instance.SetStateOfTheGameMode(GameManager.CurrentStateOfTheGame.ViewMode); },
                 [UIDefinition.UiToggleAction.ToggleReactionMode] = (value) => GameManager.Instance.SetStateOfTheGameMode((bool)value ? GameManager.CurrentStateOfTheGame.ReactionMode : GameManager.CurrentStateOfTheGame.ViewMode),
                 [UIDefinition.UiToggleAction.HandleSwitchAxisToggle] = (value) => HandleSwitchAxisToggle((bool)value),
                 [UIDefinition.UiToggleAction.ToggleReactionInteractables] = (value) => HandleReactionModeInteractable((bool)value),
