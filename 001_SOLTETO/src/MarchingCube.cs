@@ -56,6 +56,8 @@ public class MarchingCube : MonoBehaviour
         new float[] { min_y, max_y, num_y },
         new float[] { min_z, max_z, num_z },
         normalDirection);
+        // Each lobe keeps the material its IsoSurface call left on the renderer (the double-sided copy).
+        Material red = GetComponent<MeshRenderer>().sharedMaterial;
         // 2px-mx
         mesh2 = IsoSurface(OrbitalFunction(n, l, m), -isoValue, MaterialBlue,
             new float[] { min_x, max_x, num_x },
@@ -63,9 +65,9 @@ public class MarchingCube : MonoBehaviour
             new float[] { min_z, max_z, num_z },
         normalDirection);
 
-        // With DoubleSided, each IsoSurface call has already combined its own two copies into one
-        // mesh. The result here then holds four submeshes but only two materials.
-        CombineTwoMeshes(mesh1, mesh2, MaterialRed, MaterialBlue);
+        // With DoubleSided, each IsoSurface call has already merged its two faces into one
+        // submesh, so the result here holds one submesh per lobe.
+        CombineTwoMeshes(mesh1, mesh2, red, GetComponent<MeshRenderer>().sharedMaterial);
     }
 
     // x, y, z 是 SDF 空間
@@ -178,12 +180,12 @@ public class MarchingCube : MonoBehaviour
         combine[1].mesh = m2;
         combine[1].transform = Matrix4x4.identity;
         // Keeping the submeshes separate lets each one take its own material, in the same order as
-        // the materials array set below.
-        mesh.CombineMeshes(combine, mergeSubMeshes: false, useMatrices: true);
+        // the materials array set below; halves of one material become one submesh.
+        mesh.CombineMeshes(combine, mergeSubMeshes: mat1 == mat2, useMatrices: true);
 
         meshFilter.mesh = mesh;
 
-        GetComponent<MeshRenderer>().materials = new Material[] { mat1, mat2 };
+        GetComponent<MeshRenderer>().materials = mat1 == mat2 ? new Material[] { mat1 } : new Material[] { mat1, mat2 };
     }
 
     // 給定 x,y,z 範圍
@@ -457,7 +459,7 @@ public class MarchingCube : MonoBehaviour
                 }
                 else if (l == 1)
                 {
-                    return (r) => 4f * Mathf.Sqrt(2f) / 3f * Mathf.Pow(u / 3f, 1.5f) * r * u * (1f - r * u / 6f) * Mathf.Exp(-r * u / 3f);
+                    return (r) => 4f * Mathf.Sqrt(2f) / 3f * Mathf.Pow(u / 3f, 1.5f) * r * u / 3f * (1f - r * u / 6f) * Mathf.Exp(-r * u / 3f);
                 }
                 else if (l == 2)
                 {
