@@ -90,9 +90,8 @@ namespace JALNORIO.SOLTETO
             {
                 var a = data.atoms[i];
                 Vector3 rawStartPos = new(a.x, a.y, a.z);
-                Vector3 startUnityPos = AtomsManager.Instance.ChemicalToUnity(rawStartPos.x, rawStartPos.y, rawStartPos.z);
-                
-                GameObject go = AtomPoolManager.Instance.GetAtom(a.element, startUnityPos, Quaternion.identity, 0, i, transform);
+                // GetAtom converts the chemical position to Unity axes itself.
+                GameObject go = AtomPoolManager.Instance.GetAtom(a.element, rawStartPos, Quaternion.identity, 0, i, transform);
                 go.name = $"{a.element}{i}";
                 activeAtoms.Add(go);
             }
