@@ -113,11 +113,8 @@ namespace JALNORIO.SOLTETO
                 Debug.Log("Raycast 成功擊中: " + hit.collider.gameObject.name);
                 isDragging = true;
                 controllerTransform = handTransform;
-                // 記錄 offset 時使用擊中點，使得左手也能使用
-                if (offset == Vector3.zero)
-                {
-                    offset = transform.position - hit.point;
-                }
+                // 記錄 offset 時使用擊中點，使得左手也能使用 (taken again on every grab)
+                offset = transform.position - hit.point;
             }
         }
 
