@@ -49,13 +49,13 @@ namespace UnityEngine.Networking
         public string text { get; internal set; } = "";
     }
 
-    // Waits (frame by frame) until the request has finished.
+    // Waits (frame by frame) until the request has finished; while it runs, a frame lasts its real step.
     public class UnityWebRequestAsyncOperation : CustomYieldInstruction
     {
         readonly Task _task;
 
         internal UnityWebRequestAsyncOperation(Task task) { _task = task; }
 
-        public override bool keepWaiting => !_task.IsCompleted;
+        public override bool keepWaiting => !_task.Wait(TimeSpan.FromSeconds(FrameRunner.StepSeconds));
     }
 }

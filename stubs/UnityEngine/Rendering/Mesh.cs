@@ -36,6 +36,8 @@ namespace UnityEngine
         public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
         public Bounds bounds { get; set; }
         public int vertexCount => m_vertices.Length;
+        public int subMeshCount => m_subMeshes.Count;
+        public int[] GetTriangles(int submesh) => (int[])m_subMeshes[submesh].Clone();
 
         // Like Unity, getters and setters copy the arrays.
         public Vector3[] vertices { get => (Vector3[])m_vertices.Clone(); set => m_vertices = Copy(value); }
