@@ -19,7 +19,8 @@ namespace Host
         public Actions(TextWriter output) { _out = output; }
 
         public const string Help = "click NAME | toggle NAME on|off | slide NAME VALUE | select NAME INDEX | type NAME TEXT | submit NAME TEXT | " +
-            "pick ATOMID | key KEY | mouse X Y | mouse down|up [BUTTON] | xr BUTTON | keyboard TEXT | choose PATH... | call NAME METHOD [ARGS...] | wait SECONDS | show [NAME] | quit";
+            "pick ATOMID | key KEY | mouse X Y | mouse down|up [BUTTON] | xr BUTTON | keyboard TEXT | choose PATH... | call NAME METHOD [ARGS...] | wait SECONDS | show [NAME] | quit" +
+            " | hand left|right X Y Z | aim left|right NAME | grab left|right down|up";
 
         /// <summary>Runs one typed action; false when the user quits.</summary>
         public bool Execute(string line)
@@ -57,6 +58,9 @@ namespace Host
                     case "keyboard": _out.WriteLine(Pointer.Keyboard(rest)); break;
                     case "choose": _out.WriteLine(Pointer.Choose(words)); break;
                     case "call": _out.WriteLine(Call(words)); break;
+                    case "hand": _out.WriteLine(Hands.Move(words[0], new Vector3(ParseFloat(words[1]), ParseFloat(words[2]), ParseFloat(words[3])))); break;
+                    case "aim": _out.WriteLine(Hands.Aim(words[0], After(rest, 1))); break;
+                    case "grab": _out.WriteLine(Hands.Grab(words[0], words[1] == "down")); break;
                     default: _out.WriteLine($"unknown action '{verb}'. {Help}"); return true;
                 }
                 FrameRunner.RunSeconds(0.5f);
@@ -177,6 +181,15 @@ namespace Host
                 catch (TargetInvocationException e) { return $"{c.GetType().Name}.{w[1]} failed: {e.InnerException?.Message}"; }
                 if (r is System.Collections.IEnumerator routine && c is MonoBehaviour mb) mb.StartCoroutine(routine);
                 return $"called {c.GetType().Name}.{w[1]}" + (r != null && !(r is System.Collections.IEnumerator) ? $" -> {r}" : "");
+            }
+            // An Inspector field: set it, then OnValidate runs as it does after an edit in the Inspector.
+            foreach (var c in go.GetComponents<Component>())
+            {
+                var f = c.GetType().GetField(w[1], BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                if (f == null || w.Length != 3) continue;
+                f.SetValue(c, Convert.ChangeType(w[2], f.FieldType, CultureInfo.InvariantCulture));
+                c.GetType().GetMethod("OnValidate", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)?.Invoke(c, null);
+                return $"set {c.GetType().Name}.{w[1]} = {w[2]}";
             }
             throw new ArgumentException($"'{w[0]}' has no method {w[1]} taking {w.Length - 2} argument(s)");
         }

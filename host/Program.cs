@@ -9,7 +9,7 @@ namespace Host
     {
         public static int Main(string[] args)
         {
-            SceneBuilder.Build();
+            SceneBuilder.Build(lab: Array.IndexOf(args, "--lab") >= 0);
             FrameRunner.RunSeconds(1f);
             var actions = new Actions(Console.Out);
             string line;

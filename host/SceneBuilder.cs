@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.Json;
 using JALNORIO.SOLTETO;
 using PolyAndCode.UI;
 using SmartHydrogenRendering;
@@ -25,12 +26,14 @@ namespace Host
         /// <summary>The repository folder (the one holding 001_SOLTETO).</summary>
         public static string RepoRoot => _root ??= FindRoot();
 
-        /// <summary>Builds a fresh scene: every earlier object is destroyed first.</summary>
-        public static void Build()
+        /// <summary>Builds a fresh scene: every earlier object is destroyed first; `lab` loads the lab scene beside it.</summary>
+        public static void Build(bool lab = false)
         {
             FrameRunner.ResetWorld();
             ApplySettings();
-            new Scene().Create();
+            var scene = new Scene();
+            scene.Create();
+            if (lab) scene.CreateLab();
         }
 
         private static string FindRoot()
@@ -57,9 +60,16 @@ namespace Host
             Application.persistentDataPath = Application.temporaryCachePath;
             Directory.CreateDirectory(Application.temporaryCachePath);
 
+            // The input-actions asset shipped in Resources; XRI's input action manager enables its actions.
             var actions = ScriptableObject.CreateInstance<InputActionAsset>();
-            actions.AddAction("Custom XR Input", "ButtonGrab");
+            using (var json = JsonDocument.Parse(File.ReadAllText(Path.Combine(Application.dataPath, "Resources", "XRI Default Input Actions.inputactions"))))
+                foreach (var map in json.RootElement.GetProperty("maps").EnumerateArray())
+                    foreach (var action in map.GetProperty("actions").EnumerateArray())
+                        actions.AddAction(map.GetProperty("name").GetString(), action.GetProperty("name").GetString()).Enable();
             Resources.Register("XRI Default Input Actions", actions);
+            // The machine: two monitors side by side; display 0 is always on.
+            Display.displays = new[] { new Display(), new Display() };
+            Display.displays[0].Activate();
             var ribbon = new Material(Shader.Find("Particles/Standard Unlit")) { name = "RibbonMaterial" };
             Resources.Register("Ribbon/RibbonMaterial", ribbon);
         }
@@ -112,6 +122,12 @@ namespace Host
             var swapper = second.AddComponent<DisplaySwapper>();
             Set(swapper, "_cameraA", camera);
             Set(swapper, "_cameraB", secondCamera);
+            // The monitor camera follows the headset; displays from 1 on are switched on; clicks are logged per display.
+            second.AddComponent<CameraFollowMain>().sourceCamera = cam.transform;
+            second.AddComponent<MultiDisplayActivator>();
+            var clicks = second.AddComponent<MultiDisplayRaycaster>();
+            Set(clicks, "_cameraDisplay1", camera);
+            Set(clicks, "_cameraDisplay2", secondCamera);
             var rig = Root("XR Origin");
             var left = Controller(rig.transform, "Left Controller", new Vector3(-0.25f, 1.2f, -0.8f));
             var right = Controller(rig.transform, "Right Controller", new Vector3(0.25f, 1.2f, -0.8f));
@@ -184,6 +200,7 @@ namespace Host
             Manager<OutlineManager>(managers);
             Manager<FileIOWriter>(managers);
             Manager<InteractableStateManager>(managers);
+            Manager<CheckBondOrderTool>(managers);
             Manager<VibrationPlayer>(managers);
             var haptics = Manager<VRControllerHaptic>(managers);
             Set(haptics, "leftController", left);
@@ -291,6 +308,58 @@ namespace Host
             tools.SetActive(true);
             canvasGo.SetActive(true);
             path.SetActive(true);
+        }
+
+        // ---------- the lab scene (start option --lab) ----------
+
+        /// <summary>
+        /// Parts that would disturb the main scene, loaded beside it as Unity loads a scene additively:
+        /// the orbital isosurfaces, the test sphere, the reaction spawner (it polls its service) and
+        /// the two drag handles.
+        /// </summary>
+        public void CreateLab()
+        {
+            var lab = Root("Lab");
+            lab.transform.position = new Vector3(-1.5f, 1.3f, 1f);
+            // The orbital grid is in Å; shown at 1/50.
+            var orbital = Child(lab.transform, "Orbital");
+            orbital.transform.localPosition = new Vector3(0f, 0f, 1f);
+            orbital.transform.localScale = Vector3.one * 0.02f;
+            var cube = orbital.AddComponent<MarchingCube>();
+            cube.MaterialRed = new Material(Shader.Find("Standard")) { name = "Red", color = Color.red };
+            cube.MaterialBlue = new Material(Shader.Find("Standard")) { name = "Blue", color = Color.blue };
+            Child(lab.transform, "SurfacePlot").AddComponent<SurfacePlot>();
+            var reaction = Child(lab.transform, "DA_ReactionSpawner");
+            reaction.transform.localPosition = new Vector3(-4f, 0f, 4f);
+            reaction.AddComponent<DA_ReactionSpawner>();
+
+            var grab = Resources.Load<InputActionAsset>("XRI Default Input Actions").FindAction("Custom XR Input/ButtonGrab");
+            var boundary = LabSphere(lab.transform, "Boundary", Vector3.zero, 0.6f);
+            boundary.layer = LayerMask.NameToLayer("Ignore Raycast");
+            boundary.AddComponent<TransparencyController>();
+            var drag = LabSphere(lab.transform, "DragHandle", Vector3.zero, 0.1f).AddComponent<VRDragMove>();
+            drag.grabButtonReference = ScriptableObject.CreateInstance<InputActionReference>();
+            drag.grabButtonReference.Set(grab);
+            drag.boundary = boundary.GetComponent<SphereCollider>();
+
+            var path = Child(lab.transform, "PathLine").AddComponent<LineRenderer>();
+            var points = new[] { new Vector3(-0.8f, 1.6f, 1f), new Vector3(-0.4f, 1.6f, 1f), new Vector3(-0.4f, 2f, 1f) };
+            path.positionCount = points.Length;
+            path.SetPositions(points);
+            var onPath = LabSphere(lab.transform, "PathHandle", lab.transform.InverseTransformPoint(points[0]), 0.1f);
+            onPath.layer = LayerMask.NameToLayer("GrabbableObjects");
+            onPath.AddComponent<VRDragMoveOnLinePath>();
+            lab.SetActive(true);
+        }
+
+        private static GameObject LabSphere(Transform parent, string name, Vector3 local, float size)
+        {
+            var go = GameObject.CreatePrimitive(PrimitiveType.Sphere);
+            go.name = name;
+            go.transform.SetParent(parent, false);
+            go.transform.localPosition = local;
+            go.transform.localScale = Vector3.one * size;
+            return go;
         }
 
         // ---------- building blocks ----------

@@ -5,6 +5,7 @@ using System.Text;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using UnityEngine.XR.Interaction.Toolkit;
 
 namespace Host
 {
@@ -69,13 +70,39 @@ namespace Host
             }
             var r = go.GetComponent<Renderer>();
             if (r != null && !r.enabled) sb.Append(" [not drawn]");
+            if (r != null && r.sharedMaterial != null && r.sharedMaterial.color.a < 1f) sb.Append(" [alpha ").Append(F(r.sharedMaterial.color.a)).Append(']');
+            var cam = go.GetComponent<Camera>();
+            if (cam != null) sb.Append(" [camera on display ").Append(cam.targetDisplay).Append(']');
+            var grab = go.GetComponent<XRGrabInteractable>();
+            if (grab != null) sb.Append(grab.enabled ? " [grab enabled]" : " [grab disabled]");
             var lr = go.GetComponent<LineRenderer>();
             if (lr != null) sb.Append(" [line ").Append(lr.positionCount).Append(" points]");
             var mf = go.GetComponent<MeshFilter>();
             if (mf != null && mf.sharedMesh != null && mf.sharedMesh.vertexCount > 0 && go.GetComponent<Collider>() == null)
+            {
                 sb.Append(" [mesh ").Append(mf.sharedMesh.vertexCount).Append(" vertices]");
+                for (int i = 0; i < mf.sharedMesh.subMeshCount; i++) sb.Append(Part(mf.sharedMesh, i, r));
+            }
             return sb.ToString();
         }
+
+        /// <summary>One sub-mesh: the vertices it uses, its triangles, their box (mesh axes) and its material.</summary>
+        private static string Part(Mesh mesh, int sub, Renderer r)
+        {
+            int[] tris = mesh.GetTriangles(sub);
+            if (tris.Length == 0) return "";
+            var verts = mesh.vertices;
+            Vector3 min = verts[tris[0]], max = min;
+            foreach (int i in tris) { min = Vector3.Min(min, verts[i]); max = Vector3.Max(max, verts[i]); }
+            var sb = new StringBuilder(" [part ").Append(sub).Append(": ").Append(tris.Distinct().Count()).Append(" vertices, ")
+                .Append(tris.Length / 3).Append(" triangles, ").Append(V(min)).Append("..").Append(V(max));
+            var mats = r != null ? r.sharedMaterials : new Material[0];
+            if (sub < mats.Length && mats[sub] != null)
+                sb.Append(", ").Append(mats[sub].shader.name).Append(' ').Append(V(new Vector3(mats[sub].color.r, mats[sub].color.g, mats[sub].color.b)));
+            return sb.Append(']').ToString();
+        }
+
+        private static string V(Vector3 v) => "(" + F(v.x) + ", " + F(v.y) + ", " + F(v.z) + ")";
 
         private static string F(float v) => v.ToString("0.###", CultureInfo.InvariantCulture);
     }
