@@ -364,7 +364,7 @@ namespace Host
         /// <summary>
         /// Parts that would disturb the main scene, loaded beside it as Unity loads a scene additively:
         /// the orbital isosurfaces, the test sphere, the reaction spawner (it polls its service) and
-        /// the two drag handles.
+        /// the two drag handles (the path handle rides the main scene's PathLine).
         /// </summary>
         public void CreateLab()
         {
@@ -391,11 +391,9 @@ namespace Host
             drag.grabButtonReference.Set(grab);
             drag.boundary = boundary.GetComponent<SphereCollider>();
 
-            var path = Child(lab.transform, "PathLine").AddComponent<LineRenderer>();
-            var points = new[] { new Vector3(-0.8f, 1.6f, 1f), new Vector3(-0.4f, 1.6f, 1f), new Vector3(-0.4f, 2f, 1f) };
-            path.positionCount = points.Length;
-            path.SetPositions(points);
-            var onPath = LabSphere(lab.transform, "PathHandle", lab.transform.InverseTransformPoint(points[0]), 0.1f);
+            // The path handle rides the main scene's reaction path ("PathLine", drawn by LineConnect).
+            var start = Actions.Find("Reaction Path/Point 0").transform.position;
+            var onPath = LabSphere(lab.transform, "PathHandle", lab.transform.InverseTransformPoint(start), 0.1f);
             onPath.layer = LayerMask.NameToLayer("GrabbableObjects");
             onPath.AddComponent<VRDragMoveOnLinePath>();
             lab.SetActive(true);

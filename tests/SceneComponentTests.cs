@@ -35,6 +35,9 @@ namespace Tests
             return log.ToString();
         }
 
+        static float DistanceToSegment(Vector3 a, Vector3 b, Vector3 p) =>
+            Vector3.Distance(p, a + (b - a) * Mathf.Clamp01(Vector3.Dot(p - a, b - a) / (b - a).sqrMagnitude));
+
         static float Reach(Mesh mesh, int part) => mesh.GetTriangles(part).Max(i => Math.Abs(mesh.vertices[i].y));
 
         [Fact]
@@ -104,11 +107,15 @@ namespace Tests
             Run.Do("aim right DragHandle", "grab right down", "hand right 1.25 1.2 -0.8", "grab right up");
             Near(new Vector3(0.3f, 0f, 0f), Find("DragHandle").localPosition);
 
-            // 0.3 m along the path's first segment; a second grab by the other hand does not move it.
-            Run.Do("aim left PathHandle", "grab left down", "hand left 0.05 1.2 -0.8", "grab left up");
-            Near(new Vector3(-0.5f, 1.6f, 1f), Find("PathHandle").position);
+            // Dragged up the reaction path's curve, it stays on the curve; a second grab by the other
+            // hand does not move it.
+            Run.Do("aim left PathHandle", "grab left down", "hand left -0.25 1.35 -0.8", "grab left up");
+            var dragged = Find("PathHandle").position;
+            var line = Find("PathLine").GetComponent<LineRenderer>();
+            Assert.True(dragged.x > -0.58f, dragged.ToString());
+            Assert.True(Enumerable.Range(0, line.positionCount - 1).Min(i => DistanceToSegment(line.GetPosition(i), line.GetPosition(i + 1), dragged)) < 1e-3f);
             Run.Do("aim right PathHandle", "grab right down", "wait 0.5", "grab right up");
-            Near(new Vector3(-0.5f, 1.6f, 1f), Find("PathHandle").position);
+            Near(dragged, Find("PathHandle").position);
         }
 
         [Fact]
