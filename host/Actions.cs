@@ -19,7 +19,7 @@ namespace Host
         public Actions(TextWriter output) { _out = output; }
 
         public const string Help = "click NAME | toggle NAME on|off | slide NAME VALUE | select NAME INDEX | type NAME TEXT | submit NAME TEXT | " +
-            "pick ATOMID | key KEY | mouse X Y | mouse down|up [BUTTON] | xr BUTTON | keyboard TEXT | choose PATH... | call NAME METHOD [ARGS...] | wait SECONDS | show [NAME] | quit";
+            "pick ATOMID|A-B | key KEY | mouse X Y | mouse down|up [BUTTON] | xr BUTTON | keyboard TEXT | choose PATH... | call NAME METHOD [ARGS...] | wait SECONDS | show [NAME] | quit";
 
         /// <summary>Runs one typed action; false when the user quits.</summary>
         public bool Execute(string line)
@@ -50,7 +50,11 @@ namespace Host
                         break;
                     case "type": Field(words[0]).HostType(After(rest, 1)); _out.WriteLine($"typed into {words[0]}"); break;
                     case "submit": Field(words[0]).HostSubmit(After(rest, 1)); _out.WriteLine($"submitted {words[0]}"); break;
-                    case "pick": _out.WriteLine(Pointer.Pick(int.Parse(words[0], CultureInfo.InvariantCulture))); break;
+                    case "pick":
+                        var ids = words[0].Split('-');
+                        _out.WriteLine(ids.Length == 2 ? Pointer.PickBond(int.Parse(ids[0], CultureInfo.InvariantCulture), int.Parse(ids[1], CultureInfo.InvariantCulture))
+                            : Pointer.Pick(int.Parse(words[0], CultureInfo.InvariantCulture)));
+                        break;
                     case "key": Input.HostKey(Enum.Parse<KeyCode>(words[0], true)); _out.WriteLine($"key {words[0]}"); break;
                     case "mouse": _out.WriteLine(Mouse(words)); break;
                     case "xr": _out.WriteLine(Pointer.XrButton(words[0])); break;

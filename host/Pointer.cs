@@ -18,17 +18,34 @@ namespace Host
             var data = reader.MoleculeDatas[reader.ActiveMoleculeIndex];
             if (data.atomIndexToObject == null || !data.atomIndexToObject.TryGetValue(atomId, out var atom) || atom == null)
                 return $"molecule {reader.ActiveMoleculeIndex + 1} has no atom {atomId}";
+            AimAndPull(atom.transform.position);
+            return $"picked {atom.name}";
+        }
+
+        /// <summary>Aims the right controller's ray at the middle of the bond between two atoms and pulls the trigger.</summary>
+        public static string PickBond(int atomA, int atomB)
+        {
+            var reader = FileIOReader.Instance;
+            var data = reader.MoleculeDatas[reader.ActiveMoleculeIndex];
+            if (data.atomIndexToObject == null || !data.atomIndexToObject.TryGetValue(atomA, out var a) || a == null
+                || !data.atomIndexToObject.TryGetValue(atomB, out var b) || b == null)
+                return $"molecule {reader.ActiveMoleculeIndex + 1} has no atoms {atomA} and {atomB}";
+            AimAndPull((a.transform.position + b.transform.position) * 0.5f);
+            return $"picked the bond {a.name}-{b.name}";
+        }
+
+        private static void AimAndPull(Vector3 target)
+        {
             var hand = Actions.Find("Right Controller");
             var ray = hand.GetComponent<XRRayInteractor>();
             var controller = hand.GetComponent<ActionBasedController>();
-            ray.rayOriginTransform.LookAt(atom.transform.position);
+            ray.rayOriginTransform.LookAt(target);
             FrameRunner.Step();
             var trigger = controller.activateAction.action;
             trigger.HostPress(1f);
             FrameRunner.Step();
             trigger.HostRelease();
             FrameRunner.Step();
-            return $"picked {atom.name}";
         }
 
         public static string XrButton(string usage)

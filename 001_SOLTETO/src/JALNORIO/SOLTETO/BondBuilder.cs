@@ -155,6 +155,8 @@ namespace JALNORIO.SOLTETO
                 bm.indexInGroup = i;
                 bm.sideDir = defaultSideDir;
                 bm.hasSideDir = true;
+                // The ray tells a bond from an atom by this ISelectable (RaycastDetector.TrySelectAtom).
+                if (bond.GetComponent<BondSelectable>() == null) bond.AddComponent<BondSelectable>();
 
                 float offsetMultiplier = 0f;
                 if (numCylinders == 2) offsetMultiplier = (i == 0) ? -offsetDist * 0.5f : offsetDist * 0.5f;
