@@ -158,6 +158,9 @@ namespace Host
                 prefabs.Add(new AtomsManager.AtomPrefab { name = el, prefab = AtomPrefab(el) });
             var bondPrefab = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
             bondPrefab.name = "Bond";
+            // Measuring: the controller ray hits bond cylinders on "AtomSelectable", and a selected bond shows its outline.
+            bondPrefab.layer = LayerMask.NameToLayer("AtomSelectable");
+            bondPrefab.AddComponent<Outline>();
             PrefabStore.Add(bondPrefab);
             var textPrefab = PrefabStore.Add(LabelObject("DistanceText"));
             var bondTextPrefab = PrefabStore.Add(LabelObject("BondText"));
