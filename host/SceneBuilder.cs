@@ -232,7 +232,7 @@ namespace Host
             Set(ui, "_uiCanvasGroup", canvasGroup);
             ui.atomsGroup = new[] { configs[0].atomsParentRoots.transform, configs[1].atomsParentRoots.transform };
             var graph = Ui<DistanceGraph2D>();
-            Set(graph, "labelPrefab", PrefabStore.Add(LabelObject("GraphLabel")).GetComponentInChildren<TextMeshProUGUI>());
+            Set(graph, "labelPrefab", PrefabStore.Add(LabelObject("GraphLabel")).GetComponentInChildren<TextMeshProUGUI>(true));
             Set(reader, "distanceGraph", graph);
             var viewer = Ui<ChiralCenterViewer>();
             Set(viewer, "targetCamera", camera);
@@ -377,6 +377,8 @@ namespace Host
         {
             var go = new GameObject(name, typeof(RectTransform));
             go.AddComponent<Image>();
+            // The automatic dihedral row is clicked as a whole (AutoDihedralItemCell.Awake takes the row's Button).
+            if (cellType == typeof(AutoDihedralItemCell)) go.AddComponent<Button>();
             var c = go.AddComponent(cellType);
             if (CellsWithSetButton.Contains(cellType)) MakeUi(typeof(Button), "_buttonSetBondType", go.transform);
             AutoFill(c, go.transform, false);
