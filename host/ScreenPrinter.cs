@@ -67,6 +67,11 @@ namespace Host
                 for (int i = 0; i < dd.options.Count; i++) sb.Append(i == 0 ? ": " : " | ").Append(i == dd.value ? "*" : "").Append(dd.options[i].text);
                 sb.Append(']');
             }
+            var image = go.GetComponent<Image>();
+            // A translucent image over a row is its highlight; opaque and invisible ones are not shown.
+            if (image != null && image.color.a > 0f && image.color.a < 1f) sb.Append(" [tint ").Append(F(image.color.r)).Append(',').Append(F(image.color.g)).Append(',').Append(F(image.color.b)).Append(',').Append(F(image.color.a)).Append(']');
+            var outline = go.GetComponent<Outline>();
+            if (outline != null && outline.enabled) sb.Append(" [outlined]");
             var r = go.GetComponent<Renderer>();
             if (r != null && !r.enabled) sb.Append(" [not drawn]");
             var lr = go.GetComponent<LineRenderer>();
