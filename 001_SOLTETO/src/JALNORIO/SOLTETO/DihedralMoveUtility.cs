@@ -34,7 +34,11 @@ namespace JALNORIO.SOLTETO
             Vector3 posC = objC.transform.localPosition;
             Vector3 posD = objD.transform.localPosition;
 
-            float currentAngle = DihedralAngleCalculator.DihedralDegrees(posA, posB, posC, posD);
+            // Measured on chemical axes, as the dihedral list and tool measure it: the y-z swap
+            // mirrors the scene and flips the sign, and the rotation below is meant for that sign.
+            AtomsManager atoms = AtomsManager.Instance;
+            float currentAngle = DihedralAngleCalculator.DihedralDegrees(
+                atoms.UnityToChemical(posA), atoms.UnityToChemical(posB), atoms.UnityToChemical(posC), atoms.UnityToChemical(posD));
             // Not wrapped into ±180, e.g. current 170 to target -170 rotates by -340, landing at
             // the same angle as +20.
             float deltaAngle = targetAngle - currentAngle;
