@@ -19,6 +19,9 @@ namespace JALNORIO.SOLTETO
 
         // 每条角度测量单独一个 "AngleVisual_i" 父节点，方便统一删除
         private readonly List<GameObject> _angleVisualRoots = new List<GameObject>();
+        // Names come from a running counter: the list shrinks on removal, and a name taken from
+        // its count would repeat a live root's name, which DestroyAngleVisualByName looks up.
+        private int _angleVisualCounter;
 
         // 角度可视化参数
         private float angleLineWidth = 0.006f;
@@ -282,7 +285,7 @@ namespace JALNORIO.SOLTETO
             Transform mainTransform = bObj.transform.root;
 
             // 1. 生成一个统一的父节点，方便 DestroyAngleVisualByName 一次性回收
-            GameObject root = new GameObject($"AngleVisual_{_angleVisualRoots.Count + 1}");
+            GameObject root = new GameObject($"AngleVisual_{++_angleVisualCounter}");
             root.transform.SetParent(mainTransform, false);
             _angleVisualRoots.Add(root);
 
