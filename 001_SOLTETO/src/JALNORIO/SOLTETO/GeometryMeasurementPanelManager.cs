@@ -198,9 +198,8 @@ namespace JALNORIO.SOLTETO
             DistanceInfo info = list[idx];
             if (info.textObj != null)
             {
-                // Text is returned under the active molecule index, not moleculeListIndex, so
-                // removing from the inactive molecule's list returns it under the other index.
-                DistanceTextPoolManager.Instance.ReturnDistanceText(info.textObj, FileIOReader.Instance.ActiveMoleculeIndex);
+                // The pool is keyed by the 1-based molecule number the label was taken with.
+                DistanceTextPoolManager.Instance.ReturnDistanceText(info.textObj, info.moleculeIndex + 1);
                 info.textObj = null;
             }
             if (info.line != null)
@@ -257,7 +256,7 @@ namespace JALNORIO.SOLTETO
             AngleInfo info = list[idx];
             if (info.textObj != null)
             {
-                DistanceTextPoolManager.Instance.ReturnDistanceText(info.textObj, FileIOReader.Instance.ActiveMoleculeIndex);
+                DistanceTextPoolManager.Instance.ReturnDistanceText(info.textObj, info.moleculeIndex + 1);
                 info.textObj = null;
             }
             if (info.line != null)
@@ -326,7 +325,7 @@ namespace JALNORIO.SOLTETO
             DihedralInfo info = list[idx];
             if (info.textObj != null)
             {
-                DistanceTextPoolManager.Instance.ReturnDistanceText(info.textObj, FileIOReader.Instance.ActiveMoleculeIndex);
+                DistanceTextPoolManager.Instance.ReturnDistanceText(info.textObj, info.moleculeIndex + 1);
                 info.textObj = null;
             }
             if (info.line != null)
@@ -336,6 +335,9 @@ namespace JALNORIO.SOLTETO
             }
 
             list.RemoveAt(idx);
+            // The tool forgets the record too, as for distances and angles, so the same four atoms
+            // can be measured again and lose their measured highlight.
+            RaycastDetector.Instance?.dihedralTool.ActiveDihedrals.Remove(info);
 
             // When user removes a dihedral entry from the info panel, destroy the
             // shared/visual dihedral planes if this was the last dihedral.
@@ -559,8 +561,9 @@ namespace JALNORIO.SOLTETO
         }
 
         /// <summary>
-        /// Clear the distance info list for the specified molecule index (0 or 1),
-        /// returning pooled texts/lines and disabling outlines of atoms no longer measured.
+        /// Clear the measurement lists for the specified molecule index (0 or 1), returning pooled
+        /// texts/lines and disabling outlines of atoms no longer measured. Angle and dihedral rows
+        /// go too: the tools have already removed their labels and visuals.
         /// </summary>
         public void ClearAllForMolecule(int moleculeListIndex)
         {
@@ -568,11 +571,19 @@ namespace JALNORIO.SOLTETO
             {
                 ClearDistanceList(0, _distanceInfoList_1);
                 SafeReloadOrMark(_distanceRecyclableScrollRect_1, ref _pendingReloadDistance1);
+                _angleInfoList_1.Clear();
+                SafeReloadOrMark(_angleRecyclableScrollRect_1, ref _pendingReloadAngle1);
+                _dihedralInfoList_1.Clear();
+                SafeReloadOrMark(_dihedralRecyclableScrollRect_1, ref _pendingReloadDihedral1);
             }
             else
             {
                 ClearDistanceList(1, _distanceInfoList_2);
                 SafeReloadOrMark(_distanceRecyclableScrollRect_2, ref _pendingReloadDistance2);
+                _angleInfoList_2.Clear();
+                SafeReloadOrMark(_angleRecyclableScrollRect_2, ref _pendingReloadAngle2);
+                _dihedralInfoList_2.Clear();
+                SafeReloadOrMark(_dihedralRecyclableScrollRect_2, ref _pendingReloadDihedral2);
             }
         }
 
