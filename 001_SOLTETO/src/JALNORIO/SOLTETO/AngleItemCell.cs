@@ -179,10 +179,8 @@ namespace JALNORIO.SOLTETO
             // 你目前是 0~180 限制
             newAngleValue = Mathf.Clamp(newAngleValue, 0f, 180f);
 
-            // Uses the active molecule, falling back to 0 when no reader exists, not the molecule
-            // stored in the angle data.
-            int moleculeIndex =
-                FileIOReader.Instance != null ? FileIOReader.Instance.ActiveMoleculeIndex : 0;
+            // The molecule stored in the angle data, so a molecule-2 row moves molecule 2's atoms.
+            int moleculeIndex = _data.moleculeIndex;
 
             // Each atom object must carry an AtomInfo component.
             int atomAID = atomA.GetComponent<AtomInfo>().AtomID;

@@ -303,7 +303,8 @@ namespace JALNORIO.SOLTETO
                 return;
             }
 
-            int moleculeIndex = FileIOReader.Instance.ActiveMoleculeIndex;
+            // The row's own molecule: a molecule-2 row moves molecule 2's atoms whichever is active.
+            int moleculeIndex = _data.moleculeIndex;
             int atomIDInMolecule1 = atomInfoA.AtomID;
             int atomIDInMolecule2 = atomInfoB.AtomID;
 

@@ -231,15 +231,13 @@ namespace JALNORIO.SOLTETO
                 : atomB.name + "-" + atomA.name;
 
             // 優先使用當前分子的 bond list
-            foreach (var bondList in BondManager.Instance.currentBondTypeList)
+            // Only the active molecule's list is searched, since both molecules name their atoms
+            // alike; with no match the bond type stays 0.
+            var found = BondManager.Instance.currentBondTypeList[FileIOReader.Instance.ActiveMoleculeIndex]
+                .FirstOrDefault(be => be.bondPair == bondKey);
+            if (found != null)
             {
-                // The first list holding the key wins; with no match the bond type stays 0.
-                var found = bondList.FirstOrDefault(be => be.bondPair == bondKey);
-                if (found != null)
-                {
-                    value = found.type;
-                    break;
-                }
+                value = found.type;
             }
 
             var info = new DistanceInfo
