@@ -421,17 +421,19 @@ namespace JALNORIO.SOLTETO
             // 3. 若為 0，則只移除顯示，不重建
             if (newBondCount <= 0)
             {
-                // Mathf.RoundToInt rounds halves to even: 0.4 and 0.5 give 0, 1.5 gives 2, 2.5
-                // gives 2. A type of 0.4 therefore hides the bond while its data keeps 0.4.
+                // Mathf.RoundToInt rounds halves to even: 0.4 and 0.5 give 0. A type of 0.4
+                // therefore hides the bond while its data keeps 0.4.
                 FileIOReader.Instance.RequestBondUpdate();
                 return;
             }
 
             // 4. 重建新 bond
+            // The order itself goes to the builder, which draws 1.5 as one solid and one dashed
+            // cylinder.
             List<GameObject> newBonds = BondBuilder.CreateBonds(
                 objA.transform.localPosition,
                 objB.transform.localPosition,
-                newBondCount,
+                newBondType,
                 objA,
                 objB,
                 bondsRoot.transform,
