@@ -196,8 +196,8 @@ namespace JALNORIO.SOLTETO
             bool ok = AngleMoveUtility.TryApplyAngleChangeByRotatingCSide(molecule, atomA, atomB, atomC, targetAngle, bendDirection);
             if (!ok) return false;
 
-            // Update bond transforms
-            BondBuilder.UpdateAllBondTransforms(moleculeIndex, 1f, 1f);
+            // Update bond transforms, with the molecule scales the offsets of multiple bonds need
+            BondBuilder.UpdateAllBondTransforms(moleculeIndex, FileIOReader.Instance.MoleculeDatas[0].scale, FileIOReader.Instance.MoleculeDatas[1].scale);
 
             // The value stored here is replaced straight after, because RebuildFromMolecule
             // recomputes the whole list from the molecule.

@@ -275,7 +275,7 @@ namespace JALNORIO.SOLTETO
             }
 
             // Bonds follow the moved atoms before the stored value changes.
-            BondBuilder.UpdateAllBondTransforms(moleculeIndex, 1f, 1f);
+            BondBuilder.UpdateAllBondTransforms(moleculeIndex, FileIOReader.Instance.MoleculeDatas[0].scale, FileIOReader.Instance.MoleculeDatas[1].scale);
             // Unlike the angle path there is no rebuild; only the matching entry changes, and it
             // receives targetAngle rather than a value measured from the model.
             UpdateStoredDihedralValue(moleculeIndex, atomA, atomB, atomC, atomD, targetAngle);
