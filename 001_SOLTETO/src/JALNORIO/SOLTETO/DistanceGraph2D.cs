@@ -779,14 +779,14 @@ namespace JALNORIO.SOLTETO
             }
 
             // Example: span=10 with maxCount=11 gives roughStep=1, pow10=1 and niceStep=1. span=7
-            // gives roughStep 0.7, pow10 0.1, and none of 0.1,0.2,0.25,0.5 fits, so niceStep falls
-            // back to 0.1.
+            // gives roughStep 0.7, pow10 0.1, and of 0.1,0.2,0.25,0.5,1 only 1 fits, so niceStep
+            // is 1.
             double roughStep = span / System.Math.Max(2, maxCount - 1);
             double pow10 = System.Math.Pow(10, System.Math.Floor(System.Math.Log10(roughStep)));
-            double[] steps = { 1 * pow10, 2 * pow10, 2.5 * pow10, 5 * pow10 };
+            double[] steps = { 1 * pow10, 2 * pow10, 2.5 * pow10, 5 * pow10, 10 * pow10 };
             niceStep = steps[0];
-            // Picks the smallest of 1, 2, 2.5 or 5 times pow10 that is at least roughStep. If none
-            // fits, it keeps 1×pow10, which gives more ticks than requested.
+            // Picks the smallest of 1, 2, 2.5, 5 or 10 times pow10 that is at least roughStep;
+            // 10×pow10 always fits, since roughStep is below it.
             foreach (var s in steps) { if (roughStep <= s) { niceStep = s; break; } }
 
             // Start and end are snapped outward to step multiples. The loop then keeps only values
