@@ -159,6 +159,12 @@ namespace Tests
             Assert.Equal(new Color(1f, 0.9f, 0.2f, 1f), pixels[106 * 800 + 400]);
             Assert.Equal(new Color(0.8f, 0.8f, 0.8f, 1f), pixels[340 * 800 + 300]);
             Assert.Equal(new Color(0.8f, 0.8f, 0.8f, 1f), pixels[240 * 800 + 700]);
+
+            // Seven seconds get whole-second time ticks, not 71 ticks 0.1 apart.
+            Load(Path.Combine(SceneBuilder.RepoRoot, "tests", "data", "two_atoms_7s.xyz"));
+            Run.Do("pick 1", "pick 2");
+            labels = Actions.Find("DistanceGraph2D/labelRoot").GetComponentsInChildren<TMP_Text>().Select(t => t.text);
+            Assert.Equal("1 2 0 1 2 3 0 1 2 3 4 5 6 7", string.Join(" ", labels));
         }
 
         [Fact]
