@@ -14,7 +14,7 @@ namespace JALNORIO.SOLTETO
 
         public void OnHoverEnter()
         {
-            // Looked up lazily, as in AtomInfo, because the pool adds the components after this one.
+            // Looked up lazily, as in AtomInfo.
             if (_outline == null) _outline = GetComponent<Outline>();
 
             if (_outline != null) _outline.enabled = true;
