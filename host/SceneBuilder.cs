@@ -174,6 +174,9 @@ namespace Host
                 prefabs.Add(new AtomsManager.AtomPrefab { name = el, prefab = AtomPrefab(el) });
             var bondPrefab = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
             bondPrefab.name = "Bond";
+            // Measuring: the controller ray hits bond cylinders on "AtomSelectable", and a selected bond shows its outline.
+            bondPrefab.layer = LayerMask.NameToLayer("AtomSelectable");
+            bondPrefab.AddComponent<Outline>();
             PrefabStore.Add(bondPrefab);
             var textPrefab = PrefabStore.Add(LabelObject("DistanceText"));
             var bondTextPrefab = PrefabStore.Add(LabelObject("BondText"));
@@ -249,7 +252,7 @@ namespace Host
             ui._dropDownUISymmetryOrder.SetValueWithoutNotify(1);
             ui.atomsGroup = new[] { configs[0].atomsParentRoots.transform, configs[1].atomsParentRoots.transform };
             var graph = Ui<DistanceGraph2D>();
-            Set(graph, "labelPrefab", PrefabStore.Add(LabelObject("GraphLabel")).GetComponentInChildren<TextMeshProUGUI>());
+            Set(graph, "labelPrefab", PrefabStore.Add(LabelObject("GraphLabel")).GetComponentInChildren<TextMeshProUGUI>(true));
             Set(reader, "distanceGraph", graph);
             var viewer = Ui<ChiralCenterViewer>();
             Set(viewer, "targetCamera", camera);
@@ -490,6 +493,8 @@ namespace Host
         {
             var go = new GameObject(name, typeof(RectTransform));
             go.AddComponent<Image>();
+            // The automatic dihedral row is clicked as a whole (AutoDihedralItemCell.Awake takes the row's Button).
+            if (cellType == typeof(AutoDihedralItemCell)) go.AddComponent<Button>();
             var c = go.AddComponent(cellType);
             if (CellsWithSetButton.Contains(cellType)) MakeUi(typeof(Button), "_buttonSetBondType", go.transform);
             AutoFill(c, go.transform, false);
