@@ -14,10 +14,8 @@ namespace Host
         /// <summary>Aims the right controller's ray at an atom of the active molecule and pulls the trigger.</summary>
         public static string Pick(int atomId)
         {
-            var reader = FileIOReader.Instance;
-            var data = reader.MoleculeDatas[reader.ActiveMoleculeIndex];
-            if (data.atomIndexToObject == null || !data.atomIndexToObject.TryGetValue(atomId, out var atom) || atom == null)
-                return $"molecule {reader.ActiveMoleculeIndex + 1} has no atom {atomId}";
+            var atom = ActiveAtom(atomId);
+            if (atom == null) return $"molecule {FileIOReader.Instance.ActiveMoleculeIndex + 1} has no atom {atomId}";
             AimAndPull(atom.transform.position);
             return $"picked {atom.name}";
         }
@@ -25,13 +23,18 @@ namespace Host
         /// <summary>Aims the right controller's ray at the middle of the bond between two atoms and pulls the trigger.</summary>
         public static string PickBond(int atomA, int atomB)
         {
-            var reader = FileIOReader.Instance;
-            var data = reader.MoleculeDatas[reader.ActiveMoleculeIndex];
-            if (data.atomIndexToObject == null || !data.atomIndexToObject.TryGetValue(atomA, out var a) || a == null
-                || !data.atomIndexToObject.TryGetValue(atomB, out var b) || b == null)
-                return $"molecule {reader.ActiveMoleculeIndex + 1} has no atoms {atomA} and {atomB}";
+            GameObject a = ActiveAtom(atomA), b = ActiveAtom(atomB);
+            if (a == null || b == null) return $"molecule {FileIOReader.Instance.ActiveMoleculeIndex + 1} has no atoms {atomA} and {atomB}";
             AimAndPull((a.transform.position + b.transform.position) * 0.5f);
             return $"picked the bond {a.name}-{b.name}";
+        }
+
+        /// <summary>The active molecule's atom with that ID, or null.</summary>
+        private static GameObject ActiveAtom(int atomId)
+        {
+            var reader = FileIOReader.Instance;
+            var map = reader.MoleculeDatas[reader.ActiveMoleculeIndex].atomIndexToObject;
+            return map != null && map.TryGetValue(atomId, out var atom) && atom != null ? atom : null;
         }
 
         private static void AimAndPull(Vector3 target)

@@ -287,7 +287,7 @@ namespace Host
             var chat = Ui<ChatMessageDataSource>();
             Set(Ui<CommandBlock>(), "messageDataSource", chat);
             Ui<FileBrowserManager>();
-            // Save and console (issue 19): each window holds its controls, and each symmetry
+            // Save and console: each window holds its controls, and each symmetry
             // example tab holds its file list over StreamingAssets/Symmetry/<folder>.
             foreach (var (control, window) in new (Component, GameObject)[] {
                 (ui.inputfieldFilename, ui.saveFilesUI), (ui._buttonConfirmXYZFile, ui.saveFilesUI), (ui._buttonCancelSaveXYZFile, ui.saveFilesUI),

@@ -37,7 +37,7 @@ namespace Host
             if (t.localScale != Vector3.one) sb.Append(" scale ").Append(F(t.localScale.x));
             // The turn from identity, 0..180 degrees about an axis (a full turn shows none).
             var q = t.localRotation.w < 0f ? new Quaternion(-t.localRotation.x, -t.localRotation.y, -t.localRotation.z, -t.localRotation.w) : t.localRotation;
-            if (q != Quaternion.identity) { q.ToAngleAxis(out float a, out Vector3 ax); sb.Append(" rot ").Append(F(a)).Append(" about (").Append(F(ax.x)).Append(", ").Append(F(ax.y)).Append(", ").Append(F(ax.z)).Append(')'); }
+            if (q != Quaternion.identity) { q.ToAngleAxis(out float a, out Vector3 ax); sb.Append(" rot ").Append(F(a)).Append(" about ").Append(V(ax)); }
             sb.Append(Describe(go)).Append('\n');
             for (int i = 0; i < t.childCount; i++)
             {
@@ -71,9 +71,6 @@ namespace Host
                 for (int i = 0; i < dd.options.Count; i++) sb.Append(i == 0 ? ": " : " | ").Append(i == dd.value ? "*" : "").Append(dd.options[i].text);
                 sb.Append(']');
             }
-            var image = go.GetComponent<Image>();
-            // A translucent image over a row is its highlight; opaque and invisible ones are not shown.
-            if (image != null && image.color.a > 0f && image.color.a < 1f) sb.Append(" [tint ").Append(F(image.color.r)).Append(',').Append(F(image.color.g)).Append(',').Append(F(image.color.b)).Append(',').Append(F(image.color.a)).Append(']');
             var outline = go.GetComponent<Outline>();
             if (outline != null && outline.enabled) sb.Append(" [outlined]");
             var r = go.GetComponent<Renderer>();
@@ -86,8 +83,10 @@ namespace Host
             var lr = go.GetComponent<LineRenderer>();
             if (lr != null) sb.Append(" [line ").Append(lr.positionCount).Append(" points]");
             var graphic = go.GetComponent<Graphic>();
+            // Tab colours, and a row highlight's translucent tint (its alpha follows).
             if (graphic != null && graphic.color != Color.white)
-                sb.Append(" [colour ").Append(F(graphic.color.r)).Append(' ').Append(F(graphic.color.g)).Append(' ').Append(F(graphic.color.b)).Append(']');
+                sb.Append(" [colour ").Append(F(graphic.color.r)).Append(' ').Append(F(graphic.color.g)).Append(' ').Append(F(graphic.color.b))
+                    .Append(graphic.color.a < 1f ? " " + F(graphic.color.a) : "").Append(']');
             var hand = go.GetComponent<UnityEngine.XR.Interaction.Toolkit.XRBaseController>();
             if (hand != null && hand.LastHapticImpulse.HasValue)
                 sb.Append(" [haptic ").Append(F(hand.LastHapticImpulse.Value.amplitude)).Append(" for ").Append(F(hand.LastHapticImpulse.Value.duration)).Append(" s]");

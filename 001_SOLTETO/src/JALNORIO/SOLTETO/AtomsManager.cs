@@ -260,7 +260,7 @@ namespace JALNORIO.SOLTETO
             md.atomIndexToObject?.Remove(atomIndex);
             // The atom's bonds go with it: their cylinders back to the pool, their types out of
             // the data.
-            foreach (var pair in md.bondObjects.Keys.Concat(md.BondTypesView.Keys).Where(k => k.Item1 == atomIndex || k.Item2 == atomIndex).ToList())
+            foreach (var pair in md.bondObjects.Keys.Concat(md.BondTypesView.Keys).Where(k => k.Item1 == atomIndex || k.Item2 == atomIndex).Distinct().ToList())
                 BondManager.Instance.RemoveVisualAndDictIfExists(mol, pair, null);
             if (target != null && md.atomToBondParent != null)
             {
