@@ -47,6 +47,23 @@ namespace Tests
         }
 
         [Fact]
+        public void SaveRenumberingOfSeveralSwapsKeepsEveryBond()
+        {
+            Run.Start();
+            string saved = Path.GetFullPath("C:/Users/user/Documents/DefaultXYZFile/fc_swaps.xyz");
+            // The same ethylene in two atom orders: molecule 1 C C H H H H with stated single bonds, molecule 2 H C H C H H.
+            Run.Do("toggle _toggleSwitchMolecule_2 on", "wait 1");
+            Run.Load(Path.Combine(Host.SceneBuilder.RepoRoot, "tests", "data", "eth_perm.xyz"));
+            Run.Do("toggle _toggleSwitchMolecule_1 on");
+            Run.Load(Path.Combine(Host.SceneBuilder.RepoRoot, "tests", "data", "eth_tag.xyz"));
+            Run.Do("click _buttonSaveAsXYZFile", "type inputfieldFilename fc_swaps", "click _buttonConfirmXYZFile");
+            static string[] Bonds(string file) => File.ReadAllLines(file).SkipWhile(l => l != ":BOND").Skip(1).OrderBy(l => l).ToArray();
+            Assert.Equal(new[] { "1\t2\t1", "2\t4\t1", "2\t5\t1", "3\t4\t1", "4\t6\t1" }, Bonds(saved));
+            // The C-C is stated single while its length reads double.
+            Assert.Equal(new[] { "2\t4\t1" }, Bonds(saved.Replace(".xyz", "_mark.xyz")));
+        }
+
+        [Fact]
         public void SaveWithMoleculeTwoActiveWritesMoleculeOneAndLeavesTwoAlone()
         {
             Run.Start();
@@ -91,13 +108,17 @@ namespace Tests
             Run.Start();
             Run.Load("methane_P-4.cif");
             Run.Do("click _buttonOpen2DCommandBlockWindow");
-            Console("1 (1,0,0)", "4 (0,0,0)");
+            Console("1 (1,0,0)", "0 (0,0,0)", "4 (0,0,0)");
             // -x,-y,z maps C (1/2,1/2,1/2) and H (0.626,0.626,0.626) into the home cell; (1,0,0) adds a = 5 Å.
+            // The identity's images land on filled sites, so it adds nothing.
             var added = Run.Atoms().Skip(5).Select(a => a.localPosition).ToArray();
             Assert.Equal(2, added.Length);
             Near(new Vector3(7.5f, 2.5f, 2.5f), added[0]);
             Near(new Vector3(6.8707f, 3.1293f, 1.8707f), added[1]);
-            Assert.EndsWith("[Done] Applied symmetry matrix 1 with offset (1, 0, 0)\n: 4 (0,0,0)\n[Error] Symmetry matrix 4 not found. Load a CIF file first.", Chat());
+            Assert.EndsWith("[Done] Applied symmetry matrix 1 with offset (1, 0, 0)\n: 0 (0,0,0)\n[Done] Applied symmetry matrix 0 with offset (0, 0, 0)\n: 4 (0,0,0)\n[Error] Symmetry matrix 4 not found. Load a CIF file first.", Chat());
+            // A new load starts from an empty record of filled sites.
+            Run.Load("methane_P-4.cif");
+            Assert.Equal(5, Run.Atoms().Count);
         }
 
         [Fact]

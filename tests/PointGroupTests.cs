@@ -48,6 +48,19 @@ namespace Tests
         }
 
         [Fact]
+        public void ElementVisualsPassThroughAnOffCentreMoleculesCentre()
+        {
+            Run.Start();
+            Run.Do($"call FileIOReader LoadFileFromPath {Path.Combine(SceneBuilder.RepoRoot, "tests", "data", "bf3_shift.xyz")}", "wait 1");
+            Run.Do("click _buttonOpenPointGroupExamples");
+            for (int i = 2; i <= 6; i++) Run.Do($"toggle {Ops}{i}/headerPanel/headerToggle on");
+            // BF3 (D3h) moved by (2,1,0.5) Å: every axis and plane goes through B at (2,0.5,1) in the root's frame.
+            var shown = Molecule.Cast<Transform>().Where(t => t.name.StartsWith("Ghost_SymVis_")).ToList();
+            Assert.Equal(13, shown.Count);
+            Assert.All(shown, t => Assert.True(Vector3.Distance(new Vector3(2, 0.5f, 1), t.localPosition) < 1e-3f, t.name + " " + t.localPosition));
+        }
+
+        [Fact]
         public void PlaysMoveAGhostThroughTheOperationAndRemoveIt()
         {
             Run.Start();

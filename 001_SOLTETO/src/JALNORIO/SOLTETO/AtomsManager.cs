@@ -572,7 +572,7 @@ namespace JALNORIO.SOLTETO
                     // indexMap[k] records which original slot now sits at position k. It is used
                     // afterwards to rename bonds from old to new IDs.
                     int tempId = indexMap[i];
-                    indexMap[i] = bestMatchIndex;
+                    indexMap[i] = indexMap[bestMatchIndex];
                     indexMap[bestMatchIndex] = tempId;
 
                     GameObject atomA = parent.GetChild(i).gameObject;
@@ -645,7 +645,8 @@ namespace JALNORIO.SOLTETO
                     FileIOReader.Instance.MoleculeDatas[0].bondTypes.Add(newTuple, FileIOReader.Instance.MoleculeDatas[0].bondTypes[oldTuplePositive]);
                     FileIOReader.Instance.MoleculeDatas[0].bondTypes.Remove(oldTuplePositive);
                 }
-                else if (FileIOReader.Instance.MoleculeDatas[0].bondTypes.ContainsKey(oldTupleNagitive))
+                // Not an else: the atom may have one bond in each form for the same i.
+                if (FileIOReader.Instance.MoleculeDatas[0].bondTypes.ContainsKey(oldTupleNagitive))
                 {
                     // A tie (after == i) takes the order the partner's later lookup (i, -before) uses.
                     var newTuple = after <= i ? (after, -i) : (-i, after);

@@ -23,6 +23,8 @@ namespace JALNORIO.SOLTETO
             // The scene is cleared before the path is checked, so a failed load still leaves no
             // atoms from the previous file.
             TimeBasedXYZParser.Instance.ResetData();
+            // A new load starts its slot's record of filled sites empty.
+            FileIOReader.Instance.BeginSymmetryBuild(context.moleculeIndex);
 
             if (string.IsNullOrEmpty(filePath) || !File.Exists(filePath))
             {
@@ -75,10 +77,11 @@ namespace JALNORIO.SOLTETO
         }
 
         /// <summary>
-        /// Chemical-space positions already spawned, keyed by molecule index. They persist across
-        /// calls on this instance, so later operations skip sites that are already filled.
+        /// Chemical-space positions already spawned, keyed by molecule index. The record is
+        /// FileIOReader's, shared by the load and the console's commands, so later operations skip
+        /// sites that are already filled.
         /// </summary>
-        private readonly Dictionary<int, List<Vector3>> _chemDedupeByMolecule = new Dictionary<int, List<Vector3>>();
+        private Dictionary<int, List<Vector3>> _chemDedupeByMolecule => FileIOReader.Instance.chemDedupeByMolecule;
 
 
         /// <summary>

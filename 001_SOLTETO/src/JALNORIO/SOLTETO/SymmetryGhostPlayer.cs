@@ -41,6 +41,9 @@ namespace JALNORIO.SOLTETO
         public float axisLengthMultiplier = 2.5f;
 
         private float _moleculeRadius = 1f;
+        // The centre of mass handed to UpdateVisualScale, in the root's local space; every found
+        // element passes through it, so the visuals are placed there.
+        private Vector3 _visualCenter = Vector3.zero;
 
         [Header("Axis / Center Colors")]
         public Color axisColor        = Color.yellow;
@@ -445,7 +448,7 @@ namespace JALNORIO.SOLTETO
             Destroy(axisObj.GetComponent<Collider>());
 
             axisObj.transform.SetParent(moleculeParent, false);
-            axisObj.transform.localPosition = Vector3.zero;
+            axisObj.transform.localPosition = _visualCenter;
             // The Cylinder mesh points along local Y, so Y is turned to the axis direction.
             axisObj.transform.localRotation = Quaternion.FromToRotation(Vector3.up, axis.normalized);
 
@@ -477,7 +480,7 @@ namespace JALNORIO.SOLTETO
             Destroy(planeObj.GetComponent<Collider>());
 
             planeObj.transform.SetParent(moleculeParent, false);
-            planeObj.transform.localPosition = Vector3.zero;
+            planeObj.transform.localPosition = _visualCenter;
             planeObj.transform.localRotation = Quaternion.FromToRotation(Vector3.up, normal.normalized);
 
             Vector3 parentScale = moleculeParent.lossyScale;
@@ -506,7 +509,7 @@ namespace JALNORIO.SOLTETO
             Destroy(centerObj.GetComponent<Collider>());
 
             centerObj.transform.SetParent(moleculeParent, false);
-            centerObj.transform.localPosition = Vector3.zero;
+            centerObj.transform.localPosition = _visualCenter;
 
             Vector3 parentScale = moleculeParent.lossyScale;
             float boldMul = bold ? principalAxisBoldMultiplier : 1f;
@@ -943,6 +946,7 @@ namespace JALNORIO.SOLTETO
         {
             float radius = GetMoleculeRadius(centerOfMass);
             _moleculeRadius = radius;
+            _visualCenter = centerOfMass;
             axisLength                = radius * axisLengthMultiplier;
             // Thickness and centre size scale with radius; e.g. radius 2 gives thickness 0.01 and
             // centerPointRadius 0.008.
