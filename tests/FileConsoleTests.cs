@@ -13,6 +13,9 @@ namespace Tests
         private static void Console(params string[] commands) =>
             Run.Do(commands.Select(c => "submit inputfieldCommandBlock " + c).ToArray());
 
+        /// <summary>The lines after ":BOND" in a saved file, sorted.</summary>
+        private static string[] Bonds(string file) => File.ReadAllLines(file).SkipWhile(l => l != ":BOND").Skip(1).OrderBy(l => l).ToArray();
+
         private static void Near(Vector3 expected, Vector3 actual) => Assert.True(Vector3.Distance(expected, actual) < 1e-3f, $"{expected} != {actual}");
 
         [Fact]
@@ -32,8 +35,7 @@ namespace Tests
             Run.Do("type inputfieldFilename fc_order", "click _buttonConfirmXYZFile");
             Assert.False(UIActionHandler.Instance.saveFilesUI.activeSelf);
             Assert.True(File.Exists(saved.Replace(".xyz", "_mark.xyz")));
-            var lines = File.ReadAllLines(saved);
-            Assert.Equal(new[] { "1\t2\t2", "1\t3\t1", "1\t4\t1" }, lines.SkipWhile(l => l != ":BOND").Skip(1).OrderBy(l => l).ToArray());
+            Assert.Equal(new[] { "1\t2\t2", "1\t3\t1", "1\t4\t1" }, Bonds(saved));
             Run.Do("click _buttonOpen2DFilesBrowser", "choose " + saved, "wait 1");
             // Numbered like molecule 2, the hydrogen at +x third, with the same bonds and orders.
             Assert.Equal(new[] { "C1", "O2", "H3", "H4" }, Run.Atoms().Select(a => a.name).ToArray());
@@ -57,7 +59,6 @@ namespace Tests
             Run.Do("toggle _toggleSwitchMolecule_1 on");
             Run.Load(Path.Combine(Host.SceneBuilder.RepoRoot, "tests", "data", "eth_tag.xyz"));
             Run.Do("click _buttonSaveAsXYZFile", "type inputfieldFilename fc_swaps", "click _buttonConfirmXYZFile");
-            static string[] Bonds(string file) => File.ReadAllLines(file).SkipWhile(l => l != ":BOND").Skip(1).OrderBy(l => l).ToArray();
             Assert.Equal(new[] { "1\t2\t1", "2\t4\t1", "2\t5\t1", "3\t4\t1", "4\t6\t1" }, Bonds(saved));
             // The C-C is stated single while its length reads double.
             Assert.Equal(new[] { "2\t4\t1" }, Bonds(saved.Replace(".xyz", "_mark.xyz")));

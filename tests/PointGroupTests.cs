@@ -22,8 +22,9 @@ namespace Tests
         static string[] Rows(string list, string label) =>
             Actions.Find(list).GetComponentsInChildren<TMPro.TMP_Text>().Where(t => t.name == label).Select(t => t.text).ToArray();
 
-        static string[] Visuals() =>
-            Molecule.Cast<Transform>().Select(t => t.name).Where(n => n.StartsWith("Ghost_SymVis_")).ToArray();
+        static List<Transform> Shown() => Molecule.Cast<Transform>().Where(t => t.name.StartsWith("Ghost_SymVis_")).ToList();
+
+        static string[] Visuals() => Shown().Select(t => t.name).ToArray();
 
         // ---------- the jobs, through the scene ----------
 
@@ -55,7 +56,7 @@ namespace Tests
             Run.Do("click _buttonOpenPointGroupExamples");
             for (int i = 2; i <= 6; i++) Run.Do($"toggle {Ops}{i}/headerPanel/headerToggle on");
             // BF3 (D3h) moved by (2,1,0.5) Å: every axis and plane goes through B at (2,0.5,1) in the root's frame.
-            var shown = Molecule.Cast<Transform>().Where(t => t.name.StartsWith("Ghost_SymVis_")).ToList();
+            var shown = Shown();
             Assert.Equal(13, shown.Count);
             Assert.All(shown, t => Assert.True(Vector3.Distance(new Vector3(2, 0.5f, 1), t.localPosition) < 1e-3f, t.name + " " + t.localPosition));
         }
