@@ -111,13 +111,13 @@ namespace JALNORIO.SOLTETO
                     continue;
 
                 // 從 neighbor 出發搜尋整個子分支
-                // 但「禁止往 movingAtom -> 現在是 movingAtomIndex」
+                // 但「禁止走 movingAtom -> pivot 這條 edge」
 
                 HashSet<int> branch = GetConnectedComponentWithoutEdge(
                     adjacency,
                     neighbor,
                     movingAtomIndex,
-                    neighbor);
+                    pivotAtomIndex);
 
                 // 🔧 關鍵：防止 ring / cycle 把 pivot 帶進來
                 if (branch.Contains(pivotAtomIndex))
