@@ -1,5 +1,4 @@
-// Stand-in for UnityEngine.SceneManagement, UnityEngine.Playables and UnityEngine.Serialization (Unity engine): imported only, nothing used.
+// Stand-in for UnityEngine.Playables and UnityEngine.Serialization (Unity engine): imported only, nothing used.
 // A namespace exists in metadata only with a type in it, so each holds an internal marker.
-namespace UnityEngine.SceneManagement { internal static class NamespaceMarker { } }
 namespace UnityEngine.Playables { internal static class NamespaceMarker { } }
 namespace UnityEngine.Serialization { internal static class NamespaceMarker { } }

@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 
 namespace JALNORIO.SOLTETO
 {
@@ -72,6 +73,8 @@ namespace JALNORIO.SOLTETO
             if (poolDict[atomName].Count > 0)
             {
                 atomObj = poolDict[atomName].Dequeue();
+                atomObj.transform.SetParent(null);
+                SceneManager.MoveGameObjectToScene(atomObj, SceneManager.GetActiveScene());
                 atomObj.SetActive(true);
             }
             else
