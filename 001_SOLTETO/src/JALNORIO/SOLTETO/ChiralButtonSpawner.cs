@@ -39,13 +39,16 @@ namespace JALNORIO.SOLTETO
                 // molecule loaded before subscribing still gets rows.
                 StartCoroutine(SubscribeWhenReady());
             }
+            else
+            {
+                Rebuild();
+            }
         }
 
         private void OnDisable()
         {
             Unsubscribe();
-            // Rows are destroyed on disable, and OnEnable rebuilds them only through the coroutine
-            // path or the next load event.
+            // Rows are destroyed on disable, and OnEnable rebuilds them once subscribed.
             ClearButtons();
         }
 
