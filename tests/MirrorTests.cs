@@ -108,6 +108,23 @@ namespace Tests
         }
 
         [Fact]
+        public void AutomaticOrientAndHighlightBothFinishAndTheRowsComeBackWhenThePanelIsEnabledAgain()
+        {
+            Run.Start();
+            Run.Do("call ChiralCenterViewer autoOrientOnLoad true", "call ChiralCenterViewer autoHighlightOnLoad true",
+                "select _dropDownUIFilesMenu 2", "wait 4");
+            var atoms = Run.Data().atomIndexToObject;
+            Assert.True(Vector3.Angle(atoms[2].transform.position - atoms[1].transform.position, Camera.main.transform.forward) < 0.5f);
+            Assert.All(new[] { 5, 4, 3, 2 }, id => Assert.True(atoms[id].GetComponent<Outline>().enabled));
+
+            var spawner = Actions.Find("ChiralButtonSpawner");
+            spawner.SetActive(false);
+            spawner.SetActive(true);
+            Run.Do("wait 0.1");
+            Assert.Equal(1, spawner.transform.Find("_content").childCount);
+        }
+
+        [Fact]
         public void FourOverlappingAtomsGetTheBestProperRotation()
         {
             // Atom 4 lies 0.1 A off the plane of 1 2 3, so the best fit puts all four within ~0.1 A.

@@ -33,6 +33,7 @@ namespace JALNORIO.SOLTETO
         public float orientDuration = 0.8f;
 
         private Coroutine _routine;
+        private Coroutine _orientRoutine;
 
         // ------------------------------------------------------------------
         // Inspector 測試用 Context Menu（在元件右鍵選單執行）
@@ -117,8 +118,8 @@ namespace JALNORIO.SOLTETO
             // left as FromToRotation picks it.
             var delta = Quaternion.FromToRotation(keyAxis.normalized, viewAxis.normalized);
 
-            if (_routine != null) StopCoroutine(_routine);
-            _routine = StartCoroutine(RotateAroundPivot(config.molecules.transform,
+            if (_orientRoutine != null) StopCoroutine(_orientRoutine);
+            _orientRoutine = StartCoroutine(RotateAroundPivot(config.molecules.transform,
                                                         centre.position, delta, orientDuration));
         }
 
@@ -131,8 +132,8 @@ namespace JALNORIO.SOLTETO
                             out int cId, out int[] subs))
                 return;
 
-            // The current coroutine is stopped here even if it is the orient animation, so calling
-            // this straight after OrientAwayFromCamera cancels the unfinished rotation.
+            // Only the highlight coroutine is stopped here; the orient animation runs on its own
+            // coroutine, so calling this straight after OrientAwayFromCamera lets the rotation finish.
             if (_routine != null) StopCoroutine(_routine);
             ClearHighlights();
             ClearRSLabels();
@@ -140,8 +141,8 @@ namespace JALNORIO.SOLTETO
             var order = new List<int>(subs.Length + 1) { cId };
             order.AddRange(subs);
 
-            // Only the centre's own atoms and bonds are handed to AtomsManager to hide. Nothing in
-            // this class calls ShowMolecule, so they stay hidden after clearing.
+            // Only the centre's own atoms and bonds are handed to AtomsManager to hide.
+            // ClearHighlights calls ShowMolecule, so they are shown again after clearing.
             HideMoleculePart(cId);
             _routine = StartCoroutine(HighlightRoutine(data, order, cId));
         }
@@ -165,6 +166,12 @@ namespace JALNORIO.SOLTETO
                 Destroy(go);
             }
             _glows.Clear();
+
+            if (_partHidden)
+            {
+                _partHidden = false;
+                if (FileIOReader.Instance != null && AtomsManager.Instance != null) ShowMolecule();
+            }
         }
 
         // 交給 AtomsManager 隱藏中心原子相關的原子與鍵
@@ -178,6 +185,7 @@ namespace JALNORIO.SOLTETO
 
             var bonded = AtomsManager.Instance.GetBondedAtoms(atomId);
             AtomsManager.Instance.HideBonds(atomId, bonded, data.bondObjects);
+            _partHidden = true;
         }
 
         void ShowMolecule()
@@ -386,8 +394,8 @@ namespace JALNORIO.SOLTETO
             // removes the previous molecule's highlights and labels.
             if (!HasChiralData()) return;
 
-            // Orient and highlight share _routine, so when both auto options are on, the highlight
-            // run stops the orient animation partway through.
+            // Orient and highlight run on separate coroutines, so when both auto options are on,
+            // the orient animation still completes.
             if (autoOrientOnLoad)   OrientAwayFromCamera(0);
             if (autoHighlightOnLoad) HighlightSequence(0);
             if (autoLabelOnLoad)    ShowAllRSLabels();
@@ -396,6 +404,7 @@ namespace JALNORIO.SOLTETO
         void StopRoutine()
         {
             if (_routine != null) { StopCoroutine(_routine); _routine = null; }
+            if (_orientRoutine != null) { StopCoroutine(_orientRoutine); _orientRoutine = null; }
         }
 
         bool HasChiralData()
@@ -414,7 +423,7 @@ namespace JALNORIO.SOLTETO
         /// <summary>繞世界中的 pivot 點旋轉，=> Rotation 本身是繞原點，要自己算位移</summary>
         IEnumerator RotateAroundPivot(Transform tf, Vector3 pivot, Quaternion delta, float duration)
         {
-            if (duration <= 0f) { ApplyPivotRotation(tf, pivot, delta); _routine = null; yield break; }
+            if (duration <= 0f) { ApplyPivotRotation(tf, pivot, delta); _orientRoutine = null; yield break; }
 
             var startRot  = tf.rotation;
             var targetRot = delta * startRot;
@@ -438,7 +447,7 @@ namespace JALNORIO.SOLTETO
             var final = targetRot * Quaternion.Inverse(tf.rotation);
             tf.position = pivot + final * (tf.position - pivot);
             tf.rotation = targetRot;
-            _routine = null;
+            _orientRoutine = null;
         }
 
         static void ApplyPivotRotation(Transform tf, Vector3 pivot, Quaternion delta)
@@ -529,6 +538,7 @@ namespace JALNORIO.SOLTETO
         public bool autoLabelOnLoad = false;
 
         bool _subscribed;
+        bool _partHidden;
 
         IEnumerator HighlightRoutine(MoleculeData data, List<int> order, int centreId)
         {
