@@ -118,6 +118,22 @@ namespace Tests
         }
 
         [Fact]
+        public void AnAngleEditTurnsARingOnTheMovingSideWholeAndARingBondsDihedralIsRefused()
+        {
+            StartWith(Path.Combine(SceneBuilder.RepoRoot, "tests", "data", "ring_substituent.xyz"));
+            Run.Do($"type {AutoAngleRows}#1/tMP_InputField 100");
+            Assert.Equal(100f, AngleCalculator.AngleDegrees(Chem(1), Chem(2), Chem(3)), 2);
+            // The cyclopropane ring on C3 turns with it, so its bonds keep 1.51 A.
+            Assert.All(new[] { (3, 4), (3, 5), (4, 5) }, b => Assert.Equal(1.51f, Vector3.Distance(Chem(b.Item1), Chem(b.Item2)), 3));
+
+            // C3-C4 lies in the ring: the row C2-C3-C4-C5 keeps 180 and no atom moves.
+            var before = Enumerable.Range(1, 5).Select(i => Chem(i)).ToArray();
+            Run.Do($"type {AutoDihedralRow}#3/tMP_InputField 150");
+            Assert.Equal("180.00", Field(AutoDihedralRow + "#3/tMP_InputField"));
+            Assert.Equal(before, Enumerable.Range(1, 5).Select(i => Chem(i)).ToArray());
+        }
+
+        [Fact]
         public void AnAngleEditKeepsDoubleBondCylindersAtTheMoleculeScale()
         {
             Run.Start();

@@ -50,7 +50,7 @@ namespace JALNORIO.SOLTETO
             if (axis.sqrMagnitude < 1e-6f) return false;
 
             // The rotated side is every atom reachable from C without crossing the B-C bond; if
-            // the bond sits in a ring that side includes B and A too.
+            // the bond sits in a ring that side includes B and A too, and the change is refused.
             Dictionary<int, List<int>> adjacency = AngleMoveUtility.BuildAdjacency(data);
 
             // 這裡選「C 端那一側整體」一起轉。
@@ -61,6 +61,7 @@ namespace JALNORIO.SOLTETO
                 atomC);
 
             if (atomGroup == null || atomGroup.Count == 0) return false;
+            if (atomGroup.Contains(atomB) || atomGroup.Contains(atomA)) return false;
 
             // Rotating about the B-C axis moves D while A stays, which changes the dihedral by
             // deltaAngle.
