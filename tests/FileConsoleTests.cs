@@ -16,13 +16,16 @@ namespace Tests
         /// <summary>The lines after ":BOND" in a saved file, sorted.</summary>
         private static string[] Bonds(string file) => File.ReadAllLines(file).SkipWhile(l => l != ":BOND").Skip(1).OrderBy(l => l).ToArray();
 
+        /// <summary>A file of the save folder, DefaultXYZFile in the user's documents.</summary>
+        private static string Saved(string name) => Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments), "DefaultXYZFile", name);
+
         private static void Near(Vector3 expected, Vector3 actual) => Assert.True(Vector3.Distance(expected, actual) < 1e-3f, $"{expected} != {actual}");
 
         [Fact]
         public void SaveAsXyzRenumbersMoleculeOneLikeMoleculeTwoAndReloads()
         {
             Run.Start();
-            string saved = Path.GetFullPath("C:/Users/user/Documents/DefaultXYZFile/fc_order.xyz");
+            string saved = Saved("fc_order.xyz");
             if (File.Exists(saved)) File.Delete(saved);
             // Molecule 2 holds formaldehyde as C O H H; molecule 1 the same molecule as H C O H.
             Run.Do("toggle _toggleSwitchMolecule_2 on", "wait 1", "toggle _toggleSwitchMolecule_1 on");
@@ -52,7 +55,7 @@ namespace Tests
         public void SaveRenumberingOfSeveralSwapsKeepsEveryBond()
         {
             Run.Start();
-            string saved = Path.GetFullPath("C:/Users/user/Documents/DefaultXYZFile/fc_swaps.xyz");
+            string saved = Saved("fc_swaps.xyz");
             // The same ethylene in two atom orders: molecule 1 C C H H H H with stated single bonds, molecule 2 H C H C H H.
             Run.Do("toggle _toggleSwitchMolecule_2 on", "wait 1");
             Run.Load(Path.Combine(Host.SceneBuilder.RepoRoot, "tests", "data", "eth_perm.xyz"));
@@ -68,7 +71,7 @@ namespace Tests
         public void SaveWithMoleculeTwoActiveWritesMoleculeOneAndLeavesTwoAlone()
         {
             Run.Start();
-            string saved = Path.GetFullPath("C:/Users/user/Documents/DefaultXYZFile/fc_two.xyz");
+            string saved = Saved("fc_two.xyz");
             if (File.Exists(saved)) File.Delete(saved);
             Run.Do("toggle _toggleSwitchMolecule_2 on", "wait 1", "select _dropDownUIFilesMenu 1", "wait 1");
             Run.Do("click _buttonSaveAsXYZFile", "type inputfieldFilename fc_two", "click _buttonConfirmXYZFile");

@@ -51,7 +51,7 @@ namespace JALNORIO.SOLTETO
                 return;
             }
 
-            string exportFolder = "C:/Users/user/Documents/DefaultXYZFile";
+            string exportFolder = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments), "DefaultXYZFile");
             // CreateDirectory does nothing when the folder already exists, so it is safe to call
             // before every save.
             Directory.CreateDirectory(exportFolder);
