@@ -33,6 +33,8 @@ namespace JALNORIO.SOLTETO
             DistanceTextPoolManager
         }
 
+        [ValueDropdown("GetTagOptions")]
+        [OnValueChanged("ApplyTag")]
         public AtomTagGroup selectedTag;
 
         /// <summary>
