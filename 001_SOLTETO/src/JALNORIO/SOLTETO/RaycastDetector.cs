@@ -55,10 +55,11 @@ namespace JALNORIO.SOLTETO
             // The last instance to wake becomes the singleton; a second detector in the scene
             // replaces the first.
             Instance = this;
-            // Matches the serialized default mode only when that default is Distance; a different
-            // value set in the inspector leaves mode and tool out of step until SetMeasureMode
-            // changes it.
-            _currentTool = distanceTool;
+            // Follows the serialized mode, so a value set in the inspector starts with its
+            // matching tool.
+            _currentTool = measureMode == MeasureMode.Angle ? (IMeasurementTool)angleTool
+                : measureMode == MeasureMode.Dihedral ? (IMeasurementTool)dihedralTool
+                : distanceTool;
         }
 
         void OnEnable()
