@@ -108,7 +108,7 @@ namespace JALNORIO.SOLTETO
             Debug.DrawRay(ray.origin, ray.direction * 15, Color.green, 1.0f);
 
             RaycastHit hit;
-            if (Physics.Raycast(ray, out hit, 15, LayerMask.GetMask("GrabbableObjects")))
+            if (Physics.Raycast(ray, out hit, 15, LayerMask.GetMask("GrabbableObjects")) && hit.collider.transform.IsChildOf(transform))
             {
                 Debug.Log("Raycast 成功擊中: " + hit.collider.gameObject.name);
                 isDragging = true;
