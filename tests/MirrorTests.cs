@@ -27,6 +27,14 @@ namespace Tests
             }
         }
 
+        /// <summary>Each ghost atom lies on a source atom of its element.</summary>
+        private static void AssertLanded()
+        {
+            var src = Config.atomsParentRoots.transform.Cast<Transform>().ToList();
+            foreach (Transform g in GhostAtoms)
+                Assert.True(src.Any(s => s.name[0] == g.name[0] && Vector3.Distance(s.position, g.position) < 1e-3f), g.name);
+        }
+
         private static float Gap(int i) =>
             Vector3.Distance(Config.atomsParentRoots.transform.GetChild(i).position, GhostAtoms.GetChild(i).position);
 
@@ -63,9 +71,7 @@ namespace Tests
             Assert.False(UiUnlocked);
             Run.Do("wait 2", "click _buttonSymmetryPairDebugger", "wait 2");
             Assert.True(UiUnlocked);
-            var src = Config.atomsParentRoots.transform.Cast<Transform>().ToList();
-            foreach (Transform g in GhostAtoms)
-                Assert.True(src.Any(s => s.name[0] == g.name[0] && Vector3.Distance(s.position, g.position) < 1e-3f), g.name);
+            AssertLanded();
 
             // CHFClBr overlaps atoms 1 2 3; Cl and Br stay on the wrong sides.
             Run.Do("select _dropDownUIFilesMenu 2", "wait 1", "click _buttonSymmetryMirror", "wait 1",
@@ -105,6 +111,18 @@ namespace Tests
             Assert.Equal(0, Actions.Find("ChiralButtonSpawner/_content").transform.childCount);
             Assert.True(Actions.Find("_noChiralHint").activeSelf);
             Assert.Null(Actions.Find("__RSLabel"));
+        }
+
+        [Fact]
+        public void AnAchiralGhostLandedByTheChiralityCheckFollowsTheMolecule()
+        {
+            Run.Start();
+            Run.Do("select _dropDownUIFilesMenu 1", "wait 1", "click _buttonSymmetryMirror", "wait 1",
+                "call MirrorManager CheckMoleculeChirality", "wait 3");
+            AssertLanded();
+            Run.Do("mouse 960 540", "mouse down 0", "mouse 1040 540", "mouse up 0", "wait 1");
+            Assert.True(Quaternion.Angle(Config.molecules.transform.rotation, Quaternion.identity) > 5f);
+            AssertLanded();
         }
 
         [Fact]

@@ -733,12 +733,14 @@ public class MirrorManager : MonoBehaviour
     /// </summary>
     private void StartFixedFollow(int moleculeIndex)
     {
-        // StartFixedFollow sets matching to true without setting a step. Follow then happens only
-        // if _alignStep already holds 1, 2 or 3.
+        // StartFixedFollow sets matching to true and the step to 2, so the overlaid ghost then
+        // follows the source rigidly.
         var srcTransform        = _sourceMoleculeTransform[moleculeIndex];
 
         SetListElement(_lastSrcPosition, moleculeIndex, srcTransform.position);
         SetListElement(_lastSrcRotation, moleculeIndex, srcTransform.rotation);
+        SetListElement(_lastSrcRotationRigid, moleculeIndex, srcTransform.rotation);
+        SetListElement(_alignStep, moleculeIndex, 2);
         SetListElement(_matching, moleculeIndex, true);
         // The handle is cleared here, which unlocks the next animation request.
         _alignCoroutine = null;
@@ -1143,6 +1145,8 @@ public class MirrorManager : MonoBehaviour
         if (config.ghostMirror == null)
         {
             _alignCoroutine = null;
+            config.mouseDragRotate.enabled = true;
+            config.grabTransformer.enabled = true;
             UIActionHandler.Instance.SetUIInteractable(true);
             yield break;
         }
@@ -1371,6 +1375,8 @@ public class MirrorManager : MonoBehaviour
         if (config.ghostMirror == null || moleculeIndex >= ghostAtomsGroup.Count || ghostAtomsGroup[moleculeIndex] == null)
         {
             _alignCoroutine = null;
+            config.mouseDragRotate.enabled = true;
+            config.grabTransformer.enabled = true;
             UIActionHandler.Instance.SetUIInteractable(true);
             yield break;
         }
@@ -1484,6 +1490,8 @@ public class MirrorManager : MonoBehaviour
         if (config.ghostMirror == null)
         {
             _alignCoroutine = null;
+            config.mouseDragRotate.enabled = true;
+            config.grabTransformer.enabled = true;
             UIActionHandler.Instance.SetUIInteractable(true);
             yield break;
         }
@@ -1567,6 +1575,8 @@ public class MirrorManager : MonoBehaviour
         if (config.ghostMirror == null)
         {
             _alignCoroutine = null;
+            config.mouseDragRotate.enabled = true;
+            config.grabTransformer.enabled = true;
             UIActionHandler.Instance.SetUIInteractable(true);
             yield break;
         }
@@ -1632,6 +1642,8 @@ public class MirrorManager : MonoBehaviour
         if (config.ghostMirror == null)
         {
             _alignCoroutine = null;
+            config.mouseDragRotate.enabled = true;
+            config.grabTransformer.enabled = true;
             UIActionHandler.Instance.SetUIInteractable(true);
             yield break;
         }
