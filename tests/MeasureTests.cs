@@ -42,7 +42,10 @@ namespace Tests
             var visual = Actions.Find("Molecule_1/AngleVisual_1").transform;
             Assert.Equal(41, visual.Find("AngleArc").GetComponent<LineRenderer>().positionCount);
             Assert.Equal(2, visual.Find("AngleLeg_BC").GetComponent<LineRenderer>().positionCount);
-            Assert.Equal(4, Actions.Find("Molecule_1/DihedralPlanes_Molecule_1_0/Plane_BCD").GetComponent<MeshFilter>().sharedMesh.vertexCount);
+            // Front and back faces have their own vertices, so every normal is a unit vector.
+            var normals = Actions.Find("Molecule_1/DihedralPlanes_Molecule_1_0/Plane_BCD").GetComponent<MeshFilter>().sharedMesh.normals;
+            Assert.Equal(8, normals.Length);
+            Assert.All(normals, n => Assert.Equal(1f, n.magnitude, 3));
             Assert.Equal("C1-C2-C3", Text("_angleRecyclableScrollRect_1/Content/Cell(Clone)/atomsNamePairingLabel"));
             Assert.Equal("C1-C2-C3-C4,60.00", Text("_dihedralRecyclableScrollRect_1/Content/Cell(Clone)/atomsNamePairingLabel"));
         }

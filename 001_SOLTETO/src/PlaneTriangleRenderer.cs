@@ -24,17 +24,17 @@ public class PlaneTriangleRenderer : MonoBehaviour
         }
     }
 
-    // 傳入四個點的座標，用4個頂點（雙面支援）把四邊形填滿
+    // 傳入四個點的座標，用8個頂點（雙面支援）把四邊形填滿
     public void SetQuad(Vector3 p1, Vector3 p2, Vector3 p3, Vector3 p4)
     {
         _mesh.Clear();
         
         // Points are expected in order around the quad's edge; the fan 0-1-2, 0-2-3 assumes that
         // order.
-        _mesh.vertices = new Vector3[] { p1, p2, p3, p4 };
+        _mesh.vertices = new Vector3[] { p1, p2, p3, p4, p1, p2, p3, p4 };
         
-        // 加入反面的三角形 (2,1,0 與 3,2,0)，確保在 VR/PC 任何角度都明顯可見
-        _mesh.triangles = new int[] { 0, 1, 2, 0, 2, 3, 2, 1, 0, 3, 2, 0 };
+        // 加入反面的三角形 (6,5,4 與 7,6,4)，確保在 VR/PC 任何角度都明顯可見
+        _mesh.triangles = new int[] { 0, 1, 2, 0, 2, 3, 6, 5, 4, 7, 6, 4 };
         
         _mesh.RecalculateNormals();
         _mesh.RecalculateBounds(); // 確保 Unity 會正確畫出來
