@@ -28,16 +28,14 @@ public class SurfacePlot : MonoBehaviour
         Mesh mesh = new Mesh();
         Vector3[] vertices = new Vector3[width * height];
         Vector2[] uv = new Vector2[vertices.Length];
-        // Sized for width full bands, but the loop below fills only width-1 of them, so the
-        // trailing slots stay zero and make degenerate triangles.
-        int[] triangles = new int[(width) * (height - 1) * 6];
+        // Sized for width-1 bands of height quads each, matching the loop below.
+        int[] triangles = new int[(width - 1) * (height) * 6];
 
         int vertIndex = 0;
         for (int i = 0; i < width; i++)
         {
-            // R runs from 0 up to one step short of 2π across i; together with the cos(R) height
-            // term, this places each ring twice over the sphere.
-            float R = (2 * Mathf.PI * i) / width;
+            // R runs from 0 to π across i, so each ring is placed once from pole to pole.
+            float R = (Mathf.PI * i) / (width - 1);
             for (int k = 0; k < height; k++)
             {
                 // With height 100, k=25 gives r=π/2, a quarter turn around the ring.
@@ -57,14 +55,14 @@ public class SurfacePlot : MonoBehaviour
         int triIndex = 0;
         for (int i = 0; i < width - 1; i++)
         {
-            for (int k = 0; k < height - 1; k++)
+            for (int k = 0; k < height; k++)
             {
                 // Vertices are stored row-major by i, so (i, k) maps to i*height+k; with height
                 // 100, (2,3) is 203.
                 int v0 = i * height + k;
                 int v1 = (i + 1) * height + k;
-                int v2 = i * height + (k + 1);
-                int v3 = (i + 1) * height + (k + 1);
+                int v2 = i * height + (k + 1) % height;
+                int v3 = (i + 1) * height + (k + 1) % height;
 
                 // Winding v0,v2,v1 then v1,v2,v3 sets which side faces outward; swapping two
                 // indices flips the face.
