@@ -133,6 +133,12 @@ namespace Tests
             Run.Do("xr secondaryButton");
             Assert.True(Shown("UIActionHandler"));
             Assert.Equal(Vector3.one, Go("GeometryMeasurementPanelManager").transform.localScale);
+            // Hidden and shown again within the 0.3 s animation: the second press wins.
+            Input.HostKey(KeyCode.Tab);
+            FrameRunner.RunSeconds(0.1f);
+            Input.HostKey(KeyCode.Tab);
+            FrameRunner.RunSeconds(0.5f);
+            Assert.True(Shown("UIActionHandler"));
 
             Assert.True(Shown("groupPanel_1"));
             Assert.False(Shown("groupPanel_2"));

@@ -48,7 +48,7 @@ public class UIToggleManager : MonoBehaviour
     }
 
     /// <summary>
-    /// Picks the first device of each hand; retried every frame from Update until at least one is
+    /// Picks the first device of each hand; retried every frame from Update until the right one is
     /// valid.
     /// </summary>
     private void TryInitializeControllers()
@@ -61,9 +61,9 @@ public class UIToggleManager : MonoBehaviour
         InputDevices.GetDevicesWithCharacteristics(InputDeviceCharacteristics.Left | InputDeviceCharacteristics.Controller, leftDevices);
         if (leftDevices.Count > 0) leftController = leftDevices[0];
 
-        // Only the right controller is read for input, but a valid left one alone still stops the
+        // Only the right controller is read for input, so only a valid right one stops the
         // retries.
-        controllersInitialized = rightController.isValid || leftController.isValid;
+        controllersInitialized = rightController.isValid;
     }
 
     void Update()
@@ -101,8 +101,8 @@ public class UIToggleManager : MonoBehaviour
     // 公開方法：切換 UI 開關
     public void ToggleUI()
     {
-        // Toggling quickly starts a new coroutine while the old one still runs; both write the
-        // scale until the older one ends.
+        // Toggling quickly stops any running animation before the new one starts.
+        StopAllCoroutines();
         isUIVisible = !isUIVisible;
 
         // 主選單
