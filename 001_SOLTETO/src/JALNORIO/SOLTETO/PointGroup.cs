@@ -307,8 +307,7 @@ namespace JALNORIO.SOLTETO
                     // The principal axis is the first axis found of the highest order; D2d's
                     // three C2 axes are not equal, its principal one is the S4 axis.
                     Vector3 principalAxis = sym == Symbol.D2d ? listOfImproperAxes[4][0] : listOfRotationAxes[nMax][0];
-                    Dictionary<string, List<SymmetryElement>> dncv = BuildSymmetryClasses(sym, nMax, principalAxis.normalized, listOfMirrorAxes, listOfRotationAxes, tol);
-                    SymmetryClassTable[sym] = dncv;
+                    SymmetryClassTable[sym] = BuildSymmetryClasses(sym, nMax, principalAxis.normalized, listOfMirrorAxes, listOfRotationAxes, tol);
                     return sym;
                 }
             }
@@ -361,8 +360,7 @@ namespace JALNORIO.SOLTETO
                         case 3: sym = Symbol.C3h; break;
                         default: sym = Symbol.C2h; break;
                    }
-                   Dictionary<string, List<SymmetryElement>> chv = BuildSymmetryClasses(sym, nMax, listOfRotationAxes[nMax][0].normalized, listOfMirrorAxes, listOfRotationAxes, tol);
-                   SymmetryClassTable[sym] = chv;
+                   SymmetryClassTable[sym] = BuildSymmetryClasses(sym, nMax, listOfRotationAxes[nMax][0].normalized, listOfMirrorAxes, listOfRotationAxes, tol);
                    return sym;
                 }
                 
@@ -382,8 +380,7 @@ namespace JALNORIO.SOLTETO
                     case 3: sym = Symbol.C3v; break;
                     default: sym = Symbol.C2v; break;
                 }
-                Dictionary<string, List<SymmetryElement>> chv = BuildSymmetryClasses(sym, nMax, listOfRotationAxes[nMax][0].normalized, listOfMirrorAxes, listOfRotationAxes, tol);
-                SymmetryClassTable[sym] = chv;
+                SymmetryClassTable[sym] = BuildSymmetryClasses(sym, nMax, listOfRotationAxes[nMax][0].normalized, listOfMirrorAxes, listOfRotationAxes, tol);
                 return sym;
             }
 
@@ -402,8 +399,7 @@ namespace JALNORIO.SOLTETO
                 }
                 // For Sn the principal axis comes from the improper axis list, and n is the
                 // improper order, so BuildSnSection labels powers of Sn.
-                Dictionary<string, List<SymmetryElement>> sv = BuildSymmetryClasses(sym, nMax2, listOfImproperAxes[nMax2][0].normalized, listOfMirrorAxes, listOfRotationAxes, tol);
-                SymmetryClassTable[sym] = sv;
+                SymmetryClassTable[sym] = BuildSymmetryClasses(sym, nMax2, listOfImproperAxes[nMax2][0].normalized, listOfMirrorAxes, listOfRotationAxes, tol);
                 return sym;
             }
 
@@ -422,8 +418,7 @@ namespace JALNORIO.SOLTETO
                     case 3: sym = Symbol.C3; break;
                     default: sym = Symbol.C2; break;
                 }
-                Dictionary<string, List<SymmetryElement>> slast = BuildSymmetryClasses(sym, nMax, listOfRotationAxes[nMax][0].normalized, listOfMirrorAxes, listOfRotationAxes, tol);
-                SymmetryClassTable[sym] = slast;
+                SymmetryClassTable[sym] = BuildSymmetryClasses(sym, nMax, listOfRotationAxes[nMax][0].normalized, listOfMirrorAxes, listOfRotationAxes, tol);
                 return sym;
             }
         }
@@ -527,7 +522,7 @@ namespace JALNORIO.SOLTETO
 
         private void BuildCnvSection(Dictionary<string, List<SymmetryElement>> classes, int n, Vector3 principal, List<Vector3> listOfMirrorAxes, float tol)
         {
-            Vector3 firstC2 = Vector3.zero;
+            Vector3 firstMirrorNormal = Vector3.zero;
             foreach (Vector3 mirrorAxis in listOfMirrorAxes)
             {
                 // The first σv found containing the principal axis is the reference. All other
@@ -537,16 +532,16 @@ namespace JALNORIO.SOLTETO
                 Vector3 axis = mirrorAxis.normalized;
                 if (Mathf.Abs(Vector3.Dot(axis, principal)) <= tol)
                 {
-                    firstC2 = axis;
+                    firstMirrorNormal = axis;
                     break;
                 }
             }
-            if (firstC2 == Vector3.zero)
+            if (firstMirrorNormal == Vector3.zero)
             {
                 Debug.LogWarning("[Cnv] 找不到含主軸的鏡面 (σv)");
                 return;
             }
-            firstC2.Normalize();
+            firstMirrorNormal.Normalize();
 
             AddClass(classes, "E", 1, "Identity", Vector3.zero, new List<Matrix4x4> { Matrix4x4.identity });
             // Cn^k and Cn^(n−k) form one class, so only k up to n/2 is walked. The half turn for
@@ -576,7 +571,7 @@ namespace JALNORIO.SOLTETO
             List<Vector3> sigmaDAxes = new List<Vector3>();
             for (int m = 0; m < n; m++)
             {
-                Vector3 mirrorAxis = (Quaternion.AngleAxis(180.0f * m / n, principal) * firstC2).normalized;
+                Vector3 mirrorAxis = (Quaternion.AngleAxis(180.0f * m / n, principal) * firstMirrorNormal).normalized;
                 Matrix4x4 mirMat = BuildMirrorMatrix(mirrorAxis);
                 // For even n, alternate planes split into σv and σd classes. For odd n all planes
                 // are conjugate and merged into one σv class.
@@ -606,24 +601,22 @@ namespace JALNORIO.SOLTETO
             {
                 Matrix4x4 m = Matrix4x4.Rotate(Quaternion.AngleAxis(360f * i / n, principal));
                 (string label, int order) = ReduceRotationLabel(i, n);
-                string name = label;
-                AddClass(classes, name, order, "Rotation", principal, new List<Matrix4x4> { m });
+                AddClass(classes, label, order, "Rotation", principal, new List<Matrix4x4> { m });
             }
             // σh is stored with the principal axis as its normal, as BuildMirrorMatrix expects.
             AddClass(classes, "σ<sub>h</sub>", 1, "Mirror", principal, new List<Matrix4x4> { BuildMirrorMatrix(principal) });
             for (int j = 1; j < n; j++)
             {
-                Matrix4x4 i = BuildImproperRotationMatrix(360f * j / n, principal);
+                Matrix4x4 improper = BuildImproperRotationMatrix(360f * j / n, principal);
                 // For even n, the Sn^(n/2) element at half a turn is inversion and is labelled
                 // "i".
                 if (j * 2 == n)
                 {
-                    AddClass(classes, "i", 1, "Inversion", Vector3.zero, new List<Matrix4x4> { i });
+                    AddClass(classes, "i", 1, "Inversion", Vector3.zero, new List<Matrix4x4> { improper });
                     continue;
                 }
                 (string label, int order) = ReduceUnpairedImproperLabel(j, n);
-                string name = label;
-                AddClass(classes, name, order, "ImproperRotation", principal, new List<Matrix4x4> { i });
+                AddClass(classes, label, order, "ImproperRotation", principal, new List<Matrix4x4> { improper });
             }
         }
 
@@ -636,26 +629,26 @@ namespace JALNORIO.SOLTETO
                 // improper.
                 if (j % 2 == 0)
                 {
-                    Matrix4x4 i = Matrix4x4.Rotate(Quaternion.AngleAxis(360f * j / n, principal));
+                    Matrix4x4 rotation = Matrix4x4.Rotate(Quaternion.AngleAxis(360f * j / n, principal));
                     (string label, int order) = ReduceRotationLabel(j, n);
                     string name = label;
                     if (j * 2 > n)
                     {
-                        int detrot = Gcd(j, n);
-                        int ord = n / detrot;
-                        int kRed = (j / detrot);
+                        int rotGcd = Gcd(j, n);
+                        int ord = n / rotGcd;
+                        int kRed = (j / rotGcd);
                         name = CLabel(ord, kRed - ord);
                     }
-                    AddClass(classes, name, order, "Rotation", principal, new List<Matrix4x4> { i });
+                    AddClass(classes, name, order, "Rotation", principal, new List<Matrix4x4> { rotation });
                     continue;
                 }
-                Matrix4x4 k = BuildImproperRotationMatrix(360f * j / n, principal);
-                int detro = Gcd(j, n);
-                int n2 = n / detro;
-                int k2 = j / detro;
+                Matrix4x4 improper = BuildImproperRotationMatrix(360f * j / n, principal);
+                int gcd = Gcd(j, n);
+                int n2 = n / gcd;
+                int k2 = j / gcd;
                 if (n2 == 2 && k2 == 1)
                 {
-                    AddClass(classes, "i", 1, "Inversion", Vector3.zero, new List<Matrix4x4> { k });
+                    AddClass(classes, "i", 1, "Inversion", Vector3.zero, new List<Matrix4x4> { improper });
                     continue;
                 }
                 string slabel = SLabel(n2, k2);
@@ -664,7 +657,7 @@ namespace JALNORIO.SOLTETO
                 {
                     slabel = SLabel(n, j - n);
                 }
-                AddClass(classes, slabel, n2, "ImproperRotation", principal, new List<Matrix4x4> { k });
+                AddClass(classes, slabel, n2, "ImproperRotation", principal, new List<Matrix4x4> { improper });
             }
         }
 
@@ -816,9 +809,9 @@ namespace JALNORIO.SOLTETO
                 else
                 {
                     Matrix4x4 m2 = BuildImproperRotationMatrix(360f * C / p, principal);
-                    int det = Gcd(j, p);
-                    int order = p / det;
-                    int k = j / det;
+                    int gcd = Gcd(j, p);
+                    int order = p / gcd;
+                    int k = j / gcd;
                     string label = SLabel(order, k);
                     order = (order % 2 == 0) ? order : 2 * order;
                     AddClass(classes, label, order, "ImproperRotation", principal, new List<Matrix4x4> { m1, m2 });
@@ -1040,9 +1033,9 @@ namespace JALNORIO.SOLTETO
                 s4Axes.Add(axis);
             }
             if (s4Mats.Count > 0) AddClass(classes, "S<sub>4</sub>", 4, "ImproperRotation", s4Axes, s4Mats);
-            List<Matrix4x4> xhMats = new List<Matrix4x4>();
+            List<Matrix4x4> shMats = new List<Matrix4x4>();
             List<Vector3> shAxes = new List<Vector3>();
-            List<Matrix4x4> xdMats = new List<Matrix4x4>();
+            List<Matrix4x4> sdMats = new List<Matrix4x4>();
             List<Vector3> sdAxes = new List<Vector3>();
             foreach (Vector3 mirrorAxis in listOfMirrorAxes)
             {
@@ -1055,11 +1048,11 @@ namespace JALNORIO.SOLTETO
                     if (dot > 1f - tol) { isC4 = true; break; }
                 }
                 Matrix4x4 mirrorMat = BuildMirrorMatrix(mirrorAxis);
-                if (isC4) { xhMats.Add(mirrorMat); shAxes.Add(mirrorAxis); }
-                else { xdMats.Add(mirrorMat); sdAxes.Add(mirrorAxis); }
+                if (isC4) { shMats.Add(mirrorMat); shAxes.Add(mirrorAxis); }
+                else { sdMats.Add(mirrorMat); sdAxes.Add(mirrorAxis); }
             }
-            if (xhMats.Count > 0) AddClass(classes, "σ<sub>h</sub>", 1, "Mirror", shAxes, xhMats);
-            if (xdMats.Count > 0) AddClass(classes, "σ<sub>d</sub>", 1, "Mirror", sdAxes, xdMats);
+            if (shMats.Count > 0) AddClass(classes, "σ<sub>h</sub>", 1, "Mirror", shAxes, shMats);
+            if (sdMats.Count > 0) AddClass(classes, "σ<sub>d</sub>", 1, "Mirror", sdAxes, sdMats);
         }
 
         private Dictionary<string, List<SymmetryElement>> BuildIcosahedralFamilySection(Symbol pg, List<List<Vector3>> listOfRotationAxes, List<Vector3> listOfMirrorAxes)
@@ -1272,12 +1265,12 @@ namespace JALNORIO.SOLTETO
             // which equals tan(θ/2) for the angle θ between A and B. Tilting the axis out of the
             // bisector by an amount set by the fold n lets one 360/n turn carry A onto B.
             float perpDist = diff.magnitude * 0.5f / sumMag;
-            float dotA = Vector3.Angle(A, B) * Mathf.Deg2Rad;
+            float angle = Vector3.Angle(A, B) * Mathf.Deg2Rad;
             // This is the largest fold whose step angle 360/n still fits inside the angle between
             // A and B. For 90° it gives floor(4.001) = 4, so folds 2 to 4 are tried, and the cap
             // at 8 matches the highest order the scan checks.
-            int maxNByGcd = Mathf.FloorToInt((2f * Mathf.PI / dotA) + 0.001f);
-            int maxN = Mathf.Min(maxNByGcd, 8);
+            int maxNByAngle = Mathf.FloorToInt((2f * Mathf.PI / angle) + 0.001f);
+            int maxN = Mathf.Min(maxNByAngle, 8);
             for (int n = 2; n <= maxN; n++)
             {
                 // This is the component along the unit cross product, set so that a turn of 2π/n
@@ -1331,15 +1324,15 @@ namespace JALNORIO.SOLTETO
 
             Vector3 unitDiff = diff.normalized;
             Vector3 unitCross = cross.normalized;
-            float dot = Vector3.Angle(A, B) * Mathf.Deg2Rad;
-            // Here dot is the angle in radians, not a dot product. mag = cot(θ/2), and for an
+            float angle = Vector3.Angle(A, B) * Mathf.Deg2Rad;
+            // The angle is in radians. mag = cot(θ/2), and for an
             // improper n-fold map this is divided by tan(π/n); folds whose result exceeds 1 have
             // no axis and are skipped.
-            float mag = 1f / Mathf.Tan(dot * 0.5f);
+            float mag = 1f / Mathf.Tan(angle * 0.5f);
             // An improper map pairs A with the reflection of B, so the supplement π − θ limits the
             // fold. For θ = 90° this gives floor(4.001) = 4.
-            int maxNByGcd = Mathf.FloorToInt((2f * Mathf.PI / (Mathf.PI - dot)) + 0.001f);
-            int maxN = Mathf.Min(maxNByGcd, 8);
+            int maxNByAngle = Mathf.FloorToInt((2f * Mathf.PI / (Mathf.PI - angle)) + 0.001f);
+            int maxN = Mathf.Min(maxNByAngle, 8);
             for (int n = 2; n <= maxN; n++)
             {
                 float axisSum = mag / Mathf.Tan(Mathf.PI / n);
