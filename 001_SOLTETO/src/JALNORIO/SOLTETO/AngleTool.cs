@@ -389,8 +389,7 @@ namespace JALNORIO.SOLTETO
             // 沿摄像机前向轻推 15mm
             if (Camera.main != null)
             {
-                Vector3 toCam = Camera.main.transform.forward;
-                worldPos += toCam * 0.015f;
+                worldPos += Camera.main.transform.forward * 0.015f;
             }
 
             dObj.transform.position = worldPos;

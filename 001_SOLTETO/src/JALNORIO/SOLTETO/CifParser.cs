@@ -152,7 +152,7 @@ namespace JALNORIO.SOLTETO
                 }
 
                 // 2.b Collect the representativ points to translate. (Chem -> unity)
-                var pendingSpawns = new List<(Vector3 posChem, Vector3 posUnity, string element, int atomName)>();
+                var pendingSpawns = new List<(Vector3 posChem, Vector3 posUnity, string element, int siteIndex)>();
                 foreach (Vector3 unitPos in repeatUnit)
                 {
                     // Offsets are fractional, so (1,0,0) shifts every site by one full a axis in
@@ -182,7 +182,7 @@ namespace JALNORIO.SOLTETO
 
                         Vector3 newPosUnity = AtomsManager.Instance.ChemicalToUnity(newPosChem);
 
-                        // atomName is the index j of the source site in atomsData, not a text
+                        // siteIndex is the index j of the source site in atomsData, not a text
                         // label.
                         pendingSpawns.Add((newPosChem, newPosUnity, atomsData[j].Element, j));
                         // The position is recorded at once, so a later copy in this same call that
@@ -221,8 +221,8 @@ namespace JALNORIO.SOLTETO
 
                     // settings
                     atom.layer = LayerMask.NameToLayer("AtomSelectable");
-                    AtomsManager.Instance.SetAtomNameAndLabel(atom, item.element, item.atomName);
-                    AtomsManager.Instance.SetAtomInfo(atom, item.element, item.atomName);
+                    AtomsManager.Instance.SetAtomNameAndLabel(atom, item.element, item.siteIndex);
+                    AtomsManager.Instance.SetAtomInfo(atom, item.element, item.siteIndex);
 
                     var atomInfo = atom.GetComponent<AtomInfo>();
                     atomInfo.AtomID = nextAtomId++;

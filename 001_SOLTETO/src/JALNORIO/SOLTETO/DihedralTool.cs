@@ -519,8 +519,7 @@ namespace JALNORIO.SOLTETO
             if (Camera.main != null)
             {
                 // Moves the label 0.015 units along the camera's forward axis.
-                Vector3 toCam = Camera.main.transform.forward * 0.015f;
-                worldPos += toCam;
+                worldPos += Camera.main.transform.forward * 0.015f;
             }
 
             textObj.transform.position = worldPos;

@@ -253,15 +253,15 @@ namespace JALNORIO.SOLTETO
                 DrawBondTypeTrack(tNorm, bondTypes, xPixelMin, xPixelMax, yPixelMin, yPixelMax);
 
             // 距離折線
-            int prevX = 0, prevY = 0; bool first = false;
+            int prevX = 0, prevY = 0; bool hasPrev = false;
             for (int i = 0; i < samples; i++)
             {
                 int px = Mathf.RoundToInt(Mathf.Lerp(xPixelMin, xPixelMax, tNorm[i]));
                 float normD = Mathf.InverseLerp(distanceAxisMin, distanceAxisMax, distances[i]);
                 int py = Mathf.RoundToInt(Mathf.Lerp(yPixelMin, yPixelMax, normD));
 
-                if (first) DrawThickLine(prevX, prevY, px, py, distanceLineColor, distanceLineThickness);
-                prevX = px; prevY = py; first = true;
+                if (hasPrev) DrawThickLine(prevX, prevY, px, py, distanceLineColor, distanceLineThickness);
+                prevX = px; prevY = py; hasPrev = true;
             }
 
             // KEY POINTS
@@ -377,8 +377,8 @@ namespace JALNORIO.SOLTETO
                     tickValues: ts.Minor,
                     mapValueToPixel: (double v) =>
                     {
-                        // Bottom ticks map against tMin..tMax. Line 186 guarantees a non-zero span
-                        // here.
+                        // Bottom ticks map against tMin..tMax. The tMax <= tMin check in Plot keeps the
+                        // span non-zero here.
                         float t = (float)((v - tMin) / (tMax - tMin));
                         int px = Mathf.RoundToInt(Mathf.Lerp(xPixelMin, xPixelMax, t));
                         return new Vector2(px, margin);

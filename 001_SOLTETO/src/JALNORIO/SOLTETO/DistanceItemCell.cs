@@ -305,15 +305,15 @@ namespace JALNORIO.SOLTETO
 
             // The row's own molecule: a molecule-2 row moves molecule 2's atoms whichever is active.
             int moleculeIndex = _data.moleculeIndex;
-            int atomIDInMolecule1 = atomInfoA.AtomID;
-            int atomIDInMolecule2 = atomInfoB.AtomID;
+            int atomIdA = atomInfoA.AtomID;
+            int atomIdB = atomInfoB.AtomID;
 
             // The stored text and label change only after the manager accepts the change. On
             // failure the previous value is shown again.
             bool changeSuccess = GeometryMeasurementPanelManager.Instance.ApplyDistanceChange(
                 moleculeIndex,
-                atomIDInMolecule1,
-                atomIDInMolecule2,
+                atomIdA,
+                atomIdB,
                 newDistance
             );
 

@@ -59,8 +59,8 @@ namespace JALNORIO.SOLTETO
             // belong to.
             for (int i = totalLines - 1; i >= 0; i--)
             {
-                string trimmed = lines[i];
-                if (trimmed.Contains("Standard orientation:") || trimmed.Contains("Input orientation:"))
+                string line = lines[i];
+                if (line.Contains("Standard orientation:") || line.Contains("Input orientation:"))
                 {
                     lastOrientationLineIdx = i;
                     break;

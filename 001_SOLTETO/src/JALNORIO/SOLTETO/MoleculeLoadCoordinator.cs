@@ -49,11 +49,11 @@ namespace JALNORIO.SOLTETO
             if (File.Exists(pathOrName))
                 return pathOrName;
             string fileName = Path.GetFileName(pathOrName);
-            string directoryPath = Path.Combine(
+            string filePath = Path.Combine(
                 GameDefinition.FILE_DIRECTORY, 
                 fileName);
-            if (File.Exists(directoryPath))
-                return directoryPath;
+            if (File.Exists(filePath))
+                return filePath;
             return null;
         }
     }
