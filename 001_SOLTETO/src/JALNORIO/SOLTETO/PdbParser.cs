@@ -20,12 +20,12 @@ namespace JALNORIO.SOLTETO
 
             PdbFormatUnity parser = new PdbFormatUnity();
             PdbFormatUnity.Molecule mol;
-            bool includeHetAtoms;
+            bool ateEnd;
 
             using (StreamReader reader = new StreamReader(filePath))
             {
-                // includeHetAtoms is read out but not used further in this method.
-                if (!parser.ReadMolecule(reader, Path.GetFileNameWithoutExtension(filePath), out mol, out includeHetAtoms))
+                // ateEnd is read out but not used further in this method.
+                if (!parser.ReadMolecule(reader, Path.GetFileNameWithoutExtension(filePath), out mol, out ateEnd))
                 {
                     Debug.LogError($"[PdbParser] PDB parse failed: {Path.GetFileName(filePath)}");
                     return false;

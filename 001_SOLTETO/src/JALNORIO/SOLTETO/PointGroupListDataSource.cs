@@ -151,10 +151,10 @@ namespace JALNORIO.SOLTETO
 
             // A stored path is rebased onto this machine's StreamingAssets folder before loading;
             // File.Exists is only logged, so a missing file still reaches LoadFileFromPath.
-            string copied = ResolveStreamingPath(row.filePath);
-            Debug.Log($"[DEBUG] 實際讀取路徑 = '{copied}', 存在={File.Exists(copied)}");
+            string resolvedPath = ResolveStreamingPath(row.filePath);
+            Debug.Log($"[DEBUG] 實際讀取路徑 = '{resolvedPath}', 存在={File.Exists(resolvedPath)}");
 
-            FileIOReader.Instance.LoadFileFromPath(copied);
+            FileIOReader.Instance.LoadFileFromPath(resolvedPath);
         }
 
         // 把建置時記下的絕對路徑換成當前機器的 StreamingAssets 路徑。

@@ -668,7 +668,7 @@ namespace JALNORIO.SOLTETO
             Vector3 normal = element.Axis.normalized;
 
             // ── Pass 1：繞 normal 的旋轉 leg ──
-            Quaternion idle = Quaternion.identity;
+            Quaternion startRot = Quaternion.identity;
             Quaternion endRot = Quaternion.AngleAxis(signedAngleDegrees, normal);
 
             float t1 = 0f;
@@ -676,7 +676,7 @@ namespace JALNORIO.SOLTETO
             {
                 t1 += Time.deltaTime;
                 float p = Mathf.Clamp01(t1 / effectiveRotateDuration);
-                _ghostRoot.transform.localRotation = Quaternion.Slerp(idle, endRot, p);
+                _ghostRoot.transform.localRotation = Quaternion.Slerp(startRot, endRot, p);
                 UpdateGhostBonds(ghostBonds);
                 yield return null;
             }

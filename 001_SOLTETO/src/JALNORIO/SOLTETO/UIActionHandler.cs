@@ -1163,7 +1163,7 @@ namespace JALNORIO.SOLTETO
             return new MoleculeUIState
             {
                 fileDropdownUIIndex = _dropDownUIFilesMenu != null ? _dropDownUIFilesMenu.value : 0,
-                reactionSliderValue = 0f,
+                reactionSliderValue = SLIDER_DEFAULT_VALUE,
                 atomsNames = false,
                 atomsDistance = false,
                 viewMode = true,

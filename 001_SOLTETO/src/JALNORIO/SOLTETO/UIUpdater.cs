@@ -69,7 +69,7 @@ namespace JALNORIO.SOLTETO
         {
             _uiGeneralActionHandlers = new()
             {
-                [UIDefinition.UiGeneralAction.FileDropdownChanged] = (value) => HandleDropDownFileMeme((int)value),
+                [UIDefinition.UiGeneralAction.FileDropdownChanged] = (value) => HandleDropDownFileMenu((int)value),
                 [UIDefinition.UiGeneralAction.ReactionCoordinateSliderChanged] = (value) => HandleReactionCoordinateAnimationSlider((float)value),
                 [UIDefinition.UiGeneralAction.VibrationAmplitudeSliderChanged] = (value) => HandleVibrationAmplitude((float)value),
             };
@@ -763,7 +763,7 @@ namespace JALNORIO.SOLTETO
         /// Loading a file from the dropdown always goes back to view mode, and it clears the
         /// measurement lines left from the previous molecule.
         /// </summary>
-        private void HandleDropDownFileMeme(int value) 
+        private void HandleDropDownFileMenu(int value) 
         {
         
             if (DottedLinePoolManager.Instance != null)
@@ -992,16 +992,16 @@ namespace JALNORIO.SOLTETO
         private void HandleConfirmSaveXYZFiles()
         {
 
-            string isFilename = UIActionHandler.Instance.inputfieldFilename.text.Trim();
-            if (string.IsNullOrEmpty(isFilename))
+            string fileName = UIActionHandler.Instance.inputfieldFilename.text.Trim();
+            if (string.IsNullOrEmpty(fileName))
             {
                 UIWarningManager.Instance.ShowWarning("Please enter a filename!");
                 return;
             }
 
             FileIOReader.Instance.RecordAndApplyMovedLocalPositions();
-            FileIOWriter.Instance.SaveToFile(moleculeIndex: 0, fileName: isFilename);
-            FileIOWriter.Instance.SaveToFileWithMark(moleculeIndex: 0, fileName: isFilename);
+            FileIOWriter.Instance.SaveToFile(moleculeIndex: 0, fileName: fileName);
+            FileIOWriter.Instance.SaveToFileWithMark(moleculeIndex: 0, fileName: fileName);
 
             UIActionHandler.Instance.inputfieldFilename.text = string.Empty;
             UIActionHandler.Instance.saveFilesUI.SetActive(false);
@@ -1040,11 +1040,11 @@ namespace JALNORIO.SOLTETO
         private void HandleSendCommand()
         {
         
-            string isCommandText = UIActionHandler.Instance.inputfieldCommandBlock.text.Trim();
-            if (string.IsNullOrEmpty(isCommandText)) return;
+            string commandText = UIActionHandler.Instance.inputfieldCommandBlock.text.Trim();
+            if (string.IsNullOrEmpty(commandText)) return;
 
-            CommandBlock.Instance.messageDataSource.AddMessage($": {isCommandText}");
-            CommandBlock.Instance.ParseAndExecuteCommand(isCommandText);
+            CommandBlock.Instance.messageDataSource.AddMessage($": {commandText}");
+            CommandBlock.Instance.ParseAndExecuteCommand(commandText);
 
             UIActionHandler.Instance.inputfieldCommandBlock.text = string.Empty;
             UIActionHandler.Instance.inputfieldCommandBlock.ActivateInputField();

@@ -16,7 +16,7 @@ namespace JALNORIO.SOLTETO
         private bool isDragging = false;
         private Transform controllerTransform;
         private Vector3 offset;
-        bool isRightHand;
+        bool isLeftHand;
         private void OnEnable()
         {
             grabButtonReference.action.started += OnGrabStart;
@@ -32,18 +32,16 @@ namespace JALNORIO.SOLTETO
         private void OnGrabStart(InputAction.CallbackContext context)
         {
             InputDevice device = context.control.device;
-            // The left-hand device sets isRightHand to true, and TryStartDragging reads that flag
-            // as "leftHand", so the hand it finds does match the device. If neither usage is
-            // present, the flag keeps its value from the previous grab.
+            // If neither usage is present, the flag keeps its value from the previous grab.
             if (device.usages.Contains(CommonUsages.LeftHand))
             {
-                isRightHand = true;
+                isLeftHand = true;
             }
             else if (device.usages.Contains(CommonUsages.RightHand))
             {
-                isRightHand = false;
+                isLeftHand = false;
             }
-            TryStartDragging(isRightHand); // 根據按鍵選擇手部
+            TryStartDragging(isLeftHand); // 根據按鍵選擇手部
         }
 
         private void OnGrabEnd(InputAction.CallbackContext context)
@@ -106,7 +104,7 @@ namespace JALNORIO.SOLTETO
             if (boundary == null)
                 return position;
 
-            SphereCollider sphereCol = boundary as SphereCollider;
+            SphereCollider sphereCol = boundary;
             if (sphereCol == null)
                 return position;
 
