@@ -21,7 +21,7 @@ namespace JALNORIO.SOLTETO
                 {
                     return list;
                 }
-                Dictionary<int, List<int>> dictionary = new Dictionary<int, List<int>>();
+                Dictionary<int, List<int>> adjacency = new Dictionary<int, List<int>>();
                 // Builds an undirected adjacency list; bonds whose value is zero or negative are
                 // treated as absent.
                 foreach (KeyValuePair<(int, int), float> bondType in data.bondTypes)
@@ -31,65 +31,65 @@ namespace JALNORIO.SOLTETO
                     if (!(bondType.Value <= 0f))
                     {
                         // Both ends get an entry so each atom can act as the middle of an angle.
-                        if (!dictionary.ContainsKey(a))
+                        if (!adjacency.ContainsKey(a))
                         {
-                            dictionary[a] = new List<int>();
+                            adjacency[a] = new List<int>();
                         }
-                        if (!dictionary.ContainsKey(b))
+                        if (!adjacency.ContainsKey(b))
                         {
-                            dictionary[b] = new List<int>();
+                            adjacency[b] = new List<int>();
                         }
-                        dictionary[a].Add(b);
-                        dictionary[b].Add(a);
+                        adjacency[a].Add(b);
+                        adjacency[b].Add(a);
                     }
                 }
-                { foreach (KeyValuePair<int, List<int>> item in dictionary)
+                { foreach (KeyValuePair<int, List<int>> entry in adjacency)
                     {
-                        int key = item.Key;
-                        List<int> value = item.Value;
+                        int idB = entry.Key;
+                        List<int> neighbors = entry.Value;
                         // An atom with fewer than two neighbours is the middle of no angle.
-                        if (value.Count < 2)
+                        if (neighbors.Count < 2)
                         {
                             continue;
                         }
                         // Sorting makes atomA always the lower index, so each triple appears once
                         // in a stable order, e.g. neighbours {9, 4, 7} of atom 5 give 4-5-7,
                         // 4-5-9, 7-5-9.
-                        value.Sort();
-                        for (int i = 0; i < value.Count - 1; i++)
+                        neighbors.Sort();
+                        for (int i = 0; i < neighbors.Count - 1; i++)
                         {
-                            for (int j = i + 1; j < value.Count; j++)
+                            for (int j = i + 1; j < neighbors.Count; j++)
                             {
-                                int num = value[i];
-                                int num2 = value[j];
+                                int idA = neighbors[i];
+                                int idC = neighbors[j];
                                 // Triples with any atom lacking a scene object are skipped instead
                                 // of failing.
-                                if (data.atomIndexToObject.TryGetValue(num, out var value2) && data.atomIndexToObject.TryGetValue(key, out var value3) && data.atomIndexToObject.TryGetValue(num2, out var value4))
+                                if (data.atomIndexToObject.TryGetValue(idA, out var objA) && data.atomIndexToObject.TryGetValue(idB, out var objB) && data.atomIndexToObject.TryGetValue(idC, out var objC))
                                 {
-                                    Vector3 normalized = (value2.transform.position - value3.transform.position).normalized;
-                                    Vector3 normalized2 = (value4.transform.position - value3.transform.position).normalized;
+                                    Vector3 dirBA = (objA.transform.position - objB.transform.position).normalized;
+                                    Vector3 dirBC = (objC.transform.position - objB.transform.position).normalized;
                                     // Measured from current world positions, in degrees from 0 to
                                     // 180.
-                                    float num3 = Vector3.Angle(normalized, normalized2);
-                                    string atomElement = GetAtomElement(data, num);
-                                    string atomElement2 = GetAtomElement(data, key);
-                                    string atomElement3 = GetAtomElement(data, num2);
-                                    BondedAngleInfo item2 = new BondedAngleInfo
+                                    float angle = Vector3.Angle(dirBA, dirBC);
+                                    string elementA = GetAtomElement(data, idA);
+                                    string elementB = GetAtomElement(data, idB);
+                                    string elementC = GetAtomElement(data, idC);
+                                    BondedAngleInfo info = new BondedAngleInfo
                                     {
                                         moleculeIndex = moleculeIndex,
-                                        atomA = num,
-                                        atomB = key,
-                                        atomC = num2,
-                                        atomAElement = atomElement,
-                                        atomBElement = atomElement2,
-                                        atomCElement = atomElement3,
-                                        atomAName = atomElement + num,
-                                        atomBName = atomElement2 + key,
-                                        atomCName = atomElement3 + num2,
-                                        angle = num3,
+                                        atomA = idA,
+                                        atomB = idB,
+                                        atomC = idC,
+                                        atomAElement = elementA,
+                                        atomBElement = elementB,
+                                        atomCElement = elementC,
+                                        atomAName = elementA + idA,
+                                        atomBName = elementB + idB,
+                                        atomCName = elementC + idC,
+                                        angle = angle,
                                         isSelected = false
                                     };
-                                    list.Add(item2);
+                                    list.Add(info);
                                 }
                             }
                         }

@@ -410,8 +410,8 @@ namespace JALNORIO.SOLTETO
 
         private int ToFileIndex(int atomIdRuntime)
         {
-            var ind = FileIOReader.Instance.MoleculeDatas[FileIOReader.Instance.ActiveMoleculeIndex];
-            if (ind.atomIndexToObject.ContainsKey(atomIdRuntime)) return atomIdRuntime;
+            var data = FileIOReader.Instance.MoleculeDatas[FileIOReader.Instance.ActiveMoleculeIndex];
+            if (data.atomIndexToObject.ContainsKey(atomIdRuntime)) return atomIdRuntime;
             // A runtime ID missing from the index map is taken to be zero-based and is shifted by
             // one to match the file's atom indexing.
             return atomIdRuntime + 1;

@@ -330,10 +330,10 @@ namespace JALNORIO.SOLTETO
             int atomNum = -1;
             string canonical = elementSymbol;
             if (AtomsManager.Instance._chemicalElementsData != null &&
-                AtomsManager.Instance._chemicalElementsData.TryGetBySymbol(elementSymbol, out var emeData))
+                AtomsManager.Instance._chemicalElementsData.TryGetBySymbol(elementSymbol, out var elementData))
             {
-                canonical = emeData.Symbol; // canonical e.g "H"
-                atomNum   = emeData.AtomicNumber;
+                canonical = elementData.Symbol; // canonical e.g "H"
+                atomNum   = elementData.AtomicNumber;
             }
             else
             {

@@ -600,7 +600,7 @@ namespace JALNORIO.SOLTETO
                 referenceElementIndexMap[ele].Remove(bestMatchIndex);
             }
 
-            // ====== Step 3: Re-add the aligned atoms to the molecule data ======
+            // ====== Re-add the aligned atoms to the molecule data ======
             var md = FileIOReader.Instance.MoleculeDatas[activeIndex];
             // The reordered atoms are written back over the old entries, keyed by their new
             // indices, and then sorted.
@@ -611,7 +611,7 @@ namespace JALNORIO.SOLTETO
 
             md.SortAtomsByIndex();
 
-            // ====== Step 4: Update the bond label based on the new ID ======
+            // ====== Update the bond label based on the new ID ======
             for (int i = 0; i < list1.Count; i++)
             {
                 // Bond keys are renamed from the old ID (original slot + 1) to the new ID

@@ -247,10 +247,10 @@ namespace JALNORIO.SOLTETO
                 }
 
                 // 取得原子視覺根節點
-                Transform visual1Key = GetAtomVisualTransform(startAtom);
-                Transform visual2Key = GetAtomVisualTransform(endAtom);
+                Transform startVisual = GetAtomVisualTransform(startAtom);
+                Transform endVisual = GetAtomVisualTransform(endAtom);
                 // The label slot is left null here.
-                _bondTransformsCylinders[FileIOReader.Instance.ActiveMoleculeIndex][bond] = (visual1Key, visual2Key, null); // 不存 label
+                _bondTransformsCylinders[FileIOReader.Instance.ActiveMoleculeIndex][bond] = (startVisual, endVisual, null); // 不存 label
                 targetBondList.Add(bond);
                 createdBonds.Add(bond);
             }

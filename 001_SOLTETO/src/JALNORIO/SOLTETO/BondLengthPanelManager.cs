@@ -195,7 +195,7 @@ namespace JALNORIO.SOLTETO
                     value.Trim(),
                     NumberStyles.Float,
                     CultureInfo.InvariantCulture,
-                    out float bondLength))
+                    out float bondOrder))
             {
                 RestorePreviousInputValue();
                 Debug.LogWarning($"[BondTypeItemCell] 無法解析 bondType: {value}");
@@ -204,10 +204,10 @@ namespace JALNORIO.SOLTETO
 
             // Only 1, 1.5, 2 and 3 are accepted; anything else, including 0 or a negative, puts
             // the stored value back.
-            if (!(Mathf.Approximately(bondLength, 1.0f) ||
-                Mathf.Approximately(bondLength, 1.5f) ||
-                Mathf.Approximately(bondLength, 2.0f) ||
-                Mathf.Approximately(bondLength, 3.0f)))
+            if (!(Mathf.Approximately(bondOrder, 1.0f) ||
+                Mathf.Approximately(bondOrder, 1.5f) ||
+                Mathf.Approximately(bondOrder, 2.0f) ||
+                Mathf.Approximately(bondOrder, 3.0f)))
             {
                 RestorePreviousInputValue();
                 Debug.LogWarning($"[BondTypeItemCell] 非法 bondType: {value}，只允許 1 / 1.5 / 2 / 3");
@@ -216,7 +216,7 @@ namespace JALNORIO.SOLTETO
 
             // The local copy is updated first, so the field can show the new order even if the
             // panel manager is absent.
-            _data.bondType = bondLength;
+            _data.bondType = bondOrder;
 
             if (BondTypePanelManager.Instance != null)
             {
@@ -224,7 +224,7 @@ namespace JALNORIO.SOLTETO
                     _moleculeIndex,
                     _data.atomA,
                     _data.atomB,
-                    bondLength
+                    bondOrder
                 );
             }
 
@@ -236,7 +236,7 @@ namespace JALNORIO.SOLTETO
             if (tMP_InputField != null)
             {
                 // Without notify, so rewriting the text does not fire onEndEdit again.
-                tMP_InputField.SetTextWithoutNotify(FormatBondTypeText(bondLength));
+                tMP_InputField.SetTextWithoutNotify(FormatBondTypeText(bondOrder));
             }
         }
 

@@ -90,10 +90,10 @@ namespace JALNORIO.SOLTETO
             int currentIndex = 1;
 
             // Only the first molecule's table is listed, in the dictionary's enumeration order.
-            foreach (var moleculeCurrentFile in BondLengthEntry.Instance.moleculeCurrentFileBondLengths_1)
+            foreach (var entry in BondLengthEntry.Instance.moleculeCurrentFileBondLengths_1)
             {
                 // 唯讀
-                BondLengthSet bondLengthSet = moleculeCurrentFile.Value;
+                BondLengthSet bondLengthSet = entry.Value;
 
                 // 實例化物件並指定父物件
                 GameObject itemInstance = Instantiate(bondLengthItemPrefab, parentContainer);
@@ -115,7 +115,7 @@ namespace JALNORIO.SOLTETO
                 currentIndex = currentIndex + 1;
 
                 // 設置 Key (原子編號對)
-                keyText.text = $"{moleculeCurrentFile.Key.Item1}-{moleculeCurrentFile.Key.Item2}";
+                keyText.text = $"{entry.Key.Item1}-{entry.Key.Item2}";
 
                 // 設置各鍵級的鍵長
                 valueInput1.text = bondLengthSet.single.ToString();

@@ -89,7 +89,7 @@ namespace JALNORIO.SOLTETO
             // Keys are stored smaller ID first, so (7, 3) and (3, 7) both look up (3, 7).
             if (mol.bondTypes != null && mol.bondTypes.TryGetValue(key, out float order))
             {
-                return Convert.ToSingle(order);
+                return order;
             }
 
             return fallback;
@@ -231,7 +231,7 @@ namespace JALNORIO.SOLTETO
             // an add throws.
             int prevIdx = FileIOReader.Instance.ActiveMoleculeIndex;
             int ok = 0, fail = 0;
-            var sb = new List<string>();
+            var reportLines = new List<string>();
 
             try
             {
@@ -241,11 +241,11 @@ namespace JALNORIO.SOLTETO
                 {
                     if (!AddBondInternal(b.atomIndexA, b.atomIndexB, b.bondOrder, out string displayKey, requestUpdate: false))
                     {
-                        fail++; sb.Add($"[Fail] {b.atomIndexA}-{b.atomIndexB}");
+                        fail++; reportLines.Add($"[Fail] {b.atomIndexA}-{b.atomIndexB}");
                     }
                     else
                     {
-                        ok++; sb.Add($"[OK] {displayKey} = {b.bondOrder}");
+                        ok++; reportLines.Add($"[OK] {displayKey} = {b.bondOrder}");
                     }
                 }
             }
@@ -257,7 +257,7 @@ namespace JALNORIO.SOLTETO
             // No update is requested when nothing was added.
             if (ok > 0) FileIOReader.Instance.RequestBondUpdate();
 
-            report = $"[BondBatch] OK={ok}, Fail={fail}\n" + string.Join("\n", sb);
+            report = $"[BondBatch] OK={ok}, Fail={fail}\n" + string.Join("\n", reportLines);
             // Returns true only if every pair succeeded; the report is still filled on partial
             // failure.
             return fail == 0;
