@@ -98,7 +98,7 @@ public class FindPossibleSymmetry : MonoBehaviour
     {
         var ioReader = FileIOReader.Instance;
         MoleculeData moleculeData = ioReader.MoleculeDatas[ioReader.ActiveMoleculeIndex];
-        MoleculeConfig moleculeConfigs = ioReader.MoleculeConfigs[ioReader.ActiveMoleculeIndex];
+        MoleculeConfig moleculeConfig = ioReader.MoleculeConfigs[ioReader.ActiveMoleculeIndex];
         
         var atomList = moleculeData.MoleculeParsedAtomList;
         Vector3 centerOfMass = FindCenterOfMass(atomList);
@@ -112,7 +112,7 @@ public class FindPossibleSymmetry : MonoBehaviour
             moleculeData.atomLocateMassCenterList.Add((atomList[i].element, locFromCentriod));
         }
         
-        return FindPossiblePair(moleculeConfigs.molecules, moleculeData.atomLocateMassCenterList);
+        return FindPossiblePair(moleculeConfig.molecules, moleculeData.atomLocateMassCenterList);
     }
 
     private void CheckPairs(List<(int, int)> possiblePair, Vector3 centroid)

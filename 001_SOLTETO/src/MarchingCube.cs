@@ -74,13 +74,13 @@ public class MarchingCube : MonoBehaviour
     // valueFunc 是一個 SDF 要對應的 func
     // isoValue 是我們關注的輪廓值
     // meterial 是要為新舊網格上色的材質
-    public Mesh IsoSurface(Func<float, float, float, float> func_test, float isoValue, Material meterial, float[] X, float[] Y, float[] Z, MeshNormalDirection normalDirection)
+    public Mesh IsoSurface(Func<float, float, float, float> valueFunc, float isoValue, Material meterial, float[] X, float[] Y, float[] Z, MeshNormalDirection normalDirection)
     {
         vertices.Clear(); triangles.Clear();
 
         meshFilter = GetComponent<MeshFilter>();
 
-        GridValue(func_test, X, Y, Z);
+        GridValue(valueFunc, X, Y, Z);
 
         MarchCubes(isoValue, vertices, triangles);
 
@@ -265,7 +265,7 @@ public class MarchingCube : MonoBehaviour
 
     // 傳進來 Unity 的 3D 數學佇列(立方體 8 角度數值)，
     // 與我們要關注的輪廓值，找出 猜測表 的 index。
-    int GetConfigIndex(float[] cubeCorners, float value)
+    int GetConfigIndex(float[] cubeCorners, float isoValue)
     {
         int index = 0;
         for (int i = 0; i < 8; i++)
@@ -273,7 +273,7 @@ public class MarchingCube : MonoBehaviour
             // Bit i is set when corner i lies strictly above the level. A corner exactly equal to
             // the level counts as below. The index always falls in 0–255 and selects a row of
             // MarchingTable.Triangles.
-            if (cubeCorners[i] > value)
+            if (cubeCorners[i] > isoValue)
             {
                 index |= 1 << i;
             }
@@ -331,17 +331,17 @@ public class MarchingCube : MonoBehaviour
                     // Draw the triangles that were found.  There can be up to five per cube
                     for (int i_tris = 0; i_tris < 16; i_tris++)
                     {
-                        int triangleCorner = MarchingTable.Triangles[configIndex, i_tris];
+                        int edgeIndex = MarchingTable.Triangles[configIndex, i_tris];
 
                         // -1 ends the row's list of edges. Every three edges read before it form
                         // one triangle, up to five triangles per cube.
-                        if (triangleCorner == -1)
+                        if (edgeIndex == -1)
                         {
                             break;
                         }
 
-                        int idxA = MarchingTable.EdgeIndexPairs[triangleCorner, 0];
-                        int idxB = MarchingTable.EdgeIndexPairs[triangleCorner, 1];
+                        int idxA = MarchingTable.EdgeIndexPairs[edgeIndex, 0];
+                        int idxB = MarchingTable.EdgeIndexPairs[edgeIndex, 1];
 
                         Vector3Int p1 = new Vector3Int(i, j, k) + MarchingTable.Corners[idxA];
                         Vector3Int p2 = new Vector3Int(i, j, k) + MarchingTable.Corners[idxB];

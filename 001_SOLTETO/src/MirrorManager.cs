@@ -229,14 +229,14 @@ public class MirrorManager : MonoBehaviour
             
             // 找分子的 X 軸最大點
             Vector3 normal = Vector3.right;
-            BoxCollider colliders = config.moleculesColliders;
-            Vector3 localMoleculeCenter = config.molecules.transform.position;
+            BoxCollider moleculeCollider = config.moleculesColliders;
+            Vector3 moleculePosition = config.molecules.transform.position;
             // The plane goes at the collider width times scale along world +X from the molecule
             // origin. Example: a size of 2 at scale 0.5 puts the plane 1 m away. The normal is
             // always world +X.
-            float DistanceFromLocalMoleculeToMax = colliders.size.x * config.molecules.transform.lossyScale.x; // m
+            float distanceToMax = moleculeCollider.size.x * config.molecules.transform.lossyScale.x; // m
 
-            Vector3 worldXMax = localMoleculeCenter + normal * DistanceFromLocalMoleculeToMax;
+            Vector3 worldXMax = moleculePosition + normal * distanceToMax;
             CreateMirrorPlaneAnchor(worldXMax, normal);
             // 從分子上方生成幽靈容器
             CreateGhost(config.atomsParentRoots.transform, config.bondsParentRoots.transform);
@@ -949,8 +949,8 @@ public class MirrorManager : MonoBehaviour
     {
         var file = FileIOReader.Instance;
         int idx  = file.ActiveMoleculeIndex;
-        var mgr  = file.MoleculeConfigs[idx];
-        if (mgr.ghostMirror == null) return;
+        var config  = file.MoleculeConfigs[idx];
+        if (config.ghostMirror == null) return;
 
         // Setting animate to true stops LateUpdate from re-mirroring the ghost after the snap.
         SetListElement(_ghostAnimate, idx, true); // 阻斷被動朝向追蹤
@@ -959,7 +959,7 @@ public class MirrorManager : MonoBehaviour
         
         var delta = ComputeGhostToSourceDelta(idx);
         
-        Transform t = mgr.ghostMirror.transform;
+        Transform t = config.ghostMirror.transform;
         t.localScale    = Vector3.Scale(t.localScale, delta.scaleFactor);
         
         // 記錄 Ghost 幾何中心（旋前）
@@ -1869,7 +1869,7 @@ public class MirrorManager : MonoBehaviour
         }
 
         // 10 個起始姿態：單位、三軸 180°、三軸 ±90°
-        var vAxisCandidates = new Quaternion[]
+        var seedRotations = new Quaternion[]
         {
             Quaternion.identity,
             Quaternion.Euler(180f, 0f, 0f),
@@ -1887,7 +1887,7 @@ public class MirrorManager : MonoBehaviour
         float      bestScore = float.MaxValue;          // 比較「誤差」，越低越好
         int[]      bestMap   = new int[count];
 
-        foreach (var seed in vAxisCandidates)
+        foreach (var seed in seedRotations)
         {
             Quaternion q = seed;
             float        PAiringError = 0f;

@@ -164,17 +164,17 @@ public class RotationManager : MonoBehaviour
     private void UpdateAxis(Vector3 direction)
     {
         if (ghostInstance == null) return;
-        FileIOReader prefabs = FileIOReader.Instance;
-        if (prefabs == null) return;
+        FileIOReader fileIO = FileIOReader.Instance;
+        if (fileIO == null) return;
         // Assumes ActiveMoleculeIndex is within MoleculeConfigs; no bounds check here.
-        MoleculeConfig prefab = prefabs.MoleculeConfigs[prefabs.ActiveMoleculeIndex];
-        if (prefab == null || prefab.ghostRotation == null) return;
+        MoleculeConfig currConfig = fileIO.MoleculeConfigs[fileIO.ActiveMoleculeIndex];
+        if (currConfig == null || currConfig.ghostRotation == null) return;
         // The ghost is always child 0 and the arrow child 1 of ghostRotation, the order built by
         // GhostInstance.
-        ghostInstance = prefab.ghostRotation.transform.GetChild(0).gameObject;
+        ghostInstance = currConfig.ghostRotation.transform.GetChild(0).gameObject;
         RotationAnimator animator = ghostInstance.GetComponent<RotationAnimator>();
         if (animator == null) return;
-        // ③ 特別注意：如果動畫還在播放中，就不要立即覆蓋，讓動畫自己繼續到位
+        // 特別注意：如果動畫還在播放中，就不要立即覆蓋，讓動畫自己繼續到位
         if (animator.IsAnimating) return;
         
         // Holds the final angle about the current arrow direction and offsets the position so the
@@ -187,12 +187,12 @@ public class RotationManager : MonoBehaviour
 
     public Vector3 GetDirection()
     {
-        FileIOReader prefabs = FileIOReader.Instance;
-        if (prefabs == null) return Vector3.forward;
-        MoleculeConfig prefab = prefabs.MoleculeConfigs[prefabs.ActiveMoleculeIndex];
-        if (prefab != null && prefab.ghostRotation != null && prefab.ghostRotation.transform.childCount > 1)
+        FileIOReader fileIO = FileIOReader.Instance;
+        if (fileIO == null) return Vector3.forward;
+        MoleculeConfig currConfig = fileIO.MoleculeConfigs[fileIO.ActiveMoleculeIndex];
+        if (currConfig != null && currConfig.ghostRotation != null && currConfig.ghostRotation.transform.childCount > 1)
         {
-            arrow = prefab.ghostRotation.transform.GetChild(1).gameObject;
+            arrow = currConfig.ghostRotation.transform.GetChild(1).gameObject;
         }
         if (arrow == null) return Vector3.forward;
         // The arrow's local forward is the rotation axis; without an arrow the default is forward.
@@ -201,8 +201,8 @@ public class RotationManager : MonoBehaviour
     public void RotationWithAxis(float angleDeg, GameObject moleculePrefab, bool pivotAtCentroid = true)
     {
         if (moleculePrefab == null) { Debug.LogError("moleculePrefab is null!"); return; }
-        FileIOReader prefabs = FileIOReader.Instance;
-        MoleculeConfig currConfig = prefabs.MoleculeConfigs[prefabs.ActiveMoleculeIndex];
+        FileIOReader fileIO = FileIOReader.Instance;
+        MoleculeConfig currConfig = fileIO.MoleculeConfigs[fileIO.ActiveMoleculeIndex];
         EnsureGhost(currConfig);
         Vector3 direction = GetDirection();
         Vector3 centralPos = pivotAtCentroid ? ComputeCentroid(ghostAtomsGroup) : Vector3.zero;
@@ -224,8 +224,8 @@ public class RotationManager : MonoBehaviour
     //建立鬼影（箭頭 + 原子 + 化學鍵的半透明複本）
     private void GhostInstance(GameObject moleculePrefab, Transform srcAtomsGroup, Transform srcBondsGroup)
     {
-        FileIOReader prefabs = FileIOReader.Instance;
-        MoleculeConfig currConfig = prefabs.MoleculeConfigs[prefabs.ActiveMoleculeIndex];
+        FileIOReader fileIO = FileIOReader.Instance;
+        MoleculeConfig currConfig = fileIO.MoleculeConfigs[fileIO.ActiveMoleculeIndex];
         ghostInstance = new GameObject("Ghost_" + moleculePrefab.name);
         ghostInstance.transform.SetParent(currConfig.ghostRotation.transform, false);
 
@@ -315,25 +315,25 @@ public class RotationManager : MonoBehaviour
     //控制鬼影顯示
     public void HideGhost()
     {
-        FileIOReader prefabs = FileIOReader.Instance;
-        MoleculeConfig currConfig = prefabs.MoleculeConfigs[prefabs.ActiveMoleculeIndex];
+        FileIOReader fileIO = FileIOReader.Instance;
+        MoleculeConfig currConfig = fileIO.MoleculeConfigs[fileIO.ActiveMoleculeIndex];
         if (currConfig.ghostRotation != null) currConfig.ghostRotation.SetActive(false);
         UIActionHandler.Instance._buttonSymmetryRotationCancel.gameObject.SetActive(false);
     }
 
     private void ShowGhost()
     {
-        FileIOReader prefabs = FileIOReader.Instance;
-        MoleculeConfig currConfig = prefabs.MoleculeConfigs[prefabs.ActiveMoleculeIndex];
+        FileIOReader fileIO = FileIOReader.Instance;
+        MoleculeConfig currConfig = fileIO.MoleculeConfigs[fileIO.ActiveMoleculeIndex];
         currConfig.ghostRotation.SetActive(true);
     }
 
 
     public void CheckSymmetryActive()
     {
-        FileIOReader prefabs = FileIOReader.Instance;
+        FileIOReader fileIO = FileIOReader.Instance;
         // The order dropdown shows only while a ghost exists for the active molecule.
-        if (prefabs.MoleculeConfigs[prefabs.ActiveMoleculeIndex].ghostRotation == null)
+        if (fileIO.MoleculeConfigs[fileIO.ActiveMoleculeIndex].ghostRotation == null)
             UIActionHandler.Instance._dropDownUISymmetryOrder.gameObject.SetActive(false);
         else
             UIActionHandler.Instance._dropDownUISymmetryOrder.gameObject.SetActive(true);
@@ -387,9 +387,9 @@ public class RotationManager : MonoBehaviour
         }
         localAxis = localAxis.normalized;
 
-        FileIOReader prefabs = FileIOReader.Instance;
-        if (prefabs == null) return;
-        MoleculeConfig currConfig = prefabs.MoleculeConfigs[prefabs.ActiveMoleculeIndex];
+        FileIOReader fileIO = FileIOReader.Instance;
+        if (fileIO == null) return;
+        MoleculeConfig currConfig = fileIO.MoleculeConfigs[fileIO.ActiveMoleculeIndex];
         if (currConfig == null || currConfig.molecules == null) { Debug.LogWarning("[RotationManager] 尚未載入分子。"); return; }
         // 確保 ghost 存在
         EnsureGhost(currConfig);
@@ -402,11 +402,11 @@ public class RotationManager : MonoBehaviour
 
     private void EnsureGhost(MoleculeConfig config)
     {
-        FileIOReader prefabs = FileIOReader.Instance;
+        FileIOReader fileIO = FileIOReader.Instance;
         if (config.ghostRotation == null)
         {
             // Named with a one-based index, e.g. index 0 becomes GhostRotation_1.
-            config.ghostRotation = new GameObject("GhostRotation_" + (prefabs.ActiveMoleculeIndex + 1));
+            config.ghostRotation = new GameObject("GhostRotation_" + (fileIO.ActiveMoleculeIndex + 1));
             config.ghostRotation.transform.SetParent(config.molecules.transform, false);
             GhostInstance(config.molecules, config.atomsParentRoots.transform, config.bondsParentRoots.transform);
         }
@@ -511,9 +511,9 @@ public class RotationManager : MonoBehaviour
                                          float angleDeg = 360f, bool pivotAtCentroid = true)
     {
         if (localAxis.sqrMagnitude < 1e-8f) { Debug.LogWarning("[RotationManager] 旋轉軸不能是零向量。"); return; }
-        FileIOReader prefabs = FileIOReader.Instance;
-        if (prefabs == null) return;
-        MoleculeConfig cfg = prefabs.MoleculeConfigs[prefabs.ActiveMoleculeIndex];
+        FileIOReader fileIO = FileIOReader.Instance;
+        if (fileIO == null) return;
+        MoleculeConfig cfg = fileIO.MoleculeConfigs[fileIO.ActiveMoleculeIndex];
         if (cfg == null || cfg.molecules == null) { Debug.LogWarning("[RotationManager] 尚未載入分子。"); return; }
 
         // Pose saved before StartRotation, so an interruption returns to this starting point.
@@ -524,9 +524,9 @@ public class RotationManager : MonoBehaviour
     // ── 方塊背面按鈕：三軸序列 ──
     public void RotateMoleculeAllAxes(float angleDeg = 360f)
     {
-        FileIOReader prefabs = FileIOReader.Instance;
-        if (prefabs == null) return;
-        MoleculeConfig cfg = prefabs.MoleculeConfigs[prefabs.ActiveMoleculeIndex];
+        FileIOReader fileIO = FileIOReader.Instance;
+        if (fileIO == null) return;
+        MoleculeConfig cfg = fileIO.MoleculeConfigs[fileIO.ActiveMoleculeIndex];
         if (cfg == null || cfg.molecules == null) return;
 
         SavePose(cfg.molecules.transform);
@@ -550,10 +550,10 @@ public class RotationManager : MonoBehaviour
     // ── 三軸序列（用 pivot 插值，用 Quaternion 相乘累加）──
     private IEnumerator RotateMoleculeSequence(MoleculeAxis[] axes, float angleDeg)
     {
-        FileIOReader prefabs = FileIOReader.Instance;
+        FileIOReader fileIO = FileIOReader.Instance;
         // Clearing here also happens inside Wrap; both paths leave the handle null.
-        if (prefabs == null) { _moleculeRoutine = null; yield break; }
-        MoleculeConfig config = prefabs.MoleculeConfigs[prefabs.ActiveMoleculeIndex];
+        if (fileIO == null) { _moleculeRoutine = null; yield break; }
+        MoleculeConfig config = fileIO.MoleculeConfigs[fileIO.ActiveMoleculeIndex];
         if (config == null || config.molecules == null)
         { _moleculeRoutine = null; yield break; }
 
@@ -640,9 +640,9 @@ public class RotationManager : MonoBehaviour
     {
         // With locking off, input is never touched, in either direction.
         if (!lockInputWhileRotating) return;   // 保險：關掉這功能就完全不碰輸入
-        FileIOReader prefabs = FileIOReader.Instance;
-        if (prefabs == null) return;
-        MoleculeConfig cfg = prefabs.MoleculeConfigs[prefabs.ActiveMoleculeIndex];
+        FileIOReader fileIO = FileIOReader.Instance;
+        if (fileIO == null) return;
+        MoleculeConfig cfg = fileIO.MoleculeConfigs[fileIO.ActiveMoleculeIndex];
         if (cfg == null) return;
 
         if (cfg.mouseDragRotate != null)

@@ -34,16 +34,16 @@ public class SurfacePlot : MonoBehaviour
         int vertIndex = 0;
         for (int i = 0; i < width; i++)
         {
-            // R runs from 0 to π across i, so each ring is placed once from pole to pole.
-            float R = (Mathf.PI * i) / (width - 1);
+            // theta runs from 0 to π across i, so each ring is placed once from pole to pole.
+            float theta = (Mathf.PI * i) / (width - 1);
             for (int k = 0; k < height; k++)
             {
-                // With height 100, k=25 gives r=π/2, a quarter turn around the ring.
-                float r = (2 * Mathf.PI * k) / height;
+                // With height 100, k=25 gives phi=π/2, a quarter turn around the ring.
+                float phi = (2 * Mathf.PI * k) / height;
                     
-                float xVal = Mathf.Sin(R) * Mathf.Cos(r) + x0;
-                float yVal = Mathf.Sin(R) * Mathf.Sin(r) + y0;
-                float zVal = Mathf.Cos(R) + z0;
+                float xVal = Mathf.Sin(theta) * Mathf.Cos(phi) + x0;
+                float yVal = Mathf.Sin(theta) * Mathf.Sin(phi) + y0;
+                float zVal = Mathf.Cos(theta) + z0;
                 
                 // y and z are swapped here, so the sphere's polar axis lies along Unity's up axis.
                 vertices[vertIndex] = new Vector3(xVal, zVal, yVal);
