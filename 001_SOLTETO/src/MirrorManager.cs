@@ -752,6 +752,17 @@ public class MirrorManager : MonoBehaviour
 
     #endregion
     
+    /// <summary>
+    /// Ends an alignment step: frees the animation handle and unlocks drag, grab and the UI.
+    /// </summary>
+    private void EndAlignStep(MoleculeConfig config)
+    {
+        _alignCoroutine = null;
+        config.mouseDragRotate.enabled = true;
+        config.grabTransformer.enabled = true;
+        UIActionHandler.Instance.SetUIInteractable(true);
+    }
+
     #region FixTransform
     
     /// <summary>
@@ -1144,10 +1155,7 @@ public class MirrorManager : MonoBehaviour
 
         if (config.ghostMirror == null)
         {
-            _alignCoroutine = null;
-            config.mouseDragRotate.enabled = true;
-            config.grabTransformer.enabled = true;
-            UIActionHandler.Instance.SetUIInteractable(true);
+            EndAlignStep(config);
             yield break;
         }
 
@@ -1374,10 +1382,7 @@ public class MirrorManager : MonoBehaviour
         
         if (config.ghostMirror == null || moleculeIndex >= ghostAtomsGroup.Count || ghostAtomsGroup[moleculeIndex] == null)
         {
-            _alignCoroutine = null;
-            config.mouseDragRotate.enabled = true;
-            config.grabTransformer.enabled = true;
-            UIActionHandler.Instance.SetUIInteractable(true);
+            EndAlignStep(config);
             yield break;
         }
 
@@ -1469,11 +1474,7 @@ public class MirrorManager : MonoBehaviour
         SetListElement(_alignStep, moleculeIndex, 1);
 
         SetListElement(_matching, moleculeIndex, true);
-        _alignCoroutine = null;
-
-        config.mouseDragRotate.enabled = true;
-        config.grabTransformer.enabled = true;
-        UIActionHandler.Instance.SetUIInteractable(true);
+        EndAlignStep(config);
     }
 
     private IEnumerator StepTranslate(int moleculeIndex)
@@ -1489,10 +1490,7 @@ public class MirrorManager : MonoBehaviour
         
         if (config.ghostMirror == null)
         {
-            _alignCoroutine = null;
-            config.mouseDragRotate.enabled = true;
-            config.grabTransformer.enabled = true;
-            UIActionHandler.Instance.SetUIInteractable(true);
+            EndAlignStep(config);
             yield break;
         }
 
@@ -1557,10 +1555,7 @@ public class MirrorManager : MonoBehaviour
         SetListElement(_alignStep, moleculeIndex, 2);
         SetListElement(_matching, moleculeIndex, true);
         
-        _alignCoroutine = null;
-        config.mouseDragRotate.enabled = true;
-        config.grabTransformer.enabled = true;
-        UIActionHandler.Instance.SetUIInteractable(true);
+        EndAlignStep(config);
     }
     
     private IEnumerator RevertTranslate(int moleculeIndex)
@@ -1574,10 +1569,7 @@ public class MirrorManager : MonoBehaviour
 
         if (config.ghostMirror == null)
         {
-            _alignCoroutine = null;
-            config.mouseDragRotate.enabled = true;
-            config.grabTransformer.enabled = true;
-            UIActionHandler.Instance.SetUIInteractable(true);
+            EndAlignStep(config);
             yield break;
         }
         
@@ -1625,10 +1617,7 @@ public class MirrorManager : MonoBehaviour
         SetListElement(_alignStep, moleculeIndex, 3);
         SetListElement(_matching, moleculeIndex, true);
 
-        _alignCoroutine = null;
-        config.mouseDragRotate.enabled = true;
-        config.grabTransformer.enabled = true;
-        UIActionHandler.Instance.SetUIInteractable(true);
+        EndAlignStep(config);
     }
 
     private IEnumerator RevertRotate(int moleculeIndex)
@@ -1641,19 +1630,13 @@ public class MirrorManager : MonoBehaviour
         
         if (config.ghostMirror == null)
         {
-            _alignCoroutine = null;
-            config.mouseDragRotate.enabled = true;
-            config.grabTransformer.enabled = true;
-            UIActionHandler.Instance.SetUIInteractable(true);
+            EndAlignStep(config);
             yield break;
         }
         
         if (!TryGetListElement(mirrorPlaneAnchor, moleculeIndex, out var planeAnchor))
         {
-            _alignCoroutine = null;
-            config.mouseDragRotate.enabled = true;
-            config.grabTransformer.enabled = true;
-            UIActionHandler.Instance.SetUIInteractable(true);
+            EndAlignStep(config);
             yield break;
         }
         
@@ -1707,11 +1690,7 @@ public class MirrorManager : MonoBehaviour
         SetListElement(_alignStep, moleculeIndex, 0);
         SetListElement(_matching, moleculeIndex, false);
         SetListElement(_ghostAnimate, moleculeIndex, false);
-        _alignCoroutine = null;
-        
-        config.mouseDragRotate.enabled = true;
-        config.grabTransformer.enabled = true;
-        UIActionHandler.Instance.SetUIInteractable(true);
+        EndAlignStep(config);
     }
     
     #endregion
