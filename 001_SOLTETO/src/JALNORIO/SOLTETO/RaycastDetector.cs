@@ -57,9 +57,7 @@ namespace JALNORIO.SOLTETO
             Instance = this;
             // Follows the serialized mode, so a value set in the inspector starts with its
             // matching tool.
-            _currentTool = measureMode == MeasureMode.Angle ? (IMeasurementTool)angleTool
-                : measureMode == MeasureMode.Dihedral ? (IMeasurementTool)dihedralTool
-                : distanceTool;
+            _currentTool = ToolFor(measureMode);
         }
 
         void OnEnable()
@@ -131,18 +129,7 @@ namespace JALNORIO.SOLTETO
             measureMode = mode;
 
             // 切換當前工具
-            switch (mode)
-            {
-                case MeasureMode.Distance:
-                    _currentTool = distanceTool;
-                    break;
-                case MeasureMode.Angle:
-                    _currentTool = angleTool;
-                    break;
-                case MeasureMode.Dihedral:
-                    _currentTool = dihedralTool;
-                    break;
-            }
+            _currentTool = ToolFor(mode);
 
             if (debugLogMode)
                 Debug.Log($"[RaycastDetector] SetMeasureMode -> {measureMode}");
@@ -151,6 +138,19 @@ namespace JALNORIO.SOLTETO
             // changes.
             if (cancelCurrentSelection)
                 ClearPendingSelectionOnly(true);
+        }
+
+        private IMeasurementTool ToolFor(MeasureMode mode)
+        {
+            switch (mode)
+            {
+                case MeasureMode.Angle:
+                    return angleTool;
+                case MeasureMode.Dihedral:
+                    return dihedralTool;
+                default:
+                    return distanceTool;
+            }
         }
 
         #endregion
