@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using Host;
 using JALNORIO.SOLTETO;
 using UnityEngine;
 using Xunit;
@@ -28,6 +29,13 @@ namespace Tests
             Run.Do($"call MoleculeLoadCoordinator LoadFileFromPath {empty}", "wait 1");
             Assert.False(FileIOReader.Instance.IsLoading);
             Assert.Empty(Run.Atoms());
+            // A file that is there but can't be read (a link to nothing) throws in the parser; the load still ends.
+            string broken = Path.Combine(Application.temporaryCachePath, "broken.xyz");
+            File.Delete(broken);
+            File.CreateSymbolicLink(broken, Path.Combine(Application.temporaryCachePath, "nowhere.xyz"));
+            Run.Do($"call MoleculeLoadCoordinator LoadFileFromPath {broken}", "wait 1");
+            Assert.False(FileIOReader.Instance.IsLoading);
+            Assert.False(Actions.Find("LoadingUI/root").activeSelf);
 
             Run.Do("select _dropDownUIFilesMenu 1", "wait 1");
             Assert.Equal(3, Run.Atoms().Count);

@@ -184,6 +184,13 @@ namespace Tests
             Run.Do("pick 1", "pick 2");
             labels = Actions.Find("DistanceGraph2D/labelRoot").GetComponentsInChildren<TMP_Text>().Select(t => t.text);
             Assert.Equal("1 2 0 1 2 3 0 1 2 3 4 5 6 7", string.Join(" ", labels));
+
+            // With thousand separators the 0.2 steps keep one decimal.
+            Run.Do("call DistanceGraph2D timeThousandSeparators true");
+            Load(Run.Sample("04_HCN_trajectory.xyz"));
+            Run.Do("pick 2", "pick 3");
+            labels = Actions.Find("DistanceGraph2D/labelRoot").GetComponentsInChildren<TMP_Text>().Select(t => t.text);
+            Assert.EndsWith("0.0 0.2 0.4 0.6 0.8 1.0 1.2 1.4 1.6 1.8 2.0", string.Join(" ", labels));
         }
 
         [Fact]

@@ -914,9 +914,8 @@ namespace JALNORIO.SOLTETO
 
             // 4) 列表與 ID 狀態
             AddAtom(atomGO);                                          // 進入 atomsList_1/2（執行時數據）
-            // The position is stored as the caller passed it, in the chosen space, while the scene
-            // object receives the Unity position.
-            md.AddOrUpdateAtom(new Atom(indexToUse, symbol, position)); // 寫入 MoleculeData
+            // The data holds the Unity position, as the scene object and the loaders' atoms do.
+            md.AddOrUpdateAtom(new Atom(indexToUse, symbol, unityPos)); // 寫入 MoleculeData
             md.SortAtomsByIndex();
 
             // （若你有 atomToBondParent 結構要維護，這裡照 AddAtomToMolecule 一樣）

@@ -852,14 +852,14 @@ namespace JALNORIO.SOLTETO
         private static int ChooseDecimals(double step)
         {
             // Zero or negative steps fall back to whole numbers. dec is 0 for steps of 1 or more.
-            // Example: step 0.05 gives dec=1.
+            // Example: step 0.2 gives dec=1, step 0.05 dec=2, and a 2.5 mantissa one more (0.25: 2).
             if (step <= 0) return 0;
             double abs = System.Math.Abs(step);
-            int dec = (int)System.Math.Floor(-System.Math.Log10(abs));
+            int dec = (int)System.Math.Ceiling(-System.Math.Log10(abs) - 1e-9);
             dec = System.Math.Max(0, dec);
 
-            double mant = abs * System.Math.Pow(10, System.Math.Floor(System.Math.Log10(abs)));
-            if (mant > 2.1 && mant < 2.6) return System.Math.Max(1, dec);
+            double mant = abs / System.Math.Pow(10, System.Math.Floor(System.Math.Log10(abs)));
+            if (mant > 2.1 && mant < 2.6) return System.Math.Max(1, dec + 1);
             return System.Math.Min(6, dec);
         }
     }
